@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Text;
+using GnollHackM;
+
+namespace GnollHackX
+{
+    /// <summary>
+    /// The application-wide state and services that the shared code and the platform parts call.
+    /// </summary>
+    public static class GHApp
+    {
+        private const string LogFileName = "gnollhack.log";
+        private static readonly object _logLock = new object();
+        private static StreamWriter _logWriter;
+
+        /// <summary>
+        /// Turns on the diagnostic lines that MaybeWriteGHLog writes. Off unless a caller sets it.
+        /// </summary>
+        public static bool DebugLogMessages { get; set; }
+
+        /// <summary>The folder of the game's data: saves, logs, settings.</summary>
+        public static string GHPath => GHAvaloniaPaths.DataDirectory;
+
+        public static string GHLogPath => Path.Combine(GHPath, LogFileName);
+
+        /// <summary>
+        /// Writes a diagnostic line to the GnollHack log, only when DebugLogMessages is on.
+        /// </summary>
+        public static void MaybeWriteGHLog(string loggedText, bool addTimeStamp = true, string category = null, bool flush = true)
+        {
+            if (!DebugLogMessages)
+                return;
+            WriteGHLog(loggedText, addTimeStamp, category, flush);
+        }
+
+        /// <summary>
+        /// Appends a line to the GnollHack log in GHPath. A failing write is dropped: logging never
+        /// stops the game.
+        /// </summary>
+        public static void WriteGHLog(string loggedText, bool addTimeStamp = true, string category = null, bool flush = true)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (addTimeStamp)
+                sb.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)).Append(' ');
+            if (!string.IsNullOrEmpty(category))
+                sb.Append('[').Append(category).Append("] ");
+            sb.Append(loggedText);
+            try
+            {
+                lock (_logLock)
+                {
+                    if (_logWriter == null)
+                        _logWriter = new StreamWriter(new FileStream(GHLogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), new UTF8Encoding(false));
+                    _logWriter.WriteLine(sb.ToString());
+                    if (flush)
+                        _logWriter.Flush();
+                }
+            }
+            catch (Exception)
+            {
+                // The log is diagnostic only.
+            }
+        }
+
+        /// <summary>Writes out what the log holds in its buffer.</summary>
+        public static void FlushGHLog()
+        {
+            try
+            {
+                lock (_logLock)
+                    _logWriter?.Flush();
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
