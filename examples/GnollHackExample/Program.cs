@@ -1,0 +1,11 @@
+// Each part of the example is a static class of its own in this folder; Main runs them in turn.
+namespace GnollHackExample
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            return 0;
+        }
+    }
+}
