@@ -18,14 +18,41 @@ namespace Avalonia.Controls.Maui.Handlers
             [nameof(IView.Opacity)] = (handler, view) => Control(handler).Opacity = view.Opacity,
             [nameof(IView.AutomationId)] = (handler, view) => Control(handler).Name = view.AutomationId,
             [nameof(IView.InputTransparent)] = (handler, view) => Control(handler).IsHitTestVisible = !view.InputTransparent,
+            [nameof(IView.Background)] = MapBackground,
         };
 
         public static CommandMapper<IView, IViewHandler> ViewCommandMapper = new CommandMapper<IView, IViewHandler>(Microsoft.Maui.Handlers.ViewHandler.ViewCommandMapper)
         {
             [nameof(IView.Focus)] = MapFocus,
+            [nameof(IView.InvalidateMeasure)] = (handler, view, args) => Control(handler).InvalidateMeasure(),
         };
 
         private static Control Control(IViewHandler handler) => (Control)handler.PlatformView;
+
+        /// <summary>Solid backgrounds of panels, borders and templated controls.</summary>
+        public static void MapBackground(IViewHandler handler, IView view)
+        {
+            Avalonia.Media.IBrush brush = ToBrush(view.Background);
+            switch (handler.PlatformView)
+            {
+                case Panel panel: panel.Background = brush; break;
+                case Border border: border.Background = brush; break;
+                case Primitives.TemplatedControl templated: templated.Background = brush; break;
+            }
+        }
+
+        public static Avalonia.Media.IBrush ToBrush(Microsoft.Maui.Graphics.Paint paint)
+        {
+            return paint is Microsoft.Maui.Graphics.SolidPaint solid && solid.Color != null ? ToBrush(solid.Color) : null;
+        }
+
+        public static Avalonia.Media.IBrush ToBrush(Microsoft.Maui.Graphics.Color color)
+        {
+            if (color == null)
+                return null;
+            color.ToRgba(out byte r, out byte g, out byte b, out byte a);
+            return new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromArgb(a, r, g, b));
+        }
 
         private static void MapFocus(IViewHandler handler, IView view, object args)
         {

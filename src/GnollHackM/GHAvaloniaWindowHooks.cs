@@ -1,0 +1,42 @@
+using System;
+using Window = Avalonia.Controls.Window;
+using WindowClosingEventArgs = Avalonia.Controls.WindowClosingEventArgs;
+
+namespace GnollHackM
+{
+    /// <summary>
+    /// Holds the main window and joins the per-window parts to it when it opens and closes.
+    /// </summary>
+    internal static class GHAvaloniaWindowHooks
+    {
+        public static Window MainWindow { get; private set; }
+
+        public static Microsoft.Maui.Controls.Window MauiWindow { get; private set; }
+
+        public static void Attach(Window window, Microsoft.Maui.Controls.Window mauiWindow)
+        {
+            MainWindow = window;
+            MauiWindow = mauiWindow;
+            window.Opened += OnOpened;
+            window.Closing += OnClosing;
+            window.Closed += OnClosed;
+        }
+
+        private static void OnOpened(object sender, EventArgs e)
+        {
+        }
+
+        private static void OnClosing(object sender, WindowClosingEventArgs e)
+        {
+            GHAvaloniaShutdown.SaveGameBeforeExit();
+        }
+
+        private static void OnClosed(object sender, EventArgs e)
+        {
+            Window window = (Window)sender;
+            window.Opened -= OnOpened;
+            window.Closing -= OnClosing;
+            window.Closed -= OnClosed;
+        }
+    }
+}

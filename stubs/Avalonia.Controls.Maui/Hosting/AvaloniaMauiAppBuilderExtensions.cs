@@ -1,0 +1,26 @@
+// Stand-in for Avalonia.Controls.Maui (not served here): registers the Avalonia handlers of the
+// MAUI views that this backend shows, and MAUI's dispatcher on Avalonia's UI thread.
+using Avalonia.Controls.Maui.Handlers;
+using Avalonia.Controls.Maui.SkiaSharp.Views.Handlers;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Hosting;
+using SkiaSharp.Views.Maui.Controls;
+
+namespace Avalonia.Controls.Maui.Hosting
+{
+    public static class AvaloniaMauiAppBuilderExtensions
+    {
+        public static MauiAppBuilder UseAvaloniaHandlers(this MauiAppBuilder builder)
+        {
+            DispatcherProvider.SetCurrent(AvaloniaDispatcher.Instance);
+            builder.ConfigureMauiHandlers(handlers =>
+            {
+                handlers.AddHandler<Microsoft.Maui.Controls.Layout, LayoutHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.ContentPage, ContentViewHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.ContentView, ContentViewHandler>();
+                handlers.AddHandler<SKGLView, SKGLViewHandler>();
+            });
+            return builder;
+        }
+    }
+}
