@@ -5,6 +5,7 @@ namespace GnollHackExample
     {
         public static int Main(string[] args)
         {
+            RecordsExample.Run();
             return 0;
         }
     }
