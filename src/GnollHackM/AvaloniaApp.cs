@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Maui.Hosting;
 using Avalonia.Themes.Fluent;
+using GnollHackX;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Hosting;
@@ -23,13 +24,16 @@ namespace GnollHackM
 
         public override void Initialize()
         {
+            GHStartupTimeline.Current.Mark(GHStartupMilestone.AppCreate);
             Styles.Add(new FluentTheme());
         }
 
         public override void OnFrameworkInitializationCompleted()
         {
+            GHStartupTimeline.Current.Mark(GHStartupMilestone.AppInit);
             MauiApp = CreateMauiApp();
             MauiContext = new MauiContext(MauiApp.Services);
+            GHStartupTimeline.Current.Mark(GHStartupMilestone.AppReady);
 
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
@@ -44,6 +48,7 @@ namespace GnollHackM
                     Height = 800,
                     Content = new MauiWindowHost(mauiWindow, MauiContext),
                 };
+                GHStartupTimeline.Current.Mark(GHStartupMilestone.MainPage);
                 GHAvaloniaWindowHooks.Attach(window, mauiWindow);
                 desktop.MainWindow = window;
             }

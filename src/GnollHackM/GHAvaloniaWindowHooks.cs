@@ -1,4 +1,5 @@
 using System;
+using GnollHackX;
 using Window = Avalonia.Controls.Window;
 using WindowClosingEventArgs = Avalonia.Controls.WindowClosingEventArgs;
 
@@ -18,12 +19,19 @@ namespace GnollHackM
             MainWindow = window;
             MauiWindow = mauiWindow;
             window.Opened += OnOpened;
+            window.Activated += OnActivated;
             window.Closing += OnClosing;
             window.Closed += OnClosed;
         }
 
         private static void OnOpened(object sender, EventArgs e)
         {
+            GHStartupTimeline.Current.Mark(GHStartupMilestone.Activity);
+        }
+
+        private static void OnActivated(object sender, EventArgs e)
+        {
+            GHStartupTimeline.Current.Mark(GHStartupMilestone.Focused);
         }
 
         private static void OnClosing(object sender, WindowClosingEventArgs e)
@@ -35,6 +43,7 @@ namespace GnollHackM
         {
             Window window = (Window)sender;
             window.Opened -= OnOpened;
+            window.Activated -= OnActivated;
             window.Closing -= OnClosing;
             window.Closed -= OnClosed;
         }
