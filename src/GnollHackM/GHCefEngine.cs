@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Maui.Hosting;
 
 namespace GnollHackM
 {
@@ -24,6 +25,18 @@ namespace GnollHackM
 
         /// <summary>The decision and what it rests on, for the log.</summary>
         public static string DecisionReason => _decision.Value.Item2;
+
+        /// <summary>
+        /// Registers the handler that shows a MAUI WebView: GHCefWebViewHandler where CEF is
+        /// chosen, else the NativeWebView handler.
+        /// </summary>
+        public static void AddWebViewHandler(IMauiHandlersCollection handlers)
+        {
+            if (UseCef)
+                handlers.AddHandler<Microsoft.Maui.Controls.WebView, GHCefWebViewHandler>();
+            else
+                handlers.AddHandler<Microsoft.Maui.Controls.WebView, Avalonia.Controls.Maui.Handlers.WebViewHandler>();
+        }
 
         /// <summary>
         /// Decides for the program installed in <paramref name="directory"/>.

@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Media;
+using Color = Avalonia.Media.Color;
 using System.Threading.Tasks;
 
 namespace GnollHackM

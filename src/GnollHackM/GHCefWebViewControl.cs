@@ -30,6 +30,8 @@ namespace GnollHackM
         private const string BlankUrl = "about:blank";
         private const int FrameRate = 60;
         private const int WheelDeltaPerStep = 120;
+        /// <summary>The prefix of the console lines of GHCefOverseerHost's pointer probe.</summary>
+        private const string ProbePrefix = "GNHPROBE ";
 
         private readonly Client _client;
         private readonly Dictionary<int, TaskCompletionSource<string>> _pendingScripts = new Dictionary<int, TaskCompletionSource<string>>();
@@ -613,6 +615,20 @@ namespace GnollHackM
             {
                 if (frame != null && frame.IsMain)
                     OnUiThread("an address change", () => _control._address = url);
+            }
+
+            /// <summary>
+            /// The pointer probe, installed only while the pointer log is on, reports through the
+            /// console; its lines go where the pointer log writes, stderr and the GnollHack log.
+            /// </summary>
+            protected override bool OnConsoleMessage(CefBrowser browser, CefLogSeverity level, string message, string source, int line)
+            {
+                if (message == null || !message.StartsWith(ProbePrefix, StringComparison.Ordinal))
+                    return false;
+                try { Console.Error.WriteLine(message); }
+                catch { }
+                GnollHackX.GHApp.WriteGHLog(message);
+                return true;
             }
         }
     }

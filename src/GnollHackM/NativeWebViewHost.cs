@@ -6,6 +6,10 @@ using Avalonia.Threading;
 using GnollHackX;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Color = Avalonia.Media.Color;
+using Dispatcher = Avalonia.Threading.Dispatcher;
+using FilePickerFileType = Avalonia.Platform.Storage.FilePickerFileType;
+using SolidColorBrush = Avalonia.Media.SolidColorBrush;
 
 namespace GnollHackM;
 
@@ -256,7 +260,7 @@ internal sealed class NativeWebViewHost : IGHAvaloniaWebHost
             if (GHFileDialogHost.UseCustomDialog)
             {
                 paths = await GHFileDialogHost.PickFilesAsync(
-                    "Attach Files", "Attach", multiple, maxFiles, extensions);
+                    "Attach Files", "Attach", multiple, maxFiles, extensions, false);
             }
             else
             {

@@ -103,15 +103,9 @@ namespace Xilium.CefGlue
     {
         public static CefWindowInfo Create() => new CefWindowInfo();
 
-        private bool _windowless;
-        private bool _transparent;
-        private IntPtr _parentHandle;
-
+        /// <summary>Only the engine reads the window options, and it is not present.</summary>
         public void SetAsWindowless(IntPtr parentHandle, bool transparent)
         {
-            _windowless = true;
-            _parentHandle = parentHandle;
-            _transparent = transparent;
         }
     }
 
