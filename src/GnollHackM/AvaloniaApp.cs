@@ -60,6 +60,10 @@ namespace GnollHackM
         {
             MauiAppBuilder builder = MauiApp.CreateBuilder();
             builder.UseAvaloniaHandlers();
+            builder.ConfigureMauiHandlers(handlers =>
+            {
+                GHCefEngine.AddWebViewHandler(handlers);
+            });
             return builder.Build();
         }
 

@@ -37,6 +37,7 @@ namespace GnollHackM
         private static void OnClosing(object sender, WindowClosingEventArgs e)
         {
             GHAvaloniaShutdown.SaveGameBeforeExit();
+            GHCefRuntime.CloseAllBrowsersIfInitialized();
         }
 
         private static void OnClosed(object sender, EventArgs e)

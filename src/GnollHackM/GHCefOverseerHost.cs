@@ -1,6 +1,5 @@
 using System;
 using Avalonia.Media;
-using Color = Avalonia.Media.Color;
 using System.Threading.Tasks;
 
 namespace GnollHackM

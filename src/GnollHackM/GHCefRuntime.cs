@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using System.Threading;
 using Avalonia.Threading;
-using Dispatcher = Avalonia.Threading.Dispatcher;
 using GnollHackX;
 using Xilium.CefGlue;
 

@@ -6,10 +6,6 @@ using Avalonia.Threading;
 using GnollHackX;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Color = Avalonia.Media.Color;
-using Dispatcher = Avalonia.Threading.Dispatcher;
-using FilePickerFileType = Avalonia.Platform.Storage.FilePickerFileType;
-using SolidColorBrush = Avalonia.Media.SolidColorBrush;
 
 namespace GnollHackM;
 

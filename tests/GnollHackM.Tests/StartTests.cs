@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace GnollHackM.Tests
+{
+    /// <summary>
+    /// Starts the built program as a process, with its own data folder, on the display that the
+    /// test command provides (xvfb-run).
+    /// </summary>
+    public class StartTests
+    {
+        private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "GnollHackM.dll");
+
+        private static Process Start(string dataHome, bool display, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add(Program);
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["XDG_DATA_HOME"] = dataHome;
+            if (!display)
+                info.Environment.Remove("DISPLAY");
+            return Process.Start(info);
+        }
+
+        private static string NewDataHome() => Directory.CreateTempSubdirectory("gnh-start-").FullName;
+
+        private static bool WindowShown(Process process)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                Process search = Process.Start(new ProcessStartInfo("xdotool", "search --pid " + process.Id + " --name GnollHack") { RedirectStandardOutput = true });
+                string found = search.StandardOutput.ReadToEnd();
+                search.WaitForExit();
+                if (found.Trim().Length > 0)
+                    return true;
+                Thread.Sleep(200);
+            }
+            return false;
+        }
+
+        private static void Terminate(Process process)
+        {
+            Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            Assert.True(process.WaitForExit(20000), "the program did not end after SIGTERM");
+        }
+
+        [Fact]
+        public void StartOpensTheWindowAndSigtermEndsItWithCodeZero()
+        {
+            using Process first = Start(NewDataHome(), true);
+            Assert.True(WindowShown(first), "no GnollHack window");
+            Terminate(first);
+            Assert.Contains("SIGTERM received", first.StandardError.ReadToEnd());
+            Assert.Equal(0, first.ExitCode);
+        }
+
+        [Fact]
+        public void SecondStartSaysAlreadyRunningAndARendererChildTakesNoLock()
+        {
+            string dataHome = NewDataHome();
+            using Process first = Start(dataHome, true);
+            Assert.True(WindowShown(first), "no GnollHack window");
+            try
+            {
+                using Process second = Start(dataHome, false);
+                Assert.True(second.WaitForExit(20000));
+                Assert.Contains("already running", second.StandardError.ReadToEnd());
+                Assert.Equal(0, second.ExitCode);
+
+                // A CEF child process runs the subprocess path: no lock, no window.
+                using Process renderer = Start(dataHome, true, "--type=renderer");
+                Assert.True(renderer.WaitForExit(20000));
+                string errors = renderer.StandardError.ReadToEnd();
+                Assert.Contains("GHCefSubprocess", errors);
+                Assert.DoesNotContain("already running", errors);
+            }
+            finally
+            {
+                Terminate(first);
+            }
+        }
+    }
+}
