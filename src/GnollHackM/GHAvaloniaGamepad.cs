@@ -6,6 +6,9 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using GnollHackX;
+using Point = Avalonia.Point;
+using PointerEventArgs = Avalonia.Input.PointerEventArgs;
+using Window = Avalonia.Controls.Window;
 
 namespace GnollHackM
 {
@@ -76,6 +79,7 @@ namespace GnollHackM
             window.RemoveHandler(InputElement.PointerPressedEvent, OnPointerPressed);
             window.RemoveHandler(InputElement.PointerExitedEvent, OnPointerExited);
             StopBackends();
+            _started = false;
             _window = null;
         }
 

@@ -63,6 +63,34 @@ namespace GnollHackX
             }
         }
 
+        // Gamepad input (issue 6).
+        private static readonly Lazy<bool> _isSteamDeck = new Lazy<bool>(DetectSteamDeck);
+
+        /// <summary>
+        /// Running on a Steam Deck: Steam says so (SteamDeck=1), or the board is Valve's Jupiter or
+        /// Galileo.
+        /// </summary>
+        public static bool IsSteamDeck => _isSteamDeck.Value;
+
+        private static bool DetectSteamDeck()
+        {
+            if (Environment.GetEnvironmentVariable("SteamDeck") == "1")
+                return true;
+            try
+            {
+                const string dmi = "/sys/devices/virtual/dmi/id/";
+                if (!OperatingSystem.IsLinux() || !File.Exists(dmi + "board_vendor") || !File.Exists(dmi + "product_name"))
+                    return false;
+                string product = File.ReadAllText(dmi + "product_name").Trim();
+                return File.ReadAllText(dmi + "board_vendor").Trim() == "Valve"
+                    && (product == "Jupiter" || product == "Galileo");
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         /// <summary>Writes out what the log holds in its buffer.</summary>
         public static void FlushGHLog()
         {
