@@ -6,9 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using GnollHackX;
-using Point = Avalonia.Point;
-using PointerEventArgs = Avalonia.Input.PointerEventArgs;
-using Window = Avalonia.Controls.Window;
 
 namespace GnollHackM
 {

@@ -27,6 +27,8 @@ namespace GnollHackM
         private static void OnOpened(object sender, EventArgs e)
         {
             GHStartupTimeline.Current.Mark(GHStartupMilestone.Activity);
+            Window window = (Window)sender;
+            GHAvaloniaGamepad.Attach(window);
         }
 
         private static void OnActivated(object sender, EventArgs e)
@@ -43,6 +45,7 @@ namespace GnollHackM
         private static void OnClosed(object sender, EventArgs e)
         {
             Window window = (Window)sender;
+            GHAvaloniaGamepad.Detach(window);
             window.Opened -= OnOpened;
             window.Activated -= OnActivated;
             window.Closing -= OnClosing;
