@@ -7,6 +7,7 @@ using GnollHackX;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp.Views.Maui.Controls;
 
 namespace GnollHackM
@@ -38,6 +39,7 @@ namespace GnollHackM
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 GHMauiApplication application = new GHMauiApplication(CreateMainPage());
+                AddStyleResources(application);
                 Microsoft.Maui.Controls.Window mauiWindow =
                     (Microsoft.Maui.Controls.Window)((IApplication)application).CreateWindow(new ActivationState(MauiContext));
 
@@ -60,11 +62,23 @@ namespace GnollHackM
         {
             MauiAppBuilder builder = MauiApp.CreateBuilder();
             builder.UseAvaloniaHandlers();
+            builder.Services.AddSingleton<IFontRegistrar, GHAvaloniaFontRegistrar>();
+            builder.ConfigureFonts(fonts => fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular"));
+            GHAvaloniaPickerTheming.Register();
             builder.ConfigureMauiHandlers(handlers =>
             {
                 GHCefEngine.AddWebViewHandler(handlers);
             });
             return builder.Build();
+        }
+
+        /// <summary>
+        /// The colours, then the styles, which read the colours from the application as they are built.
+        /// </summary>
+        internal static void AddStyleResources(Microsoft.Maui.Controls.Application application)
+        {
+            application.Resources.MergedDictionaries.Add(new GHColorsDictionary());
+            application.Resources.MergedDictionaries.Add(new __XamlGeneratedCode__.__Type77142058AA121204());
         }
 
         /// <summary>

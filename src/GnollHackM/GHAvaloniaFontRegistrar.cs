@@ -62,7 +62,7 @@ internal sealed class GHAvaloniaFontRegistrar : IFontRegistrar
                 // The collection is created and added to FontManager lazily, on the first font
                 // that is actually requested.
                 _collection = new GHFontCollection(new Uri(CollectionKey, UriKind.Absolute));
-                FontManager.Current.AddFontCollection(_collection);
+                Avalonia.Media.FontManager.Current.AddFontCollection(_collection);
             }
 
             // Loading happens under the lock, so concurrent requests for the same name read the

@@ -75,5 +75,13 @@ namespace GnollHackX
             {
             }
         }
+
+        // Theme (issue 5: styles, colours, fonts)
+
+        /// <summary>
+        /// True while the MAUI application shows its dark theme, the theme that the styles'
+        /// AppThemeBindings follow.
+        /// </summary>
+        public static bool DarkMode => Microsoft.Maui.Controls.Application.Current?.RequestedTheme == Microsoft.Maui.ApplicationModel.AppTheme.Dark;
     }
 }

@@ -20,7 +20,7 @@ public partial class __Type77142058AA121204 : Microsoft.Maui.Controls.ResourceDi
 			style.Setters.Add(new Setter
 			{
 				Property = Entry.TextColorProperty,
-				Value = new AppThemeBinding { Light = textLight, Dark = textDark }
+				Value = AppTheme(textLight, textDark)
 			});
 			style.Setters.Add(new Setter
 			{
@@ -43,7 +43,7 @@ public partial class __Type77142058AA121204 : Microsoft.Maui.Controls.ResourceDi
 			style.Setters.Add(new Setter
 			{
 				Property = Entry.PlaceholderColorProperty,
-				Value = new AppThemeBinding { Light = placeholderLight, Dark = placeholderDark }
+				Value = AppTheme(placeholderLight, placeholderDark)
 			});
 			// 44 by 44 gives entries a minimum touch target even when empty.
 			style.Setters.Add(new Setter
@@ -71,7 +71,7 @@ public partial class __Type77142058AA121204 : Microsoft.Maui.Controls.ResourceDi
 			disabledState.Setters.Add(new Setter
 			{
 				Property = Entry.TextColorProperty,
-				Value = new AppThemeBinding { Light = disabledLight, Dark = disabledDark }
+				Value = AppTheme(disabledLight, disabledDark)
 			});
 			commonStates.States.Add(disabledState);
 
@@ -94,7 +94,7 @@ public partial class __Type77142058AA121204 : Microsoft.Maui.Controls.ResourceDi
 			style.Setters.Add(new Setter
 			{
 				Property = Label.TextColorProperty,
-				Value = new AppThemeBinding { Light = textLight, Dark = textDark }
+				Value = AppTheme(textLight, textDark)
 			});
 			style.Setters.Add(new Setter
 			{

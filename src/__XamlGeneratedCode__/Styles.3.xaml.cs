@@ -63,11 +63,7 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			__x2.Dark = __g0;
 			// AppThemeBinding picks Light or Dark from the current app theme. It switches again
 			// when the system theme changes, so both values must be set.
-			var __x1f = new global::Microsoft.Maui.Controls.AppThemeBinding
-			{
-				Light = __g,
-				Dark = __g0
-			};
+			var __x1f = AppTheme(__g, __g0);
 			__x3.Value = __x1f;
 			// The setter that is added to the style reuses the same binding object, so the colours
 			// resolved above are the ones applied.
@@ -137,11 +133,7 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			__x28.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(354, 58)));
 			var __g2 = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)__x6).ProvideValue((global::System.IServiceProvider)__x28);
 			__x8.Dark = __g2;
-			var __x2a = new global::Microsoft.Maui.Controls.AppThemeBinding
-			{
-				Light = __g1,
-				Dark = __g2
-			};
+			var __x2a = AppTheme(__g1, __g2);
 			__x9.Value = __x2a;
 			var __x2b = new global::Microsoft.Maui.Controls.Setter
 			{
@@ -210,11 +202,7 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			var __g4 = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)__x31).ProvideValue((global::System.IServiceProvider)__x3b);
 			__x32.Dark = __g4;
 			// The page background follows the system theme: White when light, Black when dark.
-			var __x3d = new global::Microsoft.Maui.Controls.AppThemeBinding
-			{
-				Light = __g3,
-				Dark = __g4
-			};
+			var __x3d = AppTheme(__g3, __g4);
 			__x33.Value = __x3d;
 			var __x3e = new global::Microsoft.Maui.Controls.Setter
 			{

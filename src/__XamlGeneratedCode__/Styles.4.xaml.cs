@@ -51,7 +51,7 @@ namespace __XamlGeneratedCode__
 					extension.Light = light;
 					var dark = ProvideResource(darkKey, new object[] {extension, setter, style, __root}, "Dark", scope, line, position);
 					extension.Dark = dark;
-					var binding = new global::Microsoft.Maui.Controls.AppThemeBinding {Light = light, Dark = dark};
+					var binding = AppTheme(light, dark);
 					setter.Value = binding;
 					style.Setters.Add(new global::Microsoft.Maui.Controls.Setter {Property = property, Value = binding});
 				}

@@ -10,20 +10,6 @@ namespace __XamlGeneratedCode__
 
         private sealed partial class ag {
 
-            /// <summary>
-            /// Looks up the local dictionary first, then application resources, so a local key
-            /// shadows an application key of the same name; a key in neither throws
-            /// KeyNotFoundException while the style is being built.
-            /// </summary>
-            private object FindResource(string key) {
-                if (__root.TryGetValue(key, out var value))
-                    return value;
-                var application = Application.Current;
-                if (application != null && application.Resources.TryGetValue(key, out value))
-                    return value;
-                throw new KeyNotFoundException($"StaticResource not found for key {key}");
-            }
-
             internal Style ayt() {
                 var radioButtonStyle = new Style(typeof(RadioButton));
                 radioButtonStyle.Setters.Add(new Setter {
@@ -34,10 +20,7 @@ namespace __XamlGeneratedCode__
                 // without rebuilding the style.
                 radioButtonStyle.Setters.Add(new Setter {
                     Property = RadioButton.TextColorProperty,
-                    Value = new AppThemeBinding {
-                        Light = FindResource("Black"),
-                        Dark = FindResource("White")
-                    }
+                    Value = AppTheme(FindResource("Black"), FindResource("White"))
                 });
                 radioButtonStyle.Setters.Add(new Setter {
                     Property = RadioButton.FontFamilyProperty,
@@ -68,10 +51,7 @@ namespace __XamlGeneratedCode__
                 // text in both.
                 disabledState.Setters.Add(new Setter {
                     Property = RadioButton.TextColorProperty,
-                    Value = new AppThemeBinding {
-                        Light = FindResource("Gray300"),
-                        Dark = FindResource("Gray600")
-                    }
+                    Value = AppTheme(FindResource("Gray300"), FindResource("Gray600"))
                 });
 
                 var commonStates = new VisualStateGroup {
@@ -95,10 +75,7 @@ namespace __XamlGeneratedCode__
                 // grey on dark.
                 refreshViewStyle.Setters.Add(new Setter {
                     Property = RefreshView.RefreshColorProperty,
-                    Value = new AppThemeBinding {
-                        Light = FindResource("Gray900"),
-                        Dark = FindResource("Gray200")
-                    }
+                    Value = AppTheme(FindResource("Gray900"), FindResource("Gray200"))
                 });
                 return refreshViewStyle;
             }

@@ -110,7 +110,7 @@ namespace __XamlGeneratedCode__
             /// Resolves both colour keys as static resources when the style is built and wraps them
             /// in a binding that follows the app theme.
             /// </summary>
-            private AppThemeBinding CreateThemeBinding(string lightKey, string darkKey, object[] parentsBelowExtension, INameScope scope, int line, int column)
+            private BindingBase CreateThemeBinding(string lightKey, string darkKey, object[] parentsBelowExtension, INameScope scope, int line, int column)
             {
                 AppThemeBindingExtension extension = new AppThemeBindingExtension();
                 // The extension goes in front of the given parents because the resources are
@@ -123,7 +123,7 @@ namespace __XamlGeneratedCode__
                 extension.Light = light;
                 object dark = ProvideStaticResource(darkKey, parents, "Dark", scope, line, column);
                 extension.Dark = dark;
-                return new AppThemeBinding { Light = light, Dark = dark };
+                return AppTheme(light, dark);
             }
 
             private object ProvideStaticResource(string key, object[] parents, string themeProperty, INameScope scope, int line, int column)

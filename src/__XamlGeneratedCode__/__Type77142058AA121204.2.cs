@@ -62,9 +62,9 @@ namespace __XamlGeneratedCode__
             /// Both theme values are looked up right away, so a key missing for either theme throws
             /// even if that theme is never shown.
             /// </summary>
-            private AppThemeBinding ThemeBinding(string lightKey, string darkKey)
+            private BindingBase ThemeBinding(string lightKey, string darkKey)
             {
-                return new AppThemeBinding { Light = FindResource(lightKey), Dark = FindResource(darkKey) };
+                return AppTheme(FindResource(lightKey), FindResource(darkKey));
             }
 
             /// <summary>

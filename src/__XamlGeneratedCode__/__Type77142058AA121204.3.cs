@@ -25,9 +25,9 @@ namespace __XamlGeneratedCode__
 
                 // Both keys are looked up right away, so a missing dark key fails even when the
                 // app runs in light theme.
-                AppThemeBinding ThemeResource(string lightKey, string darkKey)
+                BindingBase ThemeResource(string lightKey, string darkKey)
                 {
-                    return new AppThemeBinding { Light = FindStaticResource(lightKey), Dark = FindStaticResource(darkKey) };
+                    return AppTheme(FindStaticResource(lightKey), FindStaticResource(darkKey));
                 }
 
                 var style = new Style(typeof(Slider));
@@ -79,7 +79,7 @@ namespace __XamlGeneratedCode__
                 style.Setters.Add(new Setter
                 {
                     Property = SwipeItem.BackgroundColorProperty,
-                    Value = new AppThemeBinding { Light = FindStaticResource("White"), Dark = FindStaticResource("Black") }
+                    Value = AppTheme(FindStaticResource("White"), FindStaticResource("Black"))
                 });
 
                 return style;

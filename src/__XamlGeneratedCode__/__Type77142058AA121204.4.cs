@@ -65,11 +65,8 @@ namespace __XamlGeneratedCode__ {
             /// Each key is resolved once, when the binding is created, not on each theme change.
             /// Both keys must therefore exist even if one theme is never shown.
             /// </summary>
-            private AppThemeBinding ThemeValue(string lightKey, string darkKey) {
-                return new AppThemeBinding() {
-                    Light = Resource(lightKey),
-                    Dark = Resource(darkKey)
-                };
+            private BindingBase ThemeValue(string lightKey, string darkKey) {
+                return AppTheme(Resource(lightKey), Resource(darkKey));
             }
 
             /// <summary>

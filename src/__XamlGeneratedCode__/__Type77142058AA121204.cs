@@ -63,9 +63,9 @@ namespace __XamlGeneratedCode__ {
 			/// Both keys are resolved at once, so the dark key must exist even while the light
 			/// theme is active; line and position only label the error.
 			/// </summary>
-			private Microsoft.Maui.Controls.AppThemeBinding ThemeValue(string lightKey, string darkKey, int line, int position)
+			private Microsoft.Maui.Controls.BindingBase ThemeValue(string lightKey, string darkKey, int line, int position)
 			{
-				return new Microsoft.Maui.Controls.AppThemeBinding { Light = StaticResource(lightKey, line, position), Dark = StaticResource(darkKey, line, position) };
+				return AppTheme(StaticResource(lightKey, line, position), StaticResource(darkKey, line, position));
 			}
 
 			/// <summary>

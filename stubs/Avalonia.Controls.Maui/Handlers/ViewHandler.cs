@@ -37,6 +37,7 @@ namespace Avalonia.Controls.Maui.Handlers
             {
                 case Panel panel: panel.Background = brush; break;
                 case Border border: border.Background = brush; break;
+                case TextBlock textBlock: textBlock.Background = brush; break;
                 case Primitives.TemplatedControl templated: templated.Background = brush; break;
             }
         }

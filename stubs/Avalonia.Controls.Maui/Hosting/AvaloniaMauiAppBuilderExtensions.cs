@@ -19,6 +19,10 @@ namespace Avalonia.Controls.Maui.Hosting
                 handlers.AddHandler<Microsoft.Maui.Controls.ContentPage, ContentViewHandler>();
                 handlers.AddHandler<Microsoft.Maui.Controls.ContentView, ContentViewHandler>();
                 handlers.AddHandler<SKGLView, SKGLViewHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.Label, LabelHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.Button, ButtonHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.Entry, EntryHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.Picker, PickerHandler>();
             });
             return builder;
         }

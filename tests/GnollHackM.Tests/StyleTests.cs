@@ -1,0 +1,118 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls.Documents;
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Platform;
+using Xunit;
+
+namespace GnollHackM.Tests
+{
+    /// <summary>
+    /// The MAUI app as the program builds it, with the colours and styles merged as the start does.
+    /// One class: MAUI's Application.Current is one for the process.
+    /// </summary>
+    public class StyleTests
+    {
+        private static readonly MauiApp Built = (MauiApp)typeof(AvaloniaApp).GetMethod("CreateMauiApp", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+        static StyleTests()
+        {
+            // Avalonia's font manager (Skia) without a window system: the registrar adds its fonts there.
+            Avalonia.AppBuilder.Configure<Avalonia.Application>().UseStandardRuntimePlatformSubsystem().UseSkia().UseHarfBuzz().UseWindowingSubsystem(() => { }, "None").SetupWithoutStarting();
+        }
+
+        private static Microsoft.Maui.Controls.Application NewApplication(AppTheme theme)
+        {
+            Microsoft.Maui.Controls.Application application = new Microsoft.Maui.Controls.Application { UserAppTheme = theme };
+            AvaloniaApp.AddStyleResources(application);
+            return application;
+        }
+
+        private static Color Resource(string key)
+        {
+            Assert.True(Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue(key, out object value), key);
+            return (Color)value;
+        }
+
+        private static Avalonia.Media.Color Foreground(Avalonia.Controls.Control control)
+            => ((Avalonia.Media.ISolidColorBrush)control.GetValue(TextElement.ForegroundProperty)).Color;
+
+        private static Avalonia.Media.Color ToAvalonia(Color color)
+        {
+            color.ToRgba(out byte r, out byte g, out byte b, out byte a);
+            return Avalonia.Media.Color.FromArgb(a, r, g, b);
+        }
+
+        [Fact]
+        public void ButtonLabelAndEntryOnAPageShowTheirStyles()
+        {
+            foreach (AppTheme theme in new[] { AppTheme.Light, AppTheme.Dark })
+            {
+                NewApplication(theme);
+                Button button = new Button { Text = "Go" };
+                Label label = new Label { Text = "Name" };
+                Entry entry = new Entry();
+                Picker picker = new Picker { ItemsSource = new[] { "One", "Two" }, SelectedIndex = 1 };
+                ContentPage page = new ContentPage { Content = new VerticalStackLayout { button, label, entry, picker } };
+                Microsoft.Maui.Controls.Application.Current.MainPage = page;
+                MauiContext context = new MauiContext(Built.Services);
+                Avalonia.Controls.Button shownButton = (Avalonia.Controls.Button)button.ToPlatform(context);
+                Avalonia.Controls.TextBlock shownLabel = (Avalonia.Controls.TextBlock)label.ToPlatform(context);
+                Avalonia.Controls.TextBox shownEntry = (Avalonia.Controls.TextBox)entry.ToPlatform(context);
+                Avalonia.Controls.ComboBox shownPicker = (Avalonia.Controls.ComboBox)picker.ToPlatform(context);
+
+                bool dark = theme == AppTheme.Dark;
+                Assert.Equal(ToAvalonia(Resource(dark ? "Primary" : "White")), Foreground(shownButton));
+                Assert.Equal(ToAvalonia(Resource(dark ? "White" : "Primary")), ((Avalonia.Media.ISolidColorBrush)shownButton.Background).Color);
+                Assert.Equal(ToAvalonia(Resource(dark ? "White" : "Black")), Foreground(shownEntry));
+                Assert.Equal(ToAvalonia(Resource(dark ? "White" : "Gray900")), Foreground(shownPicker));
+                Assert.Equal(1, shownPicker.SelectedIndex);
+                // The picker theming that the program registers adds the drop-down's brushes.
+                Assert.True(shownPicker.Resources.ContainsKey("ComboBoxDropDownBorderBrush"));
+                Assert.Equal(14, shownLabel.FontSize);
+                Assert.Equal(14, shownEntry.FontSize);
+                Assert.Equal(new Avalonia.Thickness(14, 10), shownButton.Padding);
+                Assert.True(button.Handler.GetDesiredSize(double.PositiveInfinity, double.PositiveInfinity).Height >= 44);
+                Assert.True(entry.Handler.GetDesiredSize(double.PositiveInfinity, double.PositiveInfinity).Width >= 44);
+
+                // The Disabled visual state gives its colours, which the theme's disabled look takes too.
+                button.IsEnabled = false;
+                entry.IsEnabled = false;
+                Assert.False(shownButton.IsEnabled);
+                Assert.Equal(ToAvalonia(Resource(dark ? "Gray200" : "Gray950")), Foreground(shownButton));
+                Assert.Equal(ToAvalonia(Resource(dark ? "Gray600" : "Gray200")), ((Avalonia.Media.ISolidColorBrush)shownButton.Resources["ButtonBackgroundDisabled"]).Color);
+                Assert.Equal(ToAvalonia(Resource(dark ? "Gray600" : "Gray300")), ((Avalonia.Media.ISolidColorBrush)shownEntry.Resources["TextControlForegroundDisabled"]).Color);
+                button.IsEnabled = true;
+                Assert.Equal(ToAvalonia(Resource(dark ? "Primary" : "White")), Foreground(shownButton));
+            }
+        }
+
+        [Fact]
+        public void DarkAndLightThemesGiveTheTwoColoursOfOneSetter()
+        {
+            NewApplication(AppTheme.Light);
+            Assert.Equal(Resource("Gray900"), new Label().TextColor);
+            NewApplication(AppTheme.Dark);
+            Assert.Equal(Resource("White"), new Label().TextColor);
+        }
+
+        [Fact]
+        public void AFontRegisteredThroughTheRegistrarResolves()
+        {
+            IFontRegistrar registrar = (IFontRegistrar)Built.Services.GetService(typeof(IFontRegistrar));
+            Assert.IsType<GHAvaloniaFontRegistrar>(registrar);
+            Assert.Equal("fonts:GnollHack#Open Sans", registrar.GetFont("OpenSansRegular"));
+            Assert.Null(registrar.GetFont("NoSuchFont"));
+
+            NewApplication(AppTheme.Light);
+            Label label = new Label { Text = "Name" };
+            Microsoft.Maui.Controls.Application.Current.MainPage = new ContentPage { Content = label };
+            Avalonia.Controls.TextBlock shown = (Avalonia.Controls.TextBlock)label.ToPlatform(new MauiContext(Built.Services));
+            Assert.Equal("Open Sans", shown.FontFamily.Name);
+        }
+    }
+}
