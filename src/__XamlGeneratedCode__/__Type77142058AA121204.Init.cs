@@ -40,7 +40,7 @@ namespace __XamlGeneratedCode__
         /// setter's value. AppThemeBinding cannot be created directly in MAUI 10.0.100; its markup
         /// extension makes it once it is told the property that takes the value.
         /// </summary>
-        private static BindingBase AppTheme(object light, object dark)
+        internal static BindingBase AppTheme(object light, object dark)
         {
             AppThemeBindingExtension extension = new AppThemeBindingExtension { Light = light, Dark = dark };
             XamlServiceProvider serviceProvider = new XamlServiceProvider();

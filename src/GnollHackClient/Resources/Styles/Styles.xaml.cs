@@ -58,13 +58,13 @@ public partial class Styles : ResourceDictionary
 		throw new KeyNotFoundException("Static resource not found: " + key);
 	}
 
-	private AppThemeBinding ThemeValue(string lightKey, string darkKey)
+	private BindingBase ThemeValue(string lightKey, string darkKey)
 	{
 		// Both colours are looked up once, when the style is built, so later changes to these
 		// resources do not reach an existing style.
 		object light = GetStaticResource(lightKey);
 		object dark = GetStaticResource(darkKey);
-		return new AppThemeBinding { Light = light, Dark = dark };
+		return __XamlGeneratedCode__.__Type77142058AA121204.AppTheme(light, dark);
 	}
 
 	private Style CreateActivityIndicatorStyle()
