@@ -6,6 +6,7 @@ namespace GnollHackExample
         public static int Main(string[] args)
         {
             RecordsExample.Run();
+            PageNavigationExample.Run();
             return 0;
         }
     }

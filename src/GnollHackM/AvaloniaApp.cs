@@ -33,6 +33,7 @@ namespace GnollHackM
             GHStartupTimeline.Current.Mark(GHStartupMilestone.AppInit);
             MauiApp = CreateMauiApp();
             MauiContext = new MauiContext(MauiApp.Services);
+            GHAvaloniaGamepadScroll.Register();
             GHStartupTimeline.Current.Mark(GHStartupMilestone.AppReady);
 
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)

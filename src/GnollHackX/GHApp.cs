@@ -103,5 +103,15 @@ namespace GnollHackX
             {
             }
         }
+
+        // Gamepad page navigation (issue 10).
+        /// <summary>
+        /// True while a modal page is being pushed, set by the code that pushes it: the page below leaves the controller
+        /// to the new one.
+        /// </summary>
+        public static bool PushingModalPage { get; set; }
+
+        /// <summary>True while the system browser is open over the game, set by the code that opens it.</summary>
+        public static bool IsSystemBrowserOpen { get; set; }
     }
 }

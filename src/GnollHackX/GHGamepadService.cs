@@ -40,6 +40,7 @@ namespace GnollHackX
         {
             public readonly int[] DirectionMask = new int[2];
             public readonly bool[] TriggerDown = new bool[2];
+            public readonly float[] RightStick = new float[2];
             public float InnerDeadzone;
         }
 
@@ -51,12 +52,16 @@ namespace GnollHackX
         private static bool _enabled = true;
         private static bool _active;
         private static bool _windowActive = true;
+        private static long _lastPollTicks;
 
         /// <summary>Raised when IsAvailable, IsEnabled, IsActive or the active controller changes.</summary>
         public static event Action StateChanged;
 
         /// <summary>Each button event, in order; the press that makes the gamepad active has RevealsUi.</summary>
         public static event Action<GHGamepadButtonEvent> ButtonEvent;
+
+        /// <summary>Each poll: the active controller's sticks and the seconds since the previous poll.</summary>
+        public static event Action<GHGamepadSticks, double> SticksUpdated;
 
         /// <summary>A controller (or the key bridge) is connected.</summary>
         public static bool IsAvailable
@@ -166,6 +171,18 @@ namespace GnollHackX
             _tracker.Update(nowTicks, _events);
             Deliver();
             NotifyIfChanged(before);
+            double dtSeconds = _lastPollTicks == 0 ? 0 : Math.Max(0, (double)(nowTicks - _lastPollTicks) / Stopwatch.Frequency);
+            _lastPollTicks = nowTicks;
+            SticksUpdated?.Invoke(GetSticks(), dtSeconds);
+        }
+
+        // Only the active controller's sticks count; while input is off or the window inactive they are neutral.
+        private static GHGamepadSticks GetSticks()
+        {
+            ControllerState state;
+            if (!_enabled || !_windowActive || !_controllers.TryGetValue(_selector.ActiveId, out state))
+                return new GHGamepadSticks();
+            return new GHGamepadSticks(state.RightStick[0], state.RightStick[1]);
         }
 
         /// <summary>
@@ -250,6 +267,11 @@ namespace GnollHackX
             int previous = state.DirectionMask[stick];
             int mask = GHGamepadMath.UpdateDirectionMask(previous, outX, outY, magnitude, GHGamepadTiming.Default);
             state.DirectionMask[stick] = mask;
+            if (stick == 1)
+            {
+                state.RightStick[0] = outX;
+                state.RightStick[1] = outY;
+            }
             var first = stick == 0 ? GHGamepadButton.LeftStickUp : GHGamepadButton.RightStickUp;
             // Direction bits Up, Down, Left, Right follow the button order of each stick.
             for (int bit = 0; bit < 4; bit++)

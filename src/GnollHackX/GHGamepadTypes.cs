@@ -197,4 +197,32 @@ namespace GnollHackX
         DualShock,
         DualSense,
     }
+
+    /// <summary>
+    /// The right stick's position after the deadzone (-1..1, y down), which pages scroll with; the left stick reaches
+    /// pages as LeftStick button events. GHGamepadService.SticksUpdated hands it out once per poll.
+    /// </summary>
+    public readonly struct GHGamepadSticks
+    {
+        public GHGamepadSticks(float rightX, float rightY)
+        {
+            RightX = rightX;
+            RightY = rightY;
+        }
+
+        public float RightX { get; }
+        public float RightY { get; }
+        public bool IsNeutral => RightX == 0f && RightY == 0f;
+    }
+
+    /// <summary>
+    /// A page or view that takes the gamepad while it is shown (GHFileDialogHost.ActiveView): its host hands it the
+    /// button events and stick samples of GHGamepadService.
+    /// </summary>
+    public interface IGHGamepadHandlingPage
+    {
+        /// <returns>True when the page consumed the event.</returns>
+        bool HandleGamepadButton(GHGamepadButtonEvent e);
+        void UpdateGamepadSticks(GHGamepadSticks sticks, double dtSeconds);
+    }
 }
