@@ -6,6 +6,7 @@ namespace GnollHackExample
         public static int Main(string[] args)
         {
             RecordsExample.Run();
+            RadialExample.Run(args.Length > 0 ? args[0] : null);
             return 0;
         }
     }

@@ -476,7 +476,7 @@ namespace GnollHackX
             double angle;
             switch (_geometry.HitTest(x, y, out magnitude, out angle))
             {
-                case GHRadialHitZone.Center:
+                case GHRadialHitZone.Hub:
                     return HighlightResult(_selector.SetHighlight(-1));
 
                 case GHRadialHitZone.Ring:
