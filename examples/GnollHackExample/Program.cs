@@ -7,6 +7,7 @@ namespace GnollHackExample
         {
             RecordsExample.Run();
             PageNavigationExample.Run();
+            RadialExample.Run(args.Length > 0 ? args[0] : null);
             return 0;
         }
     }
