@@ -18,6 +18,8 @@ namespace GnollHackM
         {
             MainWindow = window;
             MauiWindow = mauiWindow;
+            mauiWindow.ModalPushing += (s, e) => GHApp.PushingModalPage = true;
+            mauiWindow.ModalPushed += (s, e) => GHApp.PushingModalPage = false;
             window.Opened += OnOpened;
             window.Activated += OnActivated;
             window.Closing += OnClosing;
