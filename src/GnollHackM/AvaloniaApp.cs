@@ -32,6 +32,8 @@ namespace GnollHackM
         public override void OnFrameworkInitializationCompleted()
         {
             GHStartupTimeline.Current.Mark(GHStartupMilestone.AppInit);
+            Avalonia.Threading.Dispatcher.UIThread.UnhandledException += OnUIThreadException;
+            TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
             MauiApp = CreateMauiApp();
             MauiContext = new MauiContext(MauiApp.Services);
             GHAvaloniaGamepadScroll.Register();
@@ -57,6 +59,26 @@ namespace GnollHackM
             }
 
             base.OnFrameworkInitializationCompleted();
+        }
+
+        /// <summary>
+        /// The harmless IBus "Destroy" reply that Avalonia's D-Bus input method can raise is not a
+        /// failure; any other exception is logged and left to its default handling.
+        /// </summary>
+        internal static void OnUIThreadException(object sender, Avalonia.Threading.DispatcherUnhandledExceptionEventArgs e)
+        {
+            if (GHIBusDestroyReplyFilter.IsIBusDestroyReply(e.Exception))
+                e.Handled = true;
+            else
+                GHApp.WriteGHLog("Unhandled exception: " + e.Exception);
+        }
+
+        internal static void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
+        {
+            if (e.Exception.InnerExceptions.All(GHIBusDestroyReplyFilter.IsIBusDestroyReply))
+                e.SetObserved();
+            else
+                GHApp.WriteGHLog("Unobserved task exception: " + e.Exception);
         }
 
         private static MauiApp CreateMauiApp()
