@@ -115,7 +115,7 @@ public sealed class GHAvaloniaPreferences : IPreferences
 
 			if (defaultValue is DateTime &&
 				DateTime.TryParse(stored, CultureInfo.InvariantCulture,
-					DateTimeStyles.None, out var date))
+					DateTimeStyles.RoundtripKind, out var date))
 				return (T)(object)date;
 
 			if (defaultValue is DateTimeOffset &&
@@ -286,6 +286,18 @@ public sealed class GHAvaloniaPreferences : IPreferences
 		{
 			// The next flush writes a fresh file over it anyway.
 		}
+	}
+
+	/// <summary>The values stored under a shared name, created when there are none yet.
+	/// Called under <see cref="_lock"/>.</summary>
+	private Dictionary<string, string> GetStore(string sharedName)
+	{
+		if (!_preferences.TryGetValue(sharedName, out var store))
+		{
+			store = new Dictionary<string, string>(StringComparer.Ordinal);
+			_preferences[sharedName] = store;
+		}
+		return store;
 	}
 
 	private static void CheckIsSupportedType<T>()

@@ -327,3 +327,9 @@ public System.Threading.Tasks.Task<string?> GetAsync(string key)
 		return "GnollHack";
 	}
 }
+
+/// <summary>
+/// The secure store's plaintext shape before encryption: one dictionary of values by key.
+/// </summary>
+[JsonSerializable(typeof(Dictionary<string, string>), TypeInfoPropertyName = "SecureStoreDictionary")]
+internal partial class GHAvaloniaSecureStorageJsonContext : JsonSerializerContext;

@@ -46,6 +46,8 @@ namespace GnollHackM
         public static void SaveGameBeforeExit()
         {
             GHApp.FlushGHLog();
+            // Preferences.Default is MAUI's own until the platform services are installed.
+            (Microsoft.Maui.Storage.Preferences.Default as GHAvaloniaPreferences)?.Flush();
         }
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for Avalonia.Controls.Maui (not served here): registers the Avalonia handlers of the
-// MAUI views that this backend shows, and MAUI's dispatcher on Avalonia's UI thread.
+// MAUI views that this backend shows, MAUI's dispatcher on Avalonia's UI thread, and the system
+// file picker over the main window's StorageProvider.
+using Avalonia.Controls.Maui.Essentials;
 using Avalonia.Controls.Maui.Handlers;
 using Avalonia.Controls.Maui.SkiaSharp.Views.Handlers;
 using Microsoft.Maui.Dispatching;
@@ -13,6 +15,7 @@ namespace Avalonia.Controls.Maui.Hosting
         public static MauiAppBuilder UseAvaloniaHandlers(this MauiAppBuilder builder)
         {
             DispatcherProvider.SetCurrent(AvaloniaDispatcher.Instance);
+            StorageFilePicker.Install();
             builder.ConfigureMauiHandlers(handlers =>
             {
                 handlers.AddHandler<Microsoft.Maui.Controls.Layout, LayoutHandler>();
