@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using GnollHackX;
 using Window = Avalonia.Controls.Window;
 using WindowClosingEventArgs = Avalonia.Controls.WindowClosingEventArgs;
@@ -31,6 +32,23 @@ namespace GnollHackM
             GHStartupTimeline.Current.Mark(GHStartupMilestone.Activity);
             Window window = (Window)sender;
             GHAvaloniaGamepad.Attach(window);
+            _ = CheckDesktopEntryAsync(window);
+        }
+
+        /// <summary>
+        /// Run as an AppImage: the menu entry is written again if the AppImage has moved, and the
+        /// program offers once to add itself to the desktop's application menu.
+        /// </summary>
+        private static async Task CheckDesktopEntryAsync(Window window)
+        {
+            GHAvaloniaDesktopEntry.RefreshIfMoved();
+            if (!GHAvaloniaDesktopEntry.ShouldOffer())
+                return;
+            bool add = await GHAvaloniaQuestion.AskAsync(window, "GnollHack",
+                "Add GnollHack to the application menu of your desktop?");
+            Microsoft.Maui.Storage.Preferences.Set(GHAvaloniaDesktopEntry.AskedPreferenceKey, true);
+            if (add)
+                GHAvaloniaDesktopEntry.Install();
         }
 
         private static void OnActivated(object sender, EventArgs e)
