@@ -63,6 +63,7 @@ namespace GnollHackM
             builder.ConfigureMauiHandlers(handlers =>
             {
                 GHCefEngine.AddWebViewHandler(handlers);
+                handlers.AddHandler<SKGLView, GHAvaloniaGLViewHandler>();
             });
             return builder.Build();
         }
@@ -72,11 +73,13 @@ namespace GnollHackM
         /// </summary>
         private static ContentPage CreateMainPage()
         {
+            SKGLView canvas = new SKGLView();
+            GHApp.SetMainCanvas(canvas);
             return new ContentPage
             {
                 Content = new Grid
                 {
-                    Children = { new SKGLView() },
+                    Children = { canvas },
                 },
             };
         }

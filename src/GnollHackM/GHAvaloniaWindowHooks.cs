@@ -29,6 +29,14 @@ namespace GnollHackM
             GHStartupTimeline.Current.Mark(GHStartupMilestone.Activity);
             Window window = (Window)sender;
             GHAvaloniaGamepad.Attach(window);
+            // The focus guard's tunnel handler reads GHAvaloniaKeyboard.KeyDownRouted: the keyboard attaches first.
+            GHAvaloniaKeyboard.Attach(window);
+            GHAvaloniaFocusGuard.Attach(window);
+            MauiWindow.ModalPushed += GHAvaloniaFocusGuard.OnModalPushed;
+            MauiWindow.ModalPopped += GHAvaloniaFocusGuard.OnModalPopped;
+            GHAvaloniaKeyLog.Attach(window);
+            GHAvaloniaPointerLog.Attach(window);
+            GHAvaloniaFrameLoop.Start(window);
         }
 
         private static void OnActivated(object sender, EventArgs e)
@@ -45,6 +53,14 @@ namespace GnollHackM
         private static void OnClosed(object sender, EventArgs e)
         {
             Window window = (Window)sender;
+            // The frame loop stops before the gamepad that it polls detaches; the rest detach in the reverse order of OnOpened.
+            GHAvaloniaFrameLoop.Stop();
+            GHAvaloniaPointerLog.Detach(window);
+            GHAvaloniaKeyLog.Detach(window);
+            MauiWindow.ModalPushed -= GHAvaloniaFocusGuard.OnModalPushed;
+            MauiWindow.ModalPopped -= GHAvaloniaFocusGuard.OnModalPopped;
+            GHAvaloniaFocusGuard.Detach(window);
+            GHAvaloniaKeyboard.Detach(window);
             GHAvaloniaGamepad.Detach(window);
             window.Opened -= OnOpened;
             window.Activated -= OnActivated;

@@ -116,7 +116,7 @@ internal static class GHGlx
                 detail = $"glXSwapIntervalEXT(1), read back {actual}";
                 // Locked only when the read-back value is 1, because a driver can accept the call
                 // yet keep another interval.
-                return actual == 1 ? GHSwapIntervalState.Locked : GHSwapIntervalState.Rejected;
+                return actual == 1 ? GHSwapIntervalState.Applied : GHSwapIntervalState.Rejected;
             }
 
             if (_hasMesaSwapControl && _swapIntervalMESA != null)
@@ -127,7 +127,7 @@ internal static class GHGlx
                     ? _getSwapIntervalMESA()
                     : (ret == 0 ? 1 : 0);
                 detail = $"glXSwapIntervalMESA(1) returned {ret}, read back {actual}";
-                return ret == 0 && actual == 1 ? GHSwapIntervalState.Locked : GHSwapIntervalState.Rejected;
+                return ret == 0 && actual == 1 ? GHSwapIntervalState.Applied : GHSwapIntervalState.Rejected;
             }
 
             detail = "neither GLX_EXT_swap_control nor GLX_MESA_swap_control is supported";

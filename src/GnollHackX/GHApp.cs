@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using GnollHackM;
+using GnollHackX.Performance;
+using SkiaSharp;
+using SkiaSharp.Views.Maui;
+using SkiaSharp.Views.Maui.Controls;
 
 namespace GnollHackX
 {
@@ -102,6 +107,85 @@ namespace GnollHackX
             catch (Exception)
             {
             }
+        }
+
+        // The main window's parts (issue 3): the game's key input, the platform frame and the main canvas.
+        private const int MaxPendingKeyPresses = 256;
+        private static readonly ConcurrentQueue<GHKeyPress> _keyPresses = new ConcurrentQueue<GHKeyPress>();
+        private static readonly SKColor MainCanvasBackground = new SKColor(0x20, 0x30, 0x48);
+        private static SKGLView _mainCanvas;
+
+        /// <summary>Modifier keys held down, as the window's keyboard last saw them.</summary>
+        public static bool ShiftDown { get; set; }
+        public static bool CtrlDown { get; set; }
+        public static bool AltDown { get; set; }
+
+        /// <summary>While on, the window's keys go to the game; off, they stay with the focused controls.</summary>
+        public static bool IsKeyboardHookEnabled { get; set; } = true;
+
+        /// <summary>The program is in the background: the game does not run its frames.</summary>
+        public static bool IsSuspended { get; set; }
+
+        /// <summary>The display's refresh rate that the last platform frame came with (Hz; 0 unknown).</summary>
+        public static float PlatformRefreshRate { get; private set; }
+
+        /// <summary>
+        /// Hands a character or control code to the game's input. Returns false when the game
+        /// does not take it (its input is full).
+        /// </summary>
+        public static bool SendKeyPress(int key, bool ctrl, bool alt)
+        {
+            return EnqueueKeyPress(new GHKeyPress(key, GHSpecialKey.None, ctrl, alt, false));
+        }
+
+        /// <summary>Hands a special key to the game's input, as SendKeyPress.</summary>
+        public static bool SendSpecialKeyPress(GHSpecialKey key, bool ctrl, bool alt, bool shift)
+        {
+            return EnqueueKeyPress(new GHKeyPress(0, key, ctrl, alt, shift));
+        }
+
+        /// <summary>The game reads its key presses here, oldest first.</summary>
+        public static bool TryReadKeyPress(out GHKeyPress keyPress)
+        {
+            return _keyPresses.TryDequeue(out keyPress);
+        }
+
+        private static bool EnqueueKeyPress(GHKeyPress keyPress)
+        {
+            if (_keyPresses.Count >= MaxPendingKeyPresses)
+                return false;
+            _keyPresses.Enqueue(keyPress);
+            return true;
+        }
+
+        /// <summary>The main page's game canvas, painted on each platform frame.</summary>
+        public static void SetMainCanvas(SKGLView canvas)
+        {
+            if (_mainCanvas != null)
+                _mainCanvas.PaintSurface -= OnMainCanvasPaintSurface;
+            _mainCanvas = canvas;
+            if (canvas != null)
+                canvas.PaintSurface += OnMainCanvasPaintSurface;
+        }
+
+        /// <summary>
+        /// The game's tick on each frame of the platform's frame loop: starts the frame and asks the
+        /// main canvas to paint it.
+        /// </summary>
+        public static void OnPlatformFrame(float refreshRate)
+        {
+            PlatformRefreshRate = refreshRate;
+            if (IsSuspended)
+                return;
+            GHFrameTimeline.BeginFrame();
+            if (_mainCanvas?.Handler?.PlatformView is GHAvaloniaGLControl control)
+                control.RequestRender(true);
+        }
+
+        /// <summary>The game's drawing is not part of this program: the canvas shows its background.</summary>
+        private static void OnMainCanvasPaintSurface(object sender, SKPaintGLSurfaceEventArgs e)
+        {
+            e.Surface.Canvas.Clear(MainCanvasBackground);
         }
     }
 }

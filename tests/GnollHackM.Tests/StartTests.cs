@@ -11,12 +11,16 @@ namespace GnollHackM.Tests
     {
         private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "GnollHackM.dll");
 
-        private static Process Start(string dataHome, bool display, params string[] args)
+        private static Process Start(string dataHome, bool display, params string[] args) => Start(dataHome, display, new Dictionary<string, string>(), args);
+
+        private static Process Start(string dataHome, bool display, Dictionary<string, string> environment, params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
             info.ArgumentList.Add(Program);
             foreach (string arg in args)
                 info.ArgumentList.Add(arg);
+            foreach (KeyValuePair<string, string> variable in environment)
+                info.Environment[variable.Key] = variable.Value;
             info.Environment["XDG_DATA_HOME"] = dataHome;
             if (!display)
                 info.Environment.Remove("DISPLAY");
@@ -79,6 +83,39 @@ namespace GnollHackM.Tests
             {
                 Terminate(first);
             }
+        }
+
+        private static void XDoTool(string arguments)
+        {
+            Process.Start(new ProcessStartInfo("xdotool", arguments)).WaitForExit();
+        }
+
+        [Fact]
+        public void TheWindowHandsTypedKeysToTheGameAndLogsKeysAndPointerMoves()
+        {
+            using Process program = Start(NewDataHome(), true, new Dictionary<string, string> { ["GNOLLHACK_KEY_LOG"] = "1", ["GNOLLHACK_POINTER_LOG"] = "1" });
+            Assert.True(WindowShown(program), "no GnollHack window");
+            Process search = Process.Start(new ProcessStartInfo("xdotool", "search --pid " + program.Id + " --name GnollHack") { RedirectStandardOutput = true });
+            string window = search.StandardOutput.ReadToEnd().Trim().Split('\n')[0];
+            search.WaitForExit();
+            Thread.Sleep(1000);
+            XDoTool("windowfocus --sync " + window);
+            XDoTool("type --delay 50 a1");
+            XDoTool("key --delay 50 Return Escape shift+Up ctrl+x");
+            for (int x = 100; x <= 700; x += 100)
+            {
+                XDoTool("mousemove --window " + window + " " + x + " 300");
+                Thread.Sleep(250);
+            }
+            Terminate(program);
+            string log = program.StandardError.ReadToEnd();
+            Assert.Contains("TextInput text=\"a\" handled=True routed=False", log);
+            Assert.Contains("TextInput text=\"1\" handled=True routed=False", log);
+            Assert.Matches("KeyDown phys=Enter key=Return .* mods=None .* handled=True", log);
+            Assert.Matches("KeyDown phys=Escape key=Escape .* handled=True", log);
+            Assert.Matches("KeyDown phys=ArrowUp key=Up .* mods=Shift .* handled=True", log);
+            Assert.Matches("KeyDown phys=X key=X .* mods=Control .* handled=True", log);
+            Assert.Matches(@"POINTERLOG t=\S+ Moves n=\d+ last=\d+\.0,\d+\.0 type=Mouse", log);
         }
     }
 }

@@ -26,6 +26,9 @@ namespace Avalonia.Controls.Maui.SkiaSharp.Views.Controls
         /// <summary>Called when the size of the surface in pixels changes.</summary>
         public Action<SKSizeI> CanvasSizeChangedAction { get; set; }
 
+        /// <summary>Called when a GPU-drawing subclass starts drawing with another GRContext.</summary>
+        public Action<GRContext> GRContextChangedAction { get; set; }
+
         public bool EnableTouchEvents { get; set; }
         public bool IgnorePixelScaling { get; set; }
         public bool HasRenderLoop { get; set; }
