@@ -121,5 +121,15 @@ namespace GnollHackX
 
         /// <summary>True while the system browser is open over the game, set by the code that opens it.</summary>
         public static bool IsSystemBrowserOpen { get; set; }
+
+        // Gamepad navigation of web pages (issue 12).
+        /// <summary>
+        /// The click of a pressed button. The game plays it with its sound engine (FMOD and the
+        /// game's sound banks), which this code does not hold: with neither an engine nor a click
+        /// sample to play, the call makes no sound here.
+        /// </summary>
+        public static void PlayButtonClickedSound()
+        {
+        }
     }
 }

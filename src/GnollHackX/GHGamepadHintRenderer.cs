@@ -56,7 +56,8 @@ namespace GnollHackX
         /// <summary>The badge, or both badges of a pair with the gap between them.</summary>
         public float MeasureHintBadges(GHGamepadHint hint, GHGamepadStyle style, float height)
         {
-            float width = MeasureBadge(hint.Button, style, height);
+            // A symbol badge (the D-pad, a stick) is round, one height wide.
+            float width = hint.Symbol != null ? height : MeasureBadge(hint.Button, style, height);
             if (hint.HasButton2)
                 width += height * 0.2f + MeasureBadge(hint.Button2, style, height);
             return width;
@@ -65,17 +66,31 @@ namespace GnollHackX
         /// <summary>Draws the hint's badges from the left edge x, centred on centerY.</summary>
         public void DrawHintBadges(SKCanvas canvas, GHGamepadHint hint, GHGamepadStyle style, float x, float centerY, float height, float opacity)
         {
+            if (hint.Symbol is GHGamepadHintSymbol symbol)
+            {
+                DrawBadge(canvas, GHGamepadGlyphs.GetSymbolBadgeKind(symbol), GHGamepadGlyphs.GetSymbolBadgeText(symbol),
+                    hint.Button, style, x + height / 2f, centerY, height, opacity, hint.Highlight);
+                return;
+            }
             float width = MeasureBadge(hint.Button, style, height);
-            DrawBadge(canvas, hint.Button, style, x + width / 2f, centerY, height, opacity, false);
+            DrawBadge(canvas, hint.Button, style, x + width / 2f, centerY, height, opacity, hint.Highlight);
             if (!hint.HasButton2)
                 return;
             x += width + height * 0.2f;
             width = MeasureBadge(hint.Button2, style, height);
-            DrawBadge(canvas, hint.Button2, style, x + width / 2f, centerY, height, opacity, false);
+            DrawBadge(canvas, hint.Button2, style, x + width / 2f, centerY, height, opacity, hint.Highlight);
         }
 
         /// <summary>Draws one badge centred on (centerX, centerY); highlight fills it in gold.</summary>
         public void DrawBadge(SKCanvas canvas, GHGamepadButton button, GHGamepadStyle style,
+            float centerX, float centerY, float height, float opacity, bool highlight)
+        {
+            DrawBadge(canvas, GHGamepadGlyphs.GetBadgeKind(button, style), GHGamepadGlyphs.GetBadgeText(button, style),
+                button, style, centerX, centerY, height, opacity, highlight);
+        }
+
+        /// <summary>Draws a badge of the kind with its text; the button only shapes the kinds drawn per button.</summary>
+        private void DrawBadge(SKCanvas canvas, GHGamepadBadgeKind kind, string text, GHGamepadButton button, GHGamepadStyle style,
             float centerX, float centerY, float height, float opacity, bool highlight)
         {
             if (canvas == null || !(height > 0f) || !(opacity > 0f))
@@ -84,8 +99,6 @@ namespace GnollHackX
             SKColor fill = (highlight ? BadgeHighlightFill : BadgeFill).WithAlpha(alpha);
             SKColor ink = BadgeInk.WithAlpha(alpha);
             float r = height / 2f;
-            string text = GHGamepadGlyphs.GetBadgeText(button, style);
-            GHGamepadBadgeKind kind = GHGamepadGlyphs.GetBadgeKind(button, style);
             _fill.Color = fill;
             _stroke.Color = ink;
             _stroke.StrokeWidth = Math.Max(1f, height * 0.08f);
