@@ -121,5 +121,55 @@ namespace GnollHackX
 
         /// <summary>True while the system browser is open over the game, set by the code that opens it.</summary>
         public static bool IsSystemBrowserOpen { get; set; }
+
+        // Pages (issue 9: the file dialog).
+        /// <summary>The page of the MAUI main window, which the Avalonia main window shows.</summary>
+        public static Microsoft.Maui.Controls.Page CurrentMainPage
+        {
+            get
+            {
+                Microsoft.Maui.Controls.Window window = GHAvaloniaWindowHooks.MauiWindow;
+                if (window == null && Microsoft.Maui.Controls.Application.Current?.Windows.Count > 0)
+                    window = Microsoft.Maui.Controls.Application.Current.Windows[0];
+                return window?.Page;
+            }
+        }
+
+        /// <summary>The topmost modal page over the main page, or null when none is shown.</summary>
+        public static Microsoft.Maui.Controls.Page PageFromTopOfModalNavigationStack()
+        {
+            IReadOnlyList<Microsoft.Maui.Controls.Page> modals = CurrentMainPage?.Navigation?.ModalStack;
+            return modals == null || modals.Count == 0 ? null : modals[modals.Count - 1];
+        }
+
+        /// <summary>
+        /// Disconnects the handlers of a view taken off its page and of all views within it, so their
+        /// platform controls let go of the views.
+        /// </summary>
+        public static void DisconnectIViewHandlers(Microsoft.Maui.Controls.View view)
+        {
+            DisconnectHandlers(view);
+        }
+
+        private static void DisconnectHandlers(Microsoft.Maui.IVisualTreeElement element)
+        {
+            if (element == null)
+                return;
+            foreach (Microsoft.Maui.IVisualTreeElement child in element.GetVisualChildren())
+                DisconnectHandlers(child);
+            if (element is Microsoft.Maui.IView view)
+                view.Handler?.DisconnectHandler();
+        }
+
+        /// <summary>
+        /// Shows a message with one button and completes when the player presses it: as a popup in the
+        /// root grid of a page that hosts them (IMessagePopupPage), else as the page's alert.
+        /// </summary>
+        public static Task DisplayMessageBox(Microsoft.Maui.Controls.Page page, string title, string message, string buttonText)
+        {
+            if (page is IMessagePopupPage popupPage && popupPage.MessagePopupRoot != null)
+                return MessagePopupView.ShowAsync(popupPage.MessagePopupRoot, title, message, buttonText);
+            return page.DisplayAlertAsync(title, message, buttonText);
+        }
     }
 }

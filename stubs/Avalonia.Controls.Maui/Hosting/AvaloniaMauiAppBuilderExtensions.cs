@@ -18,6 +18,7 @@ namespace Avalonia.Controls.Maui.Hosting
                 handlers.AddHandler<Microsoft.Maui.Controls.Layout, LayoutHandler>();
                 handlers.AddHandler<Microsoft.Maui.Controls.ContentPage, ContentViewHandler>();
                 handlers.AddHandler<Microsoft.Maui.Controls.ContentView, ContentViewHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.ScrollView, ScrollViewHandler>();
                 handlers.AddHandler<SKGLView, SKGLViewHandler>();
                 handlers.AddHandler<Microsoft.Maui.Controls.Label, LabelHandler>();
                 handlers.AddHandler<Microsoft.Maui.Controls.Button, ButtonHandler>();
