@@ -34,6 +34,7 @@ namespace GnollHackM
             GHStartupTimeline.Current.Mark(GHStartupMilestone.AppInit);
             Avalonia.Threading.Dispatcher.UIThread.UnhandledException += OnUIThreadException;
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+            GHAvaloniaEssentials.InstallEarly();
             MauiApp = CreateMauiApp();
             MauiContext = new MauiContext(MauiApp.Services);
             GHAvaloniaGamepadScroll.Register();
@@ -81,7 +82,7 @@ namespace GnollHackM
                 GHApp.WriteGHLog("Unobserved task exception: " + e.Exception);
         }
 
-        private static MauiApp CreateMauiApp()
+        internal static MauiApp CreateMauiApp()
         {
             MauiAppBuilder builder = MauiApp.CreateBuilder();
             builder.UseAvaloniaHandlers();
@@ -93,7 +94,9 @@ namespace GnollHackM
                 GHCefEngine.AddWebViewHandler(handlers);
                 handlers.AddHandler<SKGLView, GHAvaloniaGLViewHandler>();
             });
-            return builder.Build();
+            MauiApp app = builder.Build();
+            GHAvaloniaEssentials.InstallAfterBuilder();
+            return app;
         }
 
         /// <summary>

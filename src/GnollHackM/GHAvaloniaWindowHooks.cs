@@ -21,6 +21,9 @@ namespace GnollHackM
             MauiWindow = mauiWindow;
             mauiWindow.ModalPushing += (s, e) => GHApp.PushingModalPage = true;
             mauiWindow.ModalPushed += (s, e) => GHApp.PushingModalPage = false;
+            // The gamepad operates the file dialog while one is open over the page.
+            GHGamepadService.ButtonEvent += e => GHFileDialogHost.ActiveView?.HandleGamepadButton(e);
+            GHGamepadService.SticksUpdated += (sticks, dt) => GHFileDialogHost.ActiveView?.UpdateGamepadSticks(sticks, dt);
             window.Opened += OnOpened;
             window.Activated += OnActivated;
             window.Closing += OnClosing;

@@ -45,33 +45,15 @@ namespace GnollHackM.Tests
 
         private static Window StartUIThread()
         {
-            GHAvaloniaEssentials.InstallEarly();
             Window window = null;
-            Exception failure = null;
-            using ManualResetEventSlim ready = new ManualResetEventSlim();
-            Thread thread = new Thread(() =>
+            GamepadTestUi.Run(() =>
             {
-                try
-                {
-                    ClassicDesktopStyleApplicationLifetime lifetime = new ClassicDesktopStyleApplicationLifetime();
-                    AppBuilder.Configure<Application>().UsePlatformDetect().SetupWithLifetime(lifetime);
-                    window = new Window { Title = "GnollHack tests", Width = 400, Height = 300 };
-                    GHAvaloniaWindowHooks.Attach(window, null);
-                    lifetime.MainWindow = window;
-                    window.Show();
-                }
-                catch (Exception e)
-                {
-                    failure = e;
-                }
-                ready.Set();
-                if (failure == null)
-                    Dispatcher.UIThread.MainLoop(CancellationToken.None);
-            }) { IsBackground = true };
-            thread.Start();
-            ready.Wait();
-            if (failure != null)
-                throw new InvalidOperationException("no Avalonia window", failure);
+                GHAvaloniaEssentials.InstallEarly();
+                window = new Window { Title = "GnollHack tests", Width = 400, Height = 300 };
+                GHAvaloniaWindowHooks.Attach(window, new Microsoft.Maui.Controls.Window());
+                GamepadTestUi.Lifetime.MainWindow = window;
+                window.Show();
+            });
             return window;
         }
 
@@ -240,10 +222,7 @@ namespace GnollHackM.Tests
         [Fact]
         public async Task FilePickerReachesTheSystemPickerOverTheMainWindow()
         {
-            MauiAppBuilder builder = MauiApp.CreateBuilder();
-            builder.UseAvaloniaHandlers();
-            builder.Build();
-            GHAvaloniaEssentials.InstallAfterBuilder();
+            _ = ProgramMauiApp.Built;
             Assert.IsType<GHAvaloniaFilePicker>(FilePicker.Default);
 
             // The system picker is a dialog of the display's own, closed here with Escape as a user would.

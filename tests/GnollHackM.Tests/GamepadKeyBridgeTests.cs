@@ -10,46 +10,6 @@ using Window = Avalonia.Controls.Window;
 
 namespace GnollHackM.Tests
 {
-    /// <summary>Runs test code on an Avalonia UI thread (X11 under xvfb-run), set up once.</summary>
-    internal static class GamepadTestUi
-    {
-        private static readonly Lazy<bool> _started = new Lazy<bool>(Start);
-
-        public static void Run(Action action)
-        {
-            _ = _started.Value;
-            Dispatcher.UIThread.Invoke(action);
-        }
-
-        private static bool Start()
-        {
-            if (Avalonia.Application.Current != null)
-                return true;
-            Exception failure = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                try
-                {
-                    AppBuilder.Configure<Avalonia.Application>().UsePlatformDetect().SetupWithoutStarting();
-                }
-                catch (Exception ex)
-                {
-                    failure = ex;
-                }
-                ready.Set();
-                if (failure == null)
-                    Dispatcher.UIThread.MainLoop(CancellationToken.None);
-            });
-            thread.IsBackground = true;
-            thread.Start();
-            ready.Wait();
-            if (failure != null)
-                throw failure;
-            return true;
-        }
-    }
-
     [Collection("GHGamepadService")]
     public class GamepadKeyBridgeTests
     {

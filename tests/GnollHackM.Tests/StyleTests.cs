@@ -18,7 +18,6 @@ namespace GnollHackM.Tests
     [Collection("GHGamepadService")]
     public class StyleTests
     {
-        private static readonly MauiApp Built = (MauiApp)typeof(AvaloniaApp).GetMethod("CreateMauiApp", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
         private static Microsoft.Maui.Controls.Application NewApplication(AppTheme theme)
         {
@@ -56,7 +55,7 @@ namespace GnollHackM.Tests
                     Picker picker = new Picker { ItemsSource = new[] { "One", "Two" }, SelectedIndex = 1 };
                     ContentPage page = new ContentPage { Content = new VerticalStackLayout { button, label, entry, picker } };
                     Microsoft.Maui.Controls.Application.Current.MainPage = page;
-                    MauiContext context = new MauiContext(Built.Services);
+                    MauiContext context = new MauiContext(ProgramMauiApp.Built.Services);
                     Avalonia.Controls.Button shownButton = (Avalonia.Controls.Button)button.ToPlatform(context);
                     Avalonia.Controls.TextBlock shownLabel = (Avalonia.Controls.TextBlock)label.ToPlatform(context);
                     Avalonia.Controls.TextBox shownEntry = (Avalonia.Controls.TextBox)entry.ToPlatform(context);
@@ -103,7 +102,7 @@ namespace GnollHackM.Tests
         {
             GamepadTestUi.Run(() =>
             {
-                IFontRegistrar registrar = (IFontRegistrar)Built.Services.GetService(typeof(IFontRegistrar));
+                IFontRegistrar registrar = (IFontRegistrar)ProgramMauiApp.Built.Services.GetService(typeof(IFontRegistrar));
                 Assert.IsType<GHAvaloniaFontRegistrar>(registrar);
                 Assert.Equal("fonts:GnollHack#Open Sans", registrar.GetFont("OpenSansRegular"));
                 Assert.Null(registrar.GetFont("NoSuchFont"));
@@ -111,7 +110,7 @@ namespace GnollHackM.Tests
                 NewApplication(AppTheme.Light);
                 Label label = new Label { Text = "Name" };
                 Microsoft.Maui.Controls.Application.Current.MainPage = new ContentPage { Content = label };
-                Avalonia.Controls.TextBlock shown = (Avalonia.Controls.TextBlock)label.ToPlatform(new MauiContext(Built.Services));
+                Avalonia.Controls.TextBlock shown = (Avalonia.Controls.TextBlock)label.ToPlatform(new MauiContext(ProgramMauiApp.Built.Services));
                 Assert.Equal("Open Sans", shown.FontFamily.Name);
             });
         }

@@ -32,7 +32,7 @@ namespace GnollHackM.Tests
         /// <summary>The main canvas as the program makes it: its MAUI app's handler for SKGLView.</summary>
         private static GHAvaloniaGLControl MainCanvas(SKGLView canvas)
         {
-            MauiApp app = (MauiApp)typeof(AvaloniaApp).GetMethod("CreateMauiApp", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            MauiApp app = ProgramMauiApp.Built;
             GHApp.SetMainCanvas(canvas);
             return Assert.IsType<GHAvaloniaGLControl>(canvas.ToPlatform(new MauiContext(app.Services)));
         }

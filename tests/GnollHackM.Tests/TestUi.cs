@@ -1,0 +1,76 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Dispatcher = Avalonia.Threading.Dispatcher;
+
+namespace GnollHackM.Tests
+{
+    /// <summary>
+    /// Avalonia, set up once for the test process on a UI thread of its own, on the test command's
+    /// display (xvfb-run), with a desktop lifetime whose main window a test may set.
+    /// </summary>
+    internal static class GamepadTestUi
+    {
+        private static readonly Lazy<ClassicDesktopStyleApplicationLifetime> _lifetime = new Lazy<ClassicDesktopStyleApplicationLifetime>(Start);
+
+        public static ClassicDesktopStyleApplicationLifetime Lifetime => _lifetime.Value;
+
+        /// <summary>
+        /// Avalonia's UI thread is the first thread that touches it: set up before any test runs,
+        /// so that no test thread becomes it.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void StartBeforeTheTests()
+        {
+            try
+            {
+                _ = _lifetime.Value;
+            }
+            catch (Exception)
+            {
+                // Run throws it again, for the tests that need Avalonia.
+            }
+        }
+
+        public static void Run(Action action)
+        {
+            _ = _lifetime.Value;
+            Dispatcher.UIThread.Invoke(action);
+        }
+
+        private static ClassicDesktopStyleApplicationLifetime Start()
+        {
+            ClassicDesktopStyleApplicationLifetime lifetime = null;
+            Exception failure = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    // Avalonia's UI thread is the thread that first touches it: this one.
+                    lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown };
+                    AppBuilder.Configure<Avalonia.Application>().UsePlatformDetect().SetupWithLifetime(lifetime);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                }
+                ready.Set();
+                if (failure == null)
+                    Dispatcher.UIThread.MainLoop(CancellationToken.None);
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            if (failure != null)
+                throw failure;
+            return lifetime;
+        }
+    }
+
+    /// <summary>The program's MAUI app, built once for the test process as the start builds it.</summary>
+    internal static class ProgramMauiApp
+    {
+        public static readonly Microsoft.Maui.Hosting.MauiApp Built = AvaloniaApp.CreateMauiApp();
+    }
+}
