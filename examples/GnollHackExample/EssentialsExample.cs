@@ -66,9 +66,8 @@ namespace GnollHackExample
             var lifetime = new ClassicDesktopStyleApplicationLifetime();
             AppBuilder.Configure<Application>().UsePlatformDetect().SetupWithLifetime(lifetime);
             var window = new Window { Title = "GnollHack example", Width = 400, Height = 300 };
-            GHAvaloniaWindowHooks.Attach(window, null);
+            GHAvaloniaWindowHooks.Attach(window, new Microsoft.Maui.Controls.Window());
             lifetime.MainWindow = window;
-            window.Opened += (sender, e) => GHAvaloniaDeviceDisplay.Current.OnWindowOpened(window);
             window.Show();
 
             using var done = new CancellationTokenSource();

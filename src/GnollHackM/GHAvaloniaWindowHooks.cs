@@ -56,7 +56,7 @@ namespace GnollHackM
             GHAvaloniaDesktopEntry.RefreshIfMoved();
             if (!GHAvaloniaDesktopEntry.ShouldOffer())
                 return;
-            bool add = await GHAvaloniaQuestion.AskAsync(window, "GnollHack",
+            bool add = await GHAvaloniaQuestion.AskAsync(window, "GnollHack application menu",
                 "Add GnollHack to the application menu of your desktop?");
             Microsoft.Maui.Storage.Preferences.Set(GHAvaloniaDesktopEntry.AskedPreferenceKey, true);
             if (add)

@@ -3,6 +3,8 @@ using Xunit;
 
 namespace GnollHackM.Tests
 {
+    /// <summary>In the Essentials collection, which runs alone: the entry test sets APPIMAGE.</summary>
+    [Collection("Essentials")]
     public class DesktopIntegrationTests
     {
         private static Exception IBusReply(string method) => new DBusErrorReplyException(
@@ -22,6 +24,34 @@ namespace GnollHackM.Tests
             UnobservedTaskExceptionEventArgs other = new UnobservedTaskExceptionEventArgs(new AggregateException(IBusReply("Destroy"), new IOException("disk")));
             AvaloniaApp.OnUnobservedTaskException(null, other);
             Assert.False(other.Observed);
+        }
+
+        [Fact]
+        public void TheEntryQuotesTheAppImagePathAndRemoveTakesItAway()
+        {
+            string folder = Directory.CreateTempSubdirectory("gnh-appimage-").FullName;
+            string appImage = Path.Combine(folder, @"My ""Games"" $HOME 100% \ GnollHack.AppImage");
+            File.WriteAllText(appImage, "");
+            string entry = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "applications", "gnollhack-appimage.desktop");
+            Environment.SetEnvironmentVariable("APPIMAGE", appImage);
+            try
+            {
+                Assert.True(GHAvaloniaDesktopEntry.Install());
+                string[] lines = File.ReadAllLines(entry);
+                // Exec: quoted, with ", $ and \ escaped for the argument and again for the string; % doubled.
+                Assert.Contains(@"Exec=""" + folder + @"/My \\""Games\\"" \\$HOME 100%% \\\\ GnollHack.AppImage""", lines);
+                // TryExec: a plain string, only its backslashes escaped.
+                Assert.Contains(@"TryExec=" + folder + @"/My ""Games"" $HOME 100% \\ GnollHack.AppImage", lines);
+                Assert.True(GHAvaloniaDesktopEntry.IsInstalled);
+
+                Assert.True(GHAvaloniaDesktopEntry.Remove());
+                Assert.False(File.Exists(entry));
+                Assert.False(GHAvaloniaDesktopEntry.IsInstalled);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APPIMAGE", null);
+            }
         }
     }
 }

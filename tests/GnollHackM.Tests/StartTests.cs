@@ -29,18 +29,21 @@ namespace GnollHackM.Tests
 
         private static string NewDataHome() => Directory.CreateTempSubdirectory("gnh-start-").FullName;
 
-        private static bool WindowShown(Process process)
+        private static bool WindowShown(Process process) => FindWindow(process, "GnollHack", 100) != null;
+
+        /// <summary>The id of the process's first window whose name holds the text, or null.</summary>
+        private static string FindWindow(Process process, string name, int tries)
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < tries; i++)
             {
-                Process search = Process.Start(new ProcessStartInfo("xdotool", "search --pid " + process.Id + " --name GnollHack") { RedirectStandardOutput = true });
-                string found = search.StandardOutput.ReadToEnd();
+                Process search = Process.Start(new ProcessStartInfo("xdotool", "search --all --pid " + process.Id + " --name \"" + name + "\"") { RedirectStandardOutput = true });
+                string found = search.StandardOutput.ReadToEnd().Trim();
                 search.WaitForExit();
-                if (found.Trim().Length > 0)
-                    return true;
+                if (found.Length > 0)
+                    return found.Split('\n')[0];
                 Thread.Sleep(200);
             }
-            return false;
+            return null;
         }
 
         private static void Terminate(Process process)
@@ -116,6 +119,44 @@ namespace GnollHackM.Tests
             Assert.Matches("KeyDown phys=ArrowUp key=Up .* mods=Shift .* handled=True", log);
             Assert.Matches("KeyDown phys=X key=X .* mods=Control .* handled=True", log);
             Assert.Matches(@"POINTERLOG t=\S+ Moves n=\d+ last=\d+\.0,\d+\.0 type=Mouse", log);
+        }
+
+        [Fact]
+        public void AnAppImageOffersItsMenuEntryOnceAndRewritesItWhenMoved()
+        {
+            string dataHome = NewDataHome();
+            string appImage = Path.Combine(dataHome, "GnollHack.AppImage");
+            File.WriteAllText(appImage, "");
+            string entry = Path.Combine(dataHome, "applications", "gnollhack-appimage.desktop");
+
+            using (Process first = Start(dataHome, true, new Dictionary<string, string> { ["APPIMAGE"] = appImage }))
+            {
+                string question = FindWindow(first, "application menu", 100);
+                Assert.NotNull(question);
+                // Return answers Yes, the dialog's default button, once the dialog takes keys.
+                for (int i = 0; i < 50 && !File.Exists(entry); i++)
+                {
+                    XDoTool("windowfocus --sync " + question + " key Return");
+                    Thread.Sleep(200);
+                }
+                Assert.Contains("TryExec=" + appImage + "\n", File.ReadAllText(entry));
+                Assert.True(File.Exists(Path.Combine(dataHome, "icons", "hicolor", "512x512", "apps", "gnollhack-appimage.png")));
+                Terminate(first);
+            }
+
+            // Asked once: the next start of the moved AppImage does not ask, and writes the entry again.
+            string moved = Path.Combine(dataHome, "Games", "GnollHack.AppImage");
+            Directory.CreateDirectory(Path.GetDirectoryName(moved));
+            File.Move(appImage, moved);
+            using (Process second = Start(dataHome, true, new Dictionary<string, string> { ["APPIMAGE"] = moved }))
+            {
+                Assert.True(WindowShown(second), "no GnollHack window");
+                for (int i = 0; i < 50 && !File.ReadAllText(entry).Contains("TryExec=" + moved + "\n"); i++)
+                    Thread.Sleep(200);
+                Assert.Contains("TryExec=" + moved + "\n", File.ReadAllText(entry));
+                Assert.Null(FindWindow(second, "application menu", 10));
+                Terminate(second);
+            }
         }
     }
 }
