@@ -68,7 +68,7 @@ namespace GnollHackX
             }
         }
 
-        // Gamepad input (issue 6).
+        // Gamepad input.
         private static readonly Lazy<bool> _isSteamDeck = new Lazy<bool>(DetectSteamDeck);
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace GnollHackX
             }
         }
 
-        // Theme (issue 5: styles, colours, fonts)
+        // Theme of the styles, colours and fonts.
 
         /// <summary>
         /// True while the MAUI application shows its dark theme, the theme that the styles'
@@ -117,7 +117,7 @@ namespace GnollHackX
         /// </summary>
         public static bool DarkMode => Microsoft.Maui.Controls.Application.Current?.RequestedTheme == Microsoft.Maui.ApplicationModel.AppTheme.Dark;
 
-        // Gamepad page navigation (issue 10).
+        // Gamepad page navigation.
         /// <summary>
         /// True while a modal page is being pushed, set by the code that pushes it: the page below leaves the controller
         /// to the new one.
@@ -127,7 +127,7 @@ namespace GnollHackX
         /// <summary>True while the system browser is open over the game, set by the code that opens it.</summary>
         public static bool IsSystemBrowserOpen { get; set; }
 
-        // The main window's parts (issue 3): the game's key input, the platform frame and the main canvas.
+        // The main window: the game's key input, the platform frame and the main canvas.
         private const int MaxPendingKeyPresses = 256;
         private static readonly ConcurrentQueue<GHKeyPress> _keyPresses = new ConcurrentQueue<GHKeyPress>();
         private static readonly SKColor MainCanvasBackground = new SKColor(0x20, 0x30, 0x48);
@@ -206,7 +206,7 @@ namespace GnollHackX
             e.Surface.Canvas.Clear(MainCanvasBackground);
         }
 
-        // Gamepad navigation of web pages (issue 12).
+        // Gamepad navigation of web pages.
         /// <summary>
         /// The click of a pressed button. The game plays it with its sound engine (FMOD and the
         /// game's sound banks), which this code does not hold: with neither an engine nor a click
@@ -216,7 +216,7 @@ namespace GnollHackX
         {
         }
 
-        // Pages (issue 9: the file dialog).
+        // Pages, as the file dialog shows itself on them.
         /// <summary>The page of the MAUI main window, which the Avalonia main window shows.</summary>
         public static Microsoft.Maui.Controls.Page CurrentMainPage
         {

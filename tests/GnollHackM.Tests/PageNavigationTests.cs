@@ -16,24 +16,6 @@ namespace GnollHackM.Tests
     [Collection("GHGamepadService")]
     public sealed class PageNavigationTests : IDisposable
     {
-        private sealed class ScriptedPad : IGHGamepadBackend
-        {
-            public IGHGamepadInputSink Sink;
-            public string Name => "scripted";
-
-            public bool Start(IGHGamepadInputSink sink, out string error)
-            {
-                error = null;
-                Sink = sink;
-                sink.ControllerAdded(new GHGamepadControllerInfo { Id = 1, Name = "pad", InnerDeadzone = 0.2f });
-                return true;
-            }
-
-            public void Stop() { Sink.ControllerRemoved(1); }
-            public void Pump(long nowTicks) { }
-            public void Resync(long nowTicks) { }
-        }
-
         /// <summary>A picker's platform view, as the stand-in's picker handler gives it.</summary>
         private sealed class ComboBoxPickerHandler : Avalonia.Controls.Maui.Handlers.ViewHandler<IPicker, ComboBox>
         {

@@ -73,4 +73,23 @@ namespace GnollHackM.Tests
     {
         public static readonly Microsoft.Maui.Hosting.MauiApp Built = AvaloniaApp.CreateMauiApp();
     }
+
+    /// <summary>A gamepad backend with one controller, whose input a test sends through Sink.</summary>
+    internal sealed class ScriptedPad : GnollHackX.IGHGamepadBackend
+    {
+        public GnollHackX.IGHGamepadInputSink Sink;
+        public string Name => "scripted";
+
+        public bool Start(GnollHackX.IGHGamepadInputSink sink, out string error)
+        {
+            error = null;
+            Sink = sink;
+            sink.ControllerAdded(new GnollHackX.GHGamepadControllerInfo { Id = 1, Name = "pad", InnerDeadzone = 0.2f });
+            return true;
+        }
+
+        public void Stop() { Sink.ControllerRemoved(1); }
+        public void Pump(long nowTicks) { }
+        public void Resync(long nowTicks) { }
+    }
 }

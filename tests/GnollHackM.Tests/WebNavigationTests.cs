@@ -16,24 +16,6 @@ namespace GnollHackM.Tests
         /// <summary>Candidates 0 (focused), 1 below it and 2 right of it, in a 800 x 600 viewport.</summary>
         private const string Page = "S~7~0~a~~1~800~600~m:10,10,100,20|m:10,50,100,20|m:150,10,100,20";
 
-        private sealed class ScriptedPad : IGHGamepadBackend
-        {
-            public IGHGamepadInputSink Sink;
-            public string Name => "scripted";
-
-            public bool Start(IGHGamepadInputSink sink, out string error)
-            {
-                error = null;
-                Sink = sink;
-                sink.ControllerAdded(new GHGamepadControllerInfo { Id = 1, Name = "pad", InnerDeadzone = 0.2f });
-                return true;
-            }
-
-            public void Stop() { Sink.ControllerRemoved(1); }
-            public void Pump(long nowTicks) { }
-            public void Resync(long nowTicks) { }
-        }
-
         /// <summary>A page whose window.__gnhPad answers each function from Replies ("D~0" otherwise), as JSON text.</summary>
         private sealed class ScriptedHost : IGHWebScriptHost
         {
