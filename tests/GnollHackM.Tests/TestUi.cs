@@ -49,7 +49,7 @@ namespace GnollHackM.Tests
                 {
                     // Avalonia's UI thread is the thread that first touches it: this one.
                     lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown };
-                    AppBuilder.Configure<Avalonia.Application>().UsePlatformDetect().SetupWithLifetime(lifetime);
+                    AppBuilder.Configure<Avalonia.Application>().UsePlatformDetect().WithInterFont().SetupWithLifetime(lifetime);
                 }
                 catch (Exception ex)
                 {
