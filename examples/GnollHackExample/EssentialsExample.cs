@@ -94,14 +94,14 @@ namespace GnollHackExample
             Console.WriteLine("display: " + display.Width + "x" + display.Height + " at density " + display.Density + ", "
                 + display.Orientation + ", " + display.RefreshRate + " Hz; monitor " + GHAvaloniaDeviceDisplay.Current.MonitorRefreshRate + " Hz");
 
-            // Both go to the desktop opener: xdg-open, then gio, then $BROWSER.
-            Console.WriteLine("browser opened https://gnollhack.com: " + await Browser.Default.OpenAsync(new Uri("https://gnollhack.com"), BrowserLaunchMode.SystemPreferred));
+            // The browser goes to xdg-open, then gio, then $BROWSER; the launcher to xdg-open only.
+            Console.WriteLine("browser opened https://example.com: " + await Browser.Default.OpenAsync(new Uri("https://example.com"), BrowserLaunchMode.SystemPreferred));
             Console.WriteLine("launcher can open mailto: " + await Launcher.Default.CanOpenAsync(new Uri("mailto:someone@example.com"))
                 + ", ftp: " + await Launcher.Default.CanOpenAsync(new Uri("ftp://example.com")));
-            Console.WriteLine("launcher opened https://gnollhack.com/wiki: " + await Launcher.Default.OpenAsync(new Uri("https://gnollhack.com/wiki")));
+            Console.WriteLine("launcher opened https://example.com/wiki: " + await Launcher.Default.OpenAsync(new Uri("https://example.com/wiki")));
 
             // A share puts the text and its link on the clipboard, from where the user pastes it.
-            await Share.Default.RequestAsync(new ShareTextRequest { Text = "I reached level 12", Uri = "https://gnollhack.com" });
+            await Share.Default.RequestAsync(new ShareTextRequest { Text = "I reached level 12", Uri = "https://example.com" });
             Console.WriteLine("shared to the clipboard: " + (await window.Clipboard.TryGetTextAsync()).Replace(Environment.NewLine, " | "));
         }
     }

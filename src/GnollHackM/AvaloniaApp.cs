@@ -47,13 +47,20 @@ namespace GnollHackM
                 Microsoft.Maui.Controls.Window mauiWindow =
                     (Microsoft.Maui.Controls.Window)((IApplication)application).CreateWindow(new ActivationState(MauiContext));
 
+                // The keep-alive pixel lies over the page; its pulses stay idle off Windows.
+                GHAvaloniaPresentKeepAlive keepAlive = new GHAvaloniaPresentKeepAlive
+                {
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+                };
                 Avalonia.Controls.Window window = new Avalonia.Controls.Window
                 {
                     Title = WindowTitle,
                     Width = 1280,
                     Height = 800,
-                    Content = new MauiWindowHost(mauiWindow, MauiContext),
+                    Content = new Avalonia.Controls.Panel { Children = { new MauiWindowHost(mauiWindow, MauiContext), keepAlive } },
                 };
+                GHAvaloniaFrameLoop.SetPresentKeepAlive(keepAlive);
                 GHStartupTimeline.Current.Mark(GHStartupMilestone.MainPage);
                 GHAvaloniaWindowHooks.Attach(window, mauiWindow);
                 desktop.MainWindow = window;

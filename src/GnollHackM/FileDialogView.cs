@@ -50,7 +50,7 @@ namespace GnollHackM
                 Margin = new Thickness(40),
                 Padding = new Thickness(20),
                 RowSpacing = 8,
-                BackgroundColor = Color.FromRgb(0x20, 0x20, 0x28),
+                BackgroundColor = GHApp.DarkMode ? GHColors.MsgBoxDarkModeBkgColor : GHColors.MsgBoxLightModeBkgColor,
                 RowDefinitions =
                 {
                     new RowDefinition(GridLength.Auto),
@@ -80,7 +80,7 @@ namespace GnollHackM
 
         private static Label NewLabel(double fontSize, FontAttributes attributes)
         {
-            return new Label { FontSize = fontSize, FontAttributes = attributes, TextColor = Colors.White };
+            return new Label { FontSize = fontSize, FontAttributes = attributes, TextColor = GHApp.DarkMode ? GHColors.White : GHColors.Black };
         }
 
         public void Open()

@@ -29,7 +29,7 @@ namespace GnollHackM
 
         // Launch through Steam when its overlay is present, then through Avalonia's
         // launcher, then through gio and $BROWSER on Linux as a fallback.
-        internal static async Task<bool> LaunchOnUIThreadAsync(Uri uri)
+        private static async Task<bool> LaunchOnUIThreadAsync(Uri uri)
         {
             TopLevel topLevel = TopLevel.GetTopLevel(GHAvaloniaWindowHooks.MainWindow);
             if (topLevel == null)

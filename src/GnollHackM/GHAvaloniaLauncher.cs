@@ -95,9 +95,6 @@ namespace GnollHackM
         {
             TopLevel topLevel = GetTopLevel();
             bool success = await topLevel.Launcher.LaunchUriAsync(uri);
-            // Avalonia opens through xdg-open; without it, the browser's openers (gio, $BROWSER) are tried.
-            if (!success && OperatingSystem.IsLinux())
-                success = await GHAvaloniaBrowser.LaunchOnUIThreadAsync(uri);
             return success;
         }
 

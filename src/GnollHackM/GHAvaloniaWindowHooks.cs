@@ -59,8 +59,8 @@ namespace GnollHackM
             bool add = await GHAvaloniaQuestion.AskAsync(window, "GnollHack application menu",
                 "Add GnollHack to the application menu of your desktop?");
             Microsoft.Maui.Storage.Preferences.Set(GHAvaloniaDesktopEntry.AskedPreferenceKey, true);
-            if (add)
-                GHAvaloniaDesktopEntry.Install();
+            if (add && !GHAvaloniaDesktopEntry.Install())
+                Console.Error.WriteLine("GnollHack: the application menu entry could not be written");
         }
 
         private static void OnActivated(object sender, EventArgs e)

@@ -30,8 +30,6 @@ namespace GnollHackM
         private const string BlankUrl = "about:blank";
         private const int FrameRate = 60;
         private const int WheelDeltaPerStep = 120;
-        /// <summary>The prefix of the console lines of GHCefOverseerHost's pointer probe.</summary>
-        private const string ProbePrefix = "GNHPROBE ";
 
         private readonly Client _client;
         private readonly Dictionary<int, TaskCompletionSource<string>> _pendingScripts = new Dictionary<int, TaskCompletionSource<string>>();
@@ -623,7 +621,7 @@ namespace GnollHackM
             /// </summary>
             protected override bool OnConsoleMessage(CefBrowser browser, CefLogSeverity level, string message, string source, int line)
             {
-                if (message == null || !message.StartsWith(ProbePrefix, StringComparison.Ordinal))
+                if (message == null || !message.StartsWith(GHCefOverseerHost.ProbePrefix, StringComparison.Ordinal))
                     return false;
                 try { Console.Error.WriteLine(message); }
                 catch { }

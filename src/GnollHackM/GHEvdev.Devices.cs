@@ -26,7 +26,6 @@ namespace GnollHackM
     /// <summary>Classifies input devices from their ids and capability bitmaps.</summary>
     internal static class GHEvdevDeviceFilter
     {
-        public const ushort ValveVendorId = 0x28DE;
         public const ushort SteamVirtualGamepadProductId = 0x11FF;
         private const int BTN_SOUTH = 0x130;
         private const int BTN_DPAD_UP = 0x220;
@@ -38,7 +37,7 @@ namespace GnollHackM
 
         public static bool IsSteamVirtualGamepad(ushort vendor, ushort product)
         {
-            return vendor == ValveVendorId && product == SteamVirtualGamepadProductId;
+            return vendor == GHSteamVirtualGamepadInfo.ValveVendorId && product == SteamVirtualGamepadProductId;
         }
 
         /// <summary>A south (A) button and a left stick, a hat or D-pad buttons.</summary>
@@ -62,7 +61,7 @@ namespace GnollHackM
             // controllers behind them.
             if (IsSteamVirtualGamepad(vendor, product))
                 return env.AllowSteamVirtual ? GHEvdevVerdict.AcceptSteamVirtual : GHEvdevVerdict.SteamVirtualNotAllowed;
-            if (vendor == ValveVendorId)
+            if (vendor == GHSteamVirtualGamepadInfo.ValveVendorId)
                 return GHEvdevVerdict.ValvePhysical;
             if (env.AllowOnly.Count > 0 && !env.AllowOnly.Contains(vendor, product))
                 return GHEvdevVerdict.NotExcepted;

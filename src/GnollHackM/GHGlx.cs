@@ -114,7 +114,7 @@ internal static class GHGlx
                 _swapIntervalEXT(display, drawable, 1);
                 glXQueryDrawable(display, drawable, GLX_SWAP_INTERVAL_EXT, out uint actual);
                 detail = $"glXSwapIntervalEXT(1), read back {actual}";
-                // Locked only when the read-back value is 1, because a driver can accept the call
+                // Applied only when the read-back value is 1, because a driver can accept the call
                 // yet keep another interval.
                 return actual == 1 ? GHSwapIntervalState.Applied : GHSwapIntervalState.Rejected;
             }

@@ -36,11 +36,11 @@ namespace GnollHackM
                 WidthRequest = 480,
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
-                BackgroundColor = Color.FromRgb(0x20, 0x20, 0x28),
+                BackgroundColor = GHApp.DarkMode ? GHColors.MsgBoxDarkModeBkgColor : GHColors.MsgBoxLightModeBkgColor,
                 Children =
                 {
-                    new Label { Text = title, FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = Colors.White },
-                    new Label { Text = message, TextColor = Colors.White },
+                    new Label { Text = title, FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = GHApp.DarkMode ? GHColors.White : GHColors.Black },
+                    new Label { Text = message, TextColor = GHApp.DarkMode ? GHColors.White : GHColors.Black },
                     button,
                 },
             };

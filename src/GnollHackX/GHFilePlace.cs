@@ -9,18 +9,16 @@ namespace GnollHackX
     /// </summary>
     public sealed class GHFilePlace
     {
+        /// <param name="createdOnSave">Marks a save place whose folder the first copy makes; nothing reads it.</param>
         public GHFilePlace(string name, string path, bool createdOnSave = false, bool filesOnly = false)
         {
             Name = name;
             Path = path;
-            CreatedOnSave = createdOnSave;
             FilesOnly = filesOnly;
         }
 
         public string Name { get; }
         public string Path { get; }
-        /// <summary>A save place whose folder may not exist yet; the first copy into it makes it.</summary>
-        public bool CreatedOnSave { get; }
         /// <summary>The place lists its files only, not its subfolders (Steam keeps thumbnails in one).</summary>
         public bool FilesOnly { get; }
     }

@@ -62,15 +62,12 @@ namespace GnollHackX
     }
 
     /// <summary>
-    /// How the program was launched (by Steam or not, on a Steam Deck or not, in a flatpak or
-    /// pressure-vessel container) and what that lets the evdev backend use: Steam's virtual
-    /// gamepads, and the devices that Steam's hints ignore or except.
+    /// How the program was launched (by Steam or not, on a Steam Deck or not) and what that lets
+    /// the evdev backend use: Steam's virtual gamepads, and the devices that Steam's hints ignore
+    /// or except.
     /// </summary>
     public sealed class GHGamepadLaunchEnvironment
     {
-        public const string FlatpakInfoPath = "/.flatpak-info";
-        public const string ContainerManagerPath = "/run/host/container-manager";
-
         public bool IsSteamDeck { get; private set; }
         public bool SteamLaunch { get; private set; }
         /// <summary>The variable that showed the Steam launch, or null.</summary>
@@ -85,10 +82,6 @@ namespace GnollHackX
         public GHGamepadDeviceIdList AllowOnly { get; private set; }
         /// <summary>The Steam virtual gamepad info file (SteamVirtualGamepadInfo), or null.</summary>
         public string VirtualGamepadInfoPath { get; private set; }
-        /// <summary>"flatpak", "pressure-vessel" or "none".</summary>
-        public string Container { get; private set; }
-        /// <summary>Whether a flatpak sandbox shares the input devices (devices=all or input).</summary>
-        public bool FlatpakHasInputDevices { get; private set; }
 
         public string ModeText
         {
@@ -97,13 +90,13 @@ namespace GnollHackX
 
         /// <summary>
         /// readFile returns a file's text or null when it is missing; with a null readFile no file
-        /// is read (no container is seen and the info file is taken as named).
+        /// is read (the info file is taken as named).
         /// </summary>
         public static GHGamepadLaunchEnvironment Create(Func<string, string> getEnvironment,
             Func<string, string> readFile, bool isSteamDeck)
         {
             var env = new GHGamepadLaunchEnvironment();
-            env.IsSteamDeck = isSteamDeck || getEnvironment("SteamDeck") == "1";
+            env.IsSteamDeck = isSteamDeck;
             foreach (string name in new[] { "SteamGameId", "SteamAppId", "SteamClientLaunch" })
             {
                 string value = getEnvironment(name);
@@ -127,55 +120,14 @@ namespace GnollHackX
             env.AllowSteamVirtual = env.AllowSteamVirtualHint || env.VirtualGamepadInfoPath != null
                 || (env.IsSteamDeck && env.SteamLaunch);
 
-            env.Container = "none";
-            string flatpakInfo = readFile != null ? readFile(FlatpakInfoPath) : null;
-            if (flatpakInfo != null)
-            {
-                env.Container = "flatpak";
-                env.FlatpakHasInputDevices = HasInputDevices(flatpakInfo);
-            }
-            else if (readFile != null && readFile(ContainerManagerPath)?.Trim() == "pressure-vessel")
-            {
-                env.Container = "pressure-vessel";
-            }
             return env;
         }
 
-        /// <summary>
-        /// A flatpak sandbox without input devices has no /dev/input to read; everywhere else the
-        /// backend may run, with the reason naming what it will accept.
-        /// </summary>
+        /// <summary>The backend may run; the reason names what it will accept.</summary>
         public bool IsEvdevEligible(out string reason)
         {
-            if (Container == "flatpak" && !FlatpakHasInputDevices)
-            {
-                reason = "flatpak without --device=input or --device=all";
-                return false;
-            }
-            reason = (AllowSteamVirtual ? "Steam virtual and physical pads" : "physical pads")
-                + (Container == "none" ? "" : " in " + Container);
+            reason = AllowSteamVirtual ? "Steam virtual and physical pads" : "physical pads";
             return true;
-        }
-
-        // The "devices=" line of the [Context] group lists the shared devices, ';'-separated.
-        private static bool HasInputDevices(string flatpakInfo)
-        {
-            bool inContext = false;
-            foreach (string raw in flatpakInfo.Split('\n'))
-            {
-                string line = raw.Trim();
-                if (line.StartsWith("[", StringComparison.Ordinal))
-                    inContext = line == "[Context]";
-                else if (inContext && line.StartsWith("devices=", StringComparison.Ordinal))
-                {
-                    foreach (string device in line.Substring(8).Split(';'))
-                    {
-                        if (device == "all" || device == "input")
-                            return true;
-                    }
-                }
-            }
-            return false;
         }
     }
 }

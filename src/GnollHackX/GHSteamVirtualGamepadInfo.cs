@@ -8,7 +8,7 @@ namespace GnollHackX
     {
         private const ushort SonyVendorId = 0x054C;
         private const ushort NintendoVendorId = 0x057E;
-        private const ushort ValveVendorId = 0x28DE;
+        internal const ushort ValveVendorId = 0x28DE;
         private const ushort SteamDeckProductId = 0x1205;
 
         private readonly List<GHSteamVirtualGamepadSlot> _slots = new List<GHSteamVirtualGamepadSlot>();

@@ -171,8 +171,6 @@ namespace Xilium.CefGlue
 
         public static CefV8Value CreateUndefined() => new CefV8Value(Kind.Undefined);
 
-        public static CefV8Value CreateNull() => new CefV8Value(Kind.Null);
-
         public static CefV8Value CreateString(string value) => new CefV8Value(Kind.String, value ?? "");
 
         /// <summary>Accessors and interceptors are not carried by the stand-in: pass null.</summary>

@@ -178,7 +178,8 @@ namespace GnollHackM.Tests
         [Fact]
         public async Task BrowserAndLauncherHandTheUrlToTheDesktopOpener()
         {
-            // Without xdg-open and gio on PATH, the opener is $BROWSER: a script that records its argument.
+            // Without xdg-open and gio on PATH, the browser's opener is $BROWSER; the launcher's is
+            // xdg-open, put on PATH after the browser's call. Both are scripts that record their argument.
             string folder = Directory.CreateTempSubdirectory("gnh-browser-").FullName;
             string log = Path.Combine(folder, "opened.txt");
             string script = Path.Combine(folder, "browser.sh");
@@ -190,6 +191,8 @@ namespace GnollHackM.Tests
             try
             {
                 Assert.True(await Browser.Default.OpenAsync(new Uri("https://example.com/browser"), BrowserLaunchMode.SystemPreferred));
+                Assert.False(await Launcher.Default.OpenAsync(new Uri("https://example.com/no-opener")));
+                File.Copy(script, Path.Combine(folder, "xdg-open"));
                 Assert.True(await Launcher.Default.OpenAsync(new Uri("https://example.com/launcher")));
                 Assert.False(await Launcher.Default.CanOpenAsync(new Uri("ftp://example.com/")));
                 Assert.False(await Launcher.Default.TryOpenAsync(new Uri("ftp://example.com/")));

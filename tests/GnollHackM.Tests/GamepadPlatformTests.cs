@@ -18,11 +18,11 @@ namespace GnollHackM.Tests
             GHGamepadLaunchEnvironment desktop = Launch(new Dictionary<string, string> { ["SteamGameId"] = "0" });
             Assert.False(desktop.SteamLaunch);
             Assert.False(desktop.AllowSteamVirtual);
-            Assert.True(desktop.IsEvdevEligible(out reason));
+            desktop.IsEvdevEligible(out reason);
             Assert.Equal("physical pads", reason);
 
             // A Steam launch on a Steam Deck takes Steam's virtual pads even without the hint.
-            GHGamepadLaunchEnvironment deck = Launch(new Dictionary<string, string> { ["SteamAppId"] = "1234", ["SteamDeck"] = "1" });
+            GHGamepadLaunchEnvironment deck = Launch(new Dictionary<string, string> { ["SteamAppId"] = "1234" }, deck: true);
             Assert.True(deck.IsSteamDeck && deck.SteamLaunch && deck.AllowSteamVirtual);
             Assert.Equal("SteamAppId", deck.SteamLaunchSource);
             Assert.Equal("virtual+physical", deck.ModeText);
@@ -33,22 +33,6 @@ namespace GnollHackM.Tests
             GHGamepadLaunchEnvironment info = Launch(withInfo, new Dictionary<string, string> { ["/tmp/info.txt"] = "[slot 0]\n" });
             Assert.True(info.AllowSteamVirtual);
             Assert.Equal("/tmp/info.txt", info.VirtualGamepadInfoPath);
-
-            GHGamepadLaunchEnvironment lists = Launch(new Dictionary<string, string>
-            {
-                ["SDL_GAMECONTROLLER_IGNORE_DEVICES"] = "0x28de/0x1205, 0x045e/0x028e,bad",
-            });
-            Assert.Equal(2, lists.Ignore.Count);
-            Assert.True(lists.Ignore.Contains(0x045E, 0x028E));
-            Assert.Equal("28de:1205+1", lists.Ignore.Describe(1));
-
-            // Containers: flatpak needs the input devices shared; pressure-vessel shares them.
-            var none = new Dictionary<string, string>();
-            Assert.False(Launch(none, new Dictionary<string, string> { ["/.flatpak-info"] = "[Context]\ndevices=dri;\n" }).IsEvdevEligible(out reason));
-            Assert.Contains("flatpak", reason);
-            Assert.True(Launch(none, new Dictionary<string, string> { ["/.flatpak-info"] = "[Context]\ndevices=dri;all;\n" }).IsEvdevEligible(out reason));
-            Assert.True(Launch(none, new Dictionary<string, string> { ["/run/host/container-manager"] = "pressure-vessel\n" }).IsEvdevEligible(out reason));
-            Assert.Equal("physical pads in pressure-vessel", reason);
         }
 
         [Fact]

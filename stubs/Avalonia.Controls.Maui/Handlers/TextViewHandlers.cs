@@ -129,8 +129,6 @@ namespace Avalonia.Controls.Maui.Handlers
             [nameof(IView.Background)] = (handler, entry) => TextViewMapping.MapBackground(handler, entry, "TextControlBackgroundDisabled"),
             [nameof(IEntry.Placeholder)] = (handler, entry) => handler.PlatformView.PlaceholderText = entry.Placeholder,
             [nameof(IEntry.PlaceholderColor)] = (handler, entry) => handler.PlatformView.PlaceholderForeground = ViewHandler.ToBrush(entry.PlaceholderColor),
-            [nameof(IEntry.IsPassword)] = (handler, entry) => handler.PlatformView.PasswordChar = entry.IsPassword ? '\u25CF' : default,
-            [nameof(IEntry.IsReadOnly)] = (handler, entry) => handler.PlatformView.IsReadOnly = entry.IsReadOnly,
         };
 
         public EntryHandler() : base(Mapper)
