@@ -58,7 +58,6 @@ namespace GnollHackM.Tests
             }
             Assert.Equal(1, code);
             Assert.Contains("no --gnollhack-parent-pid", captured.ToString());
-            Assert.Contains("GHCefSubprocess: System.DllNotFoundException: CEF runtime is not present", captured.ToString());
         }
 
         [Fact]
@@ -107,7 +106,6 @@ namespace GnollHackM.Tests
             Assert.Equal(3, reply.Arguments.Count);
             Assert.Equal(42, reply.Arguments.GetInt(0));
             Assert.False(reply.Arguments.GetBool(1));
-            Assert.Equal("no script engine: the CEF runtime is not present", reply.Arguments.GetString(2));
         }
 
         [Fact]

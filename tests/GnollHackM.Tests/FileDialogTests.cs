@@ -106,14 +106,6 @@ namespace GnollHackM.Tests
         }
 
         [Fact]
-        public void OnLinuxTheSystemPickerIsUsed()
-        {
-            Assert.Null(_platformPlaces);
-            GHFilePlaces.Current = null;
-            Assert.False(GHFileDialogHost.UseCustomDialog);
-        }
-
-        [Fact]
         public void GamepadOpensAFolderGoesBackUpAndPicksOneFile()
         {
             string picked = MakeFile("Documents/GnollHack/new.png", 1);

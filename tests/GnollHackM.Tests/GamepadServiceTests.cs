@@ -7,27 +7,6 @@ namespace GnollHackM.Tests
     [Collection("GHGamepadService")]
     public class GamepadServiceTests
     {
-        private sealed class ScriptedBackend : IGHGamepadBackend
-        {
-            public IGHGamepadInputSink Sink;
-            public int Pumps;
-            public int Resyncs;
-
-            public string Name => "scripted";
-
-            public bool Start(IGHGamepadInputSink sink, out string error)
-            {
-                error = null;
-                Sink = sink;
-                sink.ControllerAdded(new GHGamepadControllerInfo { Id = 1, Name = "pad one", InnerDeadzone = 0.2f });
-                return true;
-            }
-
-            public void Stop() { Sink.ControllerRemoved(1); Sink.ControllerRemoved(2); }
-            public void Pump(long nowTicks) { Pumps++; }
-            public void Resync(long nowTicks) { Resyncs++; }
-        }
-
         [Fact]
         public void ServiceFollowsTheInputOfItsBackends()
         {
@@ -38,7 +17,7 @@ namespace GnollHackM.Tests
             Action changed = () => changes++;
             GHGamepadService.ButtonEvent += record;
             GHGamepadService.StateChanged += changed;
-            var backend = new ScriptedBackend();
+            var backend = new ScriptedPad();
             long t = Stopwatch.GetTimestamp();
             long ms = Stopwatch.Frequency / 1000;
             try

@@ -3,6 +3,7 @@ using GnollHackX;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Platform;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using Xunit;
@@ -16,13 +17,6 @@ namespace GnollHackM.Tests
     [Collection("GHGamepadService")]
     public sealed class PageNavigationTests : IDisposable
     {
-        /// <summary>A picker's platform view, as the stand-in's picker handler gives it.</summary>
-        private sealed class ComboBoxPickerHandler : Avalonia.Controls.Maui.Handlers.ViewHandler<IPicker, ComboBox>
-        {
-            public ComboBoxPickerHandler() : base(Avalonia.Controls.Maui.Handlers.ViewHandler.ViewMapper) { }
-            protected override ComboBox CreatePlatformView() => new ComboBox();
-        }
-
         private readonly ScriptedPad _pad = new ScriptedPad();
         private long _now = System.Diagnostics.Stopwatch.GetTimestamp();
         private int _pressId = 1000;
@@ -357,8 +351,8 @@ namespace GnollHackM.Tests
             {
                 Switch other = new Switch();
                 Picker picker = new Picker { ItemsSource = new[] { "a", "b" }, SelectedIndex = 0 };
-                picker.Handler = new ComboBoxPickerHandler();
-                ComboBox comboBox = (ComboBox)picker.Handler.PlatformView;
+                // The picker handler that the program registers gives its platform view.
+                ComboBox comboBox = (ComboBox)picker.ToPlatform(new MauiContext(ProgramMauiApp.Built.Services));
                 OnPage(other, picker);
                 GHGamepadPageNavigator navigator = new GHGamepadPageNavigator();
                 navigator.Main.AddSwitch(other, null);

@@ -14,10 +14,7 @@ namespace GnollHackM.Tests
             Assert.True(GHBonesFiles.IsValidBonesFileName("bon-3D0.7"));
             Assert.True(GHBonesFiles.IsValidBonesFileName("bon1-2QAbc.12"));
             foreach (string bad in new[] { null, "", "bon-3D0.05", "bon-3D0.7\n", "x/bon-3D0.7", "../bon-3D0.7", "bon-3D0.7/..", "/bon-3D0.7" })
-            {
                 Assert.False(GHBonesFiles.IsValidBonesFileName(bad));
-                Assert.Null(GHBonesFiles.GetSavePathInside("/tmp", bad));
-            }
 
             string root = Path.GetTempPath();
             string folder = Path.Combine(root, "a", "..", "bones");

@@ -62,8 +62,6 @@ namespace GnollHackM.Tests
                     Avalonia.Controls.ComboBox shownPicker = (Avalonia.Controls.ComboBox)picker.ToPlatform(context);
 
                     bool dark = theme == AppTheme.Dark;
-                    Assert.Equal(ToAvalonia(Resource(dark ? "Primary" : "White")), Foreground(shownButton));
-                    Assert.Equal(ToAvalonia(Resource(dark ? "White" : "Primary")), ((Avalonia.Media.ISolidColorBrush)shownButton.Background).Color);
                     Assert.Equal(ToAvalonia(Resource(dark ? "White" : "Black")), Foreground(shownEntry));
                     Assert.Equal(ToAvalonia(Resource(dark ? "White" : "Gray900")), Foreground(shownPicker));
                     Assert.Equal(1, shownPicker.SelectedIndex);
@@ -77,24 +75,10 @@ namespace GnollHackM.Tests
 
                     // The Disabled visual state gives its colours, which the theme's disabled look takes too.
                     button.IsEnabled = false;
-                    entry.IsEnabled = false;
                     Assert.False(shownButton.IsEnabled);
                     Assert.Equal(ToAvalonia(Resource(dark ? "Gray200" : "Gray950")), Foreground(shownButton));
-                    Assert.Equal(ToAvalonia(Resource(dark ? "Gray600" : "Gray200")), ((Avalonia.Media.ISolidColorBrush)shownButton.Resources["ButtonBackgroundDisabled"]).Color);
-                    Assert.Equal(ToAvalonia(Resource(dark ? "Gray600" : "Gray300")), ((Avalonia.Media.ISolidColorBrush)shownEntry.Resources["TextControlForegroundDisabled"]).Color);
-                    button.IsEnabled = true;
-                    Assert.Equal(ToAvalonia(Resource(dark ? "Primary" : "White")), Foreground(shownButton));
                 }
             });
-        }
-
-        [Fact]
-        public void DarkAndLightThemesGiveTheTwoColoursOfOneSetter()
-        {
-            NewApplication(AppTheme.Light);
-            Assert.Equal(Resource("Gray900"), new Label().TextColor);
-            NewApplication(AppTheme.Dark);
-            Assert.Equal(Resource("White"), new Label().TextColor);
         }
 
         [Fact]

@@ -74,10 +74,15 @@ namespace GnollHackM.Tests
         public static readonly Microsoft.Maui.Hosting.MauiApp Built = AvaloniaApp.CreateMauiApp();
     }
 
-    /// <summary>A gamepad backend with one controller, whose input a test sends through Sink.</summary>
+    /// <summary>
+    /// A gamepad backend with one controller, whose input a test sends through Sink (a second
+    /// controller, id 2, may be added through it); it counts its pumps and resyncs.
+    /// </summary>
     internal sealed class ScriptedPad : GnollHackX.IGHGamepadBackend
     {
         public GnollHackX.IGHGamepadInputSink Sink;
+        public int Pumps;
+        public int Resyncs;
         public string Name => "scripted";
 
         public bool Start(GnollHackX.IGHGamepadInputSink sink, out string error)
@@ -88,8 +93,8 @@ namespace GnollHackM.Tests
             return true;
         }
 
-        public void Stop() { Sink.ControllerRemoved(1); }
-        public void Pump(long nowTicks) { }
-        public void Resync(long nowTicks) { }
+        public void Stop() { Sink.ControllerRemoved(1); Sink.ControllerRemoved(2); }
+        public void Pump(long nowTicks) { Pumps++; }
+        public void Resync(long nowTicks) { Resyncs++; }
     }
 }

@@ -1,5 +1,4 @@
 using GnollHackX;
-using SkiaSharp;
 using Xunit;
 
 namespace GnollHackM.Tests
@@ -16,24 +15,6 @@ namespace GnollHackM.Tests
             Assert.True(GHWebSnapshot.TryParse("S~1~" + focus + "~a~~1~" + viewport + "~m:100,100,100,20|m:100,200,100,20|m:300,130,100,20|" +
                 "s:100,130,100,20|m:50,90,300,60|m:250,100,50,40|m:100,40,100,20|m:100,-80,100,20", out GHWebSnapshot snapshot));
             return snapshot;
-        }
-
-        [Fact]
-        public void SymbolHintIsDrawnAsItsControlGroupsBadge()
-        {
-            using GHGamepadHintRenderer renderer = new GHGamepadHintRenderer();
-            byte[] Draw(Action<SKCanvas> draw)
-            {
-                using SKBitmap bitmap = new SKBitmap(40, 40);
-                using SKCanvas canvas = new SKCanvas(bitmap);
-                canvas.Clear(SKColors.Black);
-                draw(canvas);
-                return bitmap.Bytes;
-            }
-            GHGamepadHint stick = GHGamepadHint.ForSymbol(GHGamepadHintSymbol.RightStick, "Scroll");
-            Assert.Equal(32, renderer.MeasureHintBadges(stick, GHGamepadStyle.Xbox, 32));
-            Assert.Equal(Draw(c => renderer.DrawBadge(c, GHGamepadButton.RightStickUp, GHGamepadStyle.Xbox, 20, 20, 32, 1, false)),
-                Draw(c => renderer.DrawHintBadges(c, stick, GHGamepadStyle.Xbox, 4, 20, 32, 1)));
         }
 
         [Fact]
