@@ -76,6 +76,7 @@ namespace GnollHackExample
                 try
                 {
                     await RunInWindowAsync(window);
+                    await WebExample.RunAsync(window);
                 }
                 catch (Exception e)
                 {

@@ -1,10 +1,13 @@
 using System.Reflection;
 using Avalonia.Controls;
 using Microsoft.Maui.Hosting;
+using Microsoft.Maui;
 using Microsoft.Maui.Platform;
 using Xilium.CefGlue;
 using Xunit;
+using Dispatcher = Avalonia.Threading.Dispatcher;
 using WebView = Microsoft.Maui.Controls.WebView;
+using Window = Avalonia.Controls.Window;
 
 namespace GnollHackM.Tests
 {
@@ -58,16 +61,51 @@ namespace GnollHackM.Tests
             Assert.Single(received);
         }
 
+        /// <summary>
+        /// A page in the system web view (WebKitGTK here) that the program's MAUI app makes for a
+        /// WebView: its bridge message reaches the overseer host's callback only with the bridge on.
+        /// </summary>
         [Fact]
-        public void OverseerHostWrapsTheNativeWebView()
+        public async Task PageInTheNativeWebViewReachesTheOverseerHostsBridge()
         {
-            WebView webView = ShownBy<Avalonia.Controls.Maui.Handlers.WebViewHandler>();
-            NativeWebView view = Assert.IsType<NativeWebView>(webView.Handler.PlatformView);
-            GHAvaloniaOverseerHost overseer = new GHAvaloniaOverseerHost(webView, (text, url) => { }, () => { }, _ => { });
-            overseer.Attach();
-            overseer.SetBackground(4, 5, 6);
-            Assert.True(overseer.DrawsAboveAvalonia);
-            Assert.Equal(Avalonia.Media.Color.FromRgb(4, 5, 6), Assert.IsType<Avalonia.Media.SolidColorBrush>(view.Background).Color);
+            string file = Path.Combine(Directory.CreateTempSubdirectory("gnh-web-").FullName, "page.html");
+            File.WriteAllText(file, "<html><head><title>Bridge test</title></head><body><p>a</p><p>b</p></body></html>");
+            TaskCompletionSource loaded = new TaskCompletionSource();
+            TaskCompletionSource<string> message = new TaskCompletionSource<string>();
+            List<string> received = new List<string>();
+            GHAvaloniaOverseerHost overseer = null;
+            Window window = null;
+            GamepadTestUi.Run(() =>
+            {
+                WebView webView = new WebView();
+                NativeWebView view = Assert.IsType<NativeWebView>(webView.ToPlatform(new MauiContext(ProgramMauiApp.Built.Services)));
+                window = new Window { Title = "GnollHack web test", Width = 400, Height = 300, Content = view };
+                window.Show();
+                overseer = new GHAvaloniaOverseerHost(webView, (text, url) => { received.Add(text); message.TrySetResult(text); }, () => { }, _ => { });
+                overseer.Attach();
+                webView.Navigated += (s, e) => loaded.TrySetResult();
+                webView.Source = new Microsoft.Maui.Controls.UrlWebViewSource { Url = new Uri(file).AbsoluteUri };
+            });
+            try
+            {
+                await loaded.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                await Dispatcher.UIThread.InvokeAsync(async () =>
+                {
+                    overseer.OnPageLoaded();
+                    await overseer.InvokeScriptAsync("window.invokeCSharpAction(JSON.stringify({ type: 'page', bridge: 'off' }))");
+                    overseer.BridgeEnabled = true;
+                    overseer.OnPageLoaded();
+                    await overseer.InvokeScriptAsync("GnollHackBridge.onWebMessage(JSON.stringify({ type: 'page', title: document.title, "
+                        + "count: document.querySelectorAll('p').length }))");
+                });
+                await message.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.Equal(new[] { "{\"type\":\"page\",\"title\":\"Bridge test\",\"count\":2}" }, received);
+                Assert.Equal(new Uri(file).AbsoluteUri, await Dispatcher.UIThread.InvokeAsync(() => overseer.DocumentUrl));
+            }
+            finally
+            {
+                GamepadTestUi.Run(() => window.Close());
+            }
         }
 
         [Fact]
