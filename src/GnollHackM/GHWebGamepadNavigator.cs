@@ -1783,17 +1783,18 @@ namespace GnollHackM
                     return;
                 }
 
-                // Any reply other than "n" makes Y activate the focused element instead.
-                if (GHWebSnapshot.ResultValue(shortcut) != "n")
+                // The reply "n" (the shortcut is not supported) makes Y activate the focused
+                // element instead; any other reply is the shortcut's own action.
+                if (GHWebSnapshot.ResultValue(shortcut) == "n")
                 {
                     string unsupportedFallback = await ActivateFocusAsync(generation).ConfigureAwait(true);
                     if (unsupportedFallback != null)
                     {
                         HandleActivation(unsupportedFallback);
                     }
-
-                    return;
                 }
+
+                return;
             }
 
             string result = await CallAsync(generation, "search()").ConfigureAwait(true);

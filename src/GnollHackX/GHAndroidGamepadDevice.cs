@@ -197,7 +197,8 @@ public sealed class GHAndroidGamepadDevice
 		Array.Clear(_valueY, 0, ChannelCount);
 		Array.Clear(_emittedX, 0, ChannelCount);
 		Array.Clear(_emittedY, 0, ChannelCount);
-		Array.Clear(_forceEmit, 0, ChannelCount);
+		// The zeroed channels go out on the next Pump, so a sink lets go of a held deflection.
+		Array.Fill(_forceEmit, true);
 		Array.Clear(_latched, 0, ChannelCount);
 		_axisTimestamp = 0;
 	}

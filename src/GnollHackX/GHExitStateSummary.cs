@@ -446,8 +446,8 @@ namespace GnollHackX
             if (gb < 4) return "4 GB";
             if (gb < 6) return "6 GB";
             if (gb < 8) return "8 GB";
-            // The 11.5 cutoff puts devices that report a little under 12 GB into the 12 GB bucket.
-            if (gb < 11.5) return "12 GB";
+            // Devices that report a little under 12 GB go into the 12 GB bucket.
+            if (gb < 12) return "12 GB";
             return "16 GB+";
         }
     }

@@ -62,6 +62,12 @@ namespace GnollHackM.Tests
             device.OnAxes(new GHAndroidAxisSample { Rx = 0.5f, Z = 0f, Rz = -1f, HatX = 1f }, 30);
             device.Pump(sink);
             Assert.Equal(new[] { "A down", "DPadRight down", "stick1 0.50,0.00", "triggerL 0.50" }, sink.Lines);
+            // Clear lets go of the held stick and trigger on the next Pump.
+            device.Clear();
+            sink.Lines.Clear();
+            device.Pump(sink);
+            Assert.Contains("stick1 0.00,0.00", sink.Lines);
+            Assert.Contains("triggerL 0.00", sink.Lines);
 
             Assert.Equal(GHGamepadStyle.PlayStation, GHAppleGamepadMapping.GetStyle(GHAppleGamepadProfile.DualSense, "Xbox", null));
             Assert.Equal(GHGamepadStyle.Nintendo, GHAppleGamepadMapping.GetStyle(GHAppleGamepadProfile.Generic, "Gamepad", "Nintendo Switch Pro"));

@@ -269,6 +269,21 @@ namespace GnollHackM.Tests
         }
 
         [Fact]
+        public void YInAZoneRunsItsShortcutAndActivatesTheFocusOnlyWhereThePageDeclinesIt()
+        {
+            Start();
+            _host.Replies["snapshot"] = Page.Replace("~a~~", "~a~zy~");
+            _host.Replies["zoneShortcut"] = "D~1";
+            Press(Pad.Y);
+            Assert.Equal(new[] { "zoneShortcut('y')" }, _host.Calls.Skip(1));
+
+            _host.Calls.Clear();
+            _host.Replies["zoneShortcut"] = "D~n";
+            Press(Pad.Y);
+            Assert.Equal(new[] { "zoneShortcut('y')", "activate()" }, _host.Calls.Skip(1));
+        }
+
+        [Fact]
         public void HintsChangedCarriesTheHintsOfEachMode()
         {
             Start();
