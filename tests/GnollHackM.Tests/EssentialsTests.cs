@@ -172,8 +172,7 @@ namespace GnollHackM.Tests
             string folder = Directory.CreateTempSubdirectory("gnh-browser-").FullName;
             string log = Path.Combine(folder, "opened.txt");
             string script = Path.Combine(folder, "browser.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho \"$1\" >> " + log + "\n");
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            TestFiles.WriteRecordingScript(script, log);
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", folder);
             Environment.SetEnvironmentVariable("BROWSER", "/nonexistent/browser:" + script);

@@ -15,11 +15,7 @@ namespace GnollHackM.Tests
 
         private string MakeFile(string relativePath, int minutesAgo, string text = "x")
         {
-            string path = Path.Combine(_temp, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-minutesAgo));
-            return path;
+            return TestFiles.MakeFile(_temp, relativePath, minutesAgo, text);
         }
 
         [Fact]

@@ -54,11 +54,7 @@ namespace GnollHackM.Tests
 
         private string MakeFile(string relativePath, int minutesAgo, string text = "x")
         {
-            string path = Path.Combine(_home, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-minutesAgo));
-            return path;
+            return TestFiles.MakeFile(_home, relativePath, minutesAgo, text);
         }
 
         private static T Ui<T>(Func<T> read)

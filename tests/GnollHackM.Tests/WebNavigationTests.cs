@@ -163,8 +163,7 @@ namespace GnollHackM.Tests
             string folder = Directory.CreateTempSubdirectory("ghweb").FullName;
             string links = Path.Combine(folder, "links");
             string opener = Path.Combine(folder, "xdg-open");
-            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> '" + links + "'\n");
-            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            TestFiles.WriteRecordingScript(opener, links);
             string path = Environment.GetEnvironmentVariable("PATH");
             string gamepadUi = Environment.GetEnvironmentVariable("SteamGamepadUI");
             Avalonia.Controls.Window window = null;
