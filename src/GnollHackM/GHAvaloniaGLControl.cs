@@ -651,7 +651,7 @@ namespace GnollHackM
             _presentSamplerArea = pixelArea;
 
             // One sample every 120 frames; at 60 frames a second that is about every two seconds.
-            if (++_presentSamplerFrames < 120)
+            if (++_presentSamplerFrames < GHAvaloniaFrameLoop.PresentSampleFrameInterval)
             {
                 return;
             }
