@@ -166,10 +166,10 @@ namespace GnollHackM
             double scaling = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1.0;
             // Exchange clears the flag in the same step it is read, so a request made during this
             // render is kept for the next one.
-            bool forceGupdate = Interlocked.Exchange(ref _renderRequested, 0) != 0;
+            bool repaintRequested = Interlocked.Exchange(ref _renderRequested, 0) != 0;
             // A present request is dropped when a repaint was also requested, because the repaint
             // presents its new image anyway.
-            bool presentOnly = Interlocked.Exchange(ref _presentRequested, 0) != 0 && !forceGupdate;
+            bool presentOnly = Interlocked.Exchange(ref _presentRequested, 0) != 0 && !repaintRequested;
             // Only a real repaint moves the sequence on; a present-only draw keeps the old
             // sequence so RenderFrame sees the retained surface as already painted and skips
             // PaintGpu.
@@ -337,16 +337,16 @@ namespace GnollHackM
                 Volatile.Write(ref _lastDrawUsedGpu, gpuContext != null ? 1 : 0);
                 // Device pixel size, truncated; for example 800 by 600 at scaling 1.25 gives 1000
                 // by 750.
-                int pixelMinWidth = (int)(bounds.Width * scaling);
-                int pixelMinHeight = (int)(bounds.Height * scaling);
+                int pixelWidth = (int)(bounds.Width * scaling);
+                int pixelHeight = (int)(bounds.Height * scaling);
 
                 if (gpuContext == null)
                 {
                     // Raster render path: Avalonia draws this frame without a GRContext.
                     ReportSwapIntervalOnce(GHSwapIntervalState.NotGlx, "no GPU context");
-                    if (pixelMinWidth > 0 && pixelMinHeight > 0)
+                    if (pixelWidth > 0 && pixelHeight > 0)
                     {
-                        RenderRaster(canvas, bounds, ignorePixelScaling, scaling, pixelMinWidth, pixelMinHeight, sequence, frameId, carriesFrameTimeline);
+                        RenderRaster(canvas, bounds, ignorePixelScaling, scaling, pixelWidth, pixelHeight, sequence, frameId, carriesFrameTimeline);
                     }
                     return;
                 }
@@ -356,7 +356,7 @@ namespace GnollHackM
                 GHGLResourceGraveyard.Drain(gpuContext);
                 ReportContext(gpuContext);
                 UpdateSwapInterval();
-                if (pixelMinWidth <= 0 || pixelMinHeight <= 0)
+                if (pixelWidth <= 0 || pixelHeight <= 0)
                 {
                     return;
                 }
@@ -371,14 +371,14 @@ namespace GnollHackM
                 {
                     // A new GRContext or a changed pixel size needs a new surface; the old one is
                     // buried, never disposed in place.
-                    if (resources != null && !resources.Matches(gpuContext, pixelMinWidth, pixelMinHeight))
+                    if (resources != null && !resources.Matches(gpuContext, pixelWidth, pixelHeight))
                     {
                         resources.Bury();
                         resources = null;
                     }
                     if (resources == null)
                     {
-                        resources = SurfaceResources.Create(gpuContext, pixelMinWidth, pixelMinHeight);
+                        resources = SurfaceResources.Create(gpuContext, pixelWidth, pixelHeight);
                         if (resources == null)
                         {
                             // Without a surface nothing is drawn this frame; the next draw tries
@@ -415,7 +415,7 @@ namespace GnollHackM
 
                 GHAvaloniaFrameLoop.RecordGlDraw(cpuStart, gpuMs);
                 // The area is a long product so large viewports do not overflow int.
-                SamplePresentTiming(pixelMinWidth * (long)pixelMinHeight);
+                SamplePresentTiming(pixelWidth * (long)pixelHeight);
                 ReportResourceCache(gpuContext);
             }
         }
