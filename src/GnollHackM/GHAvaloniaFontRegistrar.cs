@@ -142,13 +142,13 @@ internal sealed class GHAvaloniaFontRegistrar : IFontRegistrar
         if (winAscent == 0 && winDescent == 0)
             return;
 
-        int typoAscender = ReadInt16(font, hhea + 4);
-        int typoDescender = ReadInt16(font, hhea + 6);
-        int typoLineGap = ReadInt16(font, hhea + 8);
+        int hheaAscender = ReadInt16(font, hhea + 4);
+        int hheaDescender = ReadInt16(font, hhea + 6);
+        int hheaLineGap = ReadInt16(font, hhea + 8);
         // Keeps the total line height of the hhea values where it is larger. Example: ascender
         // 800, descender -200, gap 100, winAscent 900, winDescent 250 gives max(0, 1100 - 1150) =
         // 0.
-        int lineGap = Math.Max(0, typoAscender - typoDescender + typoLineGap - winAscent - winDescent);
+        int lineGap = Math.Max(0, hheaAscender - hheaDescender + hheaLineGap - winAscent - winDescent);
 
         // Clamped, since unsigned values above 32767 would wrap when written as signed 16-bit.
         WriteInt16(font, hhea + 4, Math.Min(winAscent, short.MaxValue));
