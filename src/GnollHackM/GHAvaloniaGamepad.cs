@@ -313,16 +313,16 @@ namespace GnollHackM
             }
 
             // Smaller moves accumulate against the base until they cross the threshold.
-            double dx2 = position.X - _pointerBase.X;
-            double dy2 = position.Y - _pointerBase.Y;
+            double moveX = position.X - _pointerBase.X;
+            double moveY = position.Y - _pointerBase.Y;
             // Example: 3 units then 3 more on the same axis is 6 from the base, over 4, so it
             // counts.
-            if (dx2 * dx2 + dy2 * dy2 > PointerMoveThreshold * PointerMoveThreshold)
+            if (moveX * moveX + moveY * moveY > PointerMoveThreshold * PointerMoveThreshold)
             {
                 // The base moves only when a move is reported, so slow drift still adds up.
                 _pointerBase = position;
                 GHGamepadService.NoteNonGamepadInput(string.Format(CultureInfo.InvariantCulture,
-                    "pointer move {0:0},{1:0}", dx2, dy2));
+                    "pointer move {0:0},{1:0}", moveX, moveY));
             }
         }
 
