@@ -97,23 +97,23 @@ internal static class GHAvaloniaFocusGuard
     // page or the page of the window.
     private static Visual? GetTopPageVisual(Microsoft.Maui.Controls.Window mauiWindow, Page? pushed, Page? popped)
     {
-        Page? local = null;
+        Page? topPage = null;
         System.Collections.Generic.IReadOnlyList<Page>? modalStack = mauiWindow.Navigation?.ModalStack;
         if (modalStack != null)
         {
             // Walks from the top of the modal stack down; the popped page may still be listed
             // while the pop event is raised.
-            for (int i = modalStack.Count - 1; i >= 0 && local == null; i--)
+            for (int i = modalStack.Count - 1; i >= 0 && topPage == null; i--)
             {
                 if (modalStack[i] != popped)
-                    local = modalStack[i];
+                    topPage = modalStack[i];
             }
         }
 
-        if (local == null)
-            local = pushed ?? mauiWindow.Page;
+        if (topPage == null)
+            topPage = pushed ?? mauiWindow.Page;
 
-        return local?.Handler?.PlatformView as Visual;
+        return topPage?.Handler?.PlatformView as Visual;
     }
 
     private static void OnKeyDown(object? sender, KeyEventArgs e)
