@@ -31,24 +31,24 @@ internal static class GHAvaloniaPickerTheming
             return;
         }
 
-        var r = combo.Resources;
-        r["ComboBoxDropDownBackground"] =
+        var resources = combo.Resources;
+        resources["ComboBoxDropDownBackground"] =
             GHAvaloniaControlTheming.ToBrush(GHApp.DarkMode ? GHColors.MsgBoxDarkModeBkgColor : GHColors.MsgBoxLightModeBkgColor);
-        r["ComboBoxDropDownBorderBrush"] = GHAvaloniaControlTheming.ToBrush(GHColors.Black);
+        resources["ComboBoxDropDownBorderBrush"] = GHAvaloniaControlTheming.ToBrush(GHColors.Black);
 
-        SetBrush(r, GHColors.White, "ComboBoxItemForeground", "ComboBoxItemForegroundPointerOver", "ComboBoxItemForegroundPressed");
-        SetBrush(r, GHColors.LightGreen, "ComboBoxItemForegroundSelected", "ComboBoxItemForegroundSelectedPointerOver", "ComboBoxItemForegroundSelectedPressed");
-        SetBrush(r, GHColors.Gray, "ComboBoxItemForegroundDisabled", "ComboBoxItemForegroundSelectedDisabled");
-        SetBrush(r, ItemPointerOverColor, "ComboBoxItemBackgroundPointerOver");
-        SetBrush(r, ItemSelectedColor, "ComboBoxItemBackgroundSelected");
-        SetBrush(r, ItemSelectedPointerOverColor, "ComboBoxItemBackgroundSelectedPointerOver");
-        SetBrush(r, ItemPressedColor, "ComboBoxItemBackgroundPressed", "ComboBoxItemBackgroundSelectedPressed");
+        SetBrush(resources, GHColors.White, "ComboBoxItemForeground", "ComboBoxItemForegroundPointerOver", "ComboBoxItemForegroundPressed");
+        SetBrush(resources, GHColors.LightGreen, "ComboBoxItemForegroundSelected", "ComboBoxItemForegroundSelectedPointerOver", "ComboBoxItemForegroundSelectedPressed");
+        SetBrush(resources, GHColors.Gray, "ComboBoxItemForegroundDisabled", "ComboBoxItemForegroundSelectedDisabled");
+        SetBrush(resources, ItemPointerOverColor, "ComboBoxItemBackgroundPointerOver");
+        SetBrush(resources, ItemSelectedColor, "ComboBoxItemBackgroundSelected");
+        SetBrush(resources, ItemSelectedPointerOverColor, "ComboBoxItemBackgroundSelectedPointerOver");
+        SetBrush(resources, ItemPressedColor, "ComboBoxItemBackgroundPressed", "ComboBoxItemBackgroundSelectedPressed");
 
         var color = picker.TextColor;
         // Light text implies a dark background, so luminosity above 0.5 picks the dark hover and
         // pressed colors. With no text color it follows the app-wide dark mode.
         var dark = color is null ? GHApp.DarkMode : color.GetLuminosity() > 0.5f;
-        SetBrush(r, dark ? GHColors.PickerDarkModeBkgColor : GHColors.PickerLightModeBkgColor,
+        SetBrush(resources, dark ? GHColors.PickerDarkModeBkgColor : GHColors.PickerLightModeBkgColor,
             "ComboBoxBackgroundPointerOver", "ComboBoxBackgroundPressed");
         foreach (var key in TextColorResourceKeys)
         {
@@ -56,11 +56,11 @@ internal static class GHAvaloniaPickerTheming
             {
                 // Removing the override rather than setting a default lets the ComboBox fall back
                 // to its theme's own text colors.
-                r.Remove(key);
+                resources.Remove(key);
             }
             else
             {
-                r[key] = GHAvaloniaControlTheming.ToBrush(color);
+                resources[key] = GHAvaloniaControlTheming.ToBrush(color);
             }
         }
     }
