@@ -94,15 +94,13 @@ namespace GnollHackM
         private static async Task<bool> LaunchUriOnUIThreadAsync(Uri uri)
         {
             TopLevel topLevel = GetTopLevel();
-            bool success = await topLevel.Launcher.LaunchUriAsync(uri);
-            return success;
+            return await topLevel.Launcher.LaunchUriAsync(uri);
         }
 
         private static async Task<bool> LaunchFileOnUIThreadAsync(System.IO.FileInfo fileInfo)
         {
             TopLevel topLevel = GetTopLevel();
-            bool success = await topLevel.Launcher.LaunchFileInfoAsync(fileInfo);
-            return success;
+            return await topLevel.Launcher.LaunchFileInfoAsync(fileInfo);
         }
     }
 }
