@@ -43,7 +43,7 @@ namespace GnollHackM
                 bool steamOk = await topLevel.Launcher.LaunchUriAsync(steamUri);
                 if (steamOk)
                     return true;
-                GnollHackX.GHApp.MaybeWriteGHLog("GHAvaloniaBrowser: cannot open " + (steamUri != null ? steamUri.ToString() : "null") + "; trying the system browser");
+                GnollHackX.GHApp.MaybeWriteGHLog("GHAvaloniaBrowser: cannot open " + steamUri + "; trying the system browser");
             }
 
             bool ok = await topLevel.Launcher.LaunchUriAsync(uri);
