@@ -196,12 +196,11 @@ namespace GnollHackM
                     continue;
                 }
 
-                GHFileRow shown = row;
                 Button button = new Button { Text = RowText(row), HorizontalOptions = LayoutOptions.Fill };
-                button.Clicked += (s, e) => Activate(shown);
+                button.Clicked += (s, e) => Activate(row);
                 _rowStack.Children.Add(button);
                 _rowButtons.Add(new KeyValuePair<GHFileRow, Button>(row, button));
-                _navigator.Main.Add(button, () => Activate(shown), null);
+                _navigator.Main.Add(button, () => Activate(row), null);
             }
 
             foreach (Button button in new[] { _upButton, _confirmButton, _cancelButton })
