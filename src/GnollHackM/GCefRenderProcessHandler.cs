@@ -276,10 +276,10 @@ namespace GnollHackM
 
             // String() is used, not JSON.stringify, so an object becomes "[object Object]", not
             // its fields.
-            CefV8Value stringify = context.GetGlobal().GetValue("String");
-            if (stringify != null && stringify.IsFunction)
+            CefV8Value stringFunction = context.GetGlobal().GetValue("String");
+            if (stringFunction != null && stringFunction.IsFunction)
             {
-                CefV8Value converted = stringify.ExecuteFunction(null, new CefV8Value[] { value });
+                CefV8Value converted = stringFunction.ExecuteFunction(null, new CefV8Value[] { value });
                 if (converted != null && converted.IsString)
                     return converted.GetStringValue();
             }
