@@ -436,7 +436,7 @@ namespace GnollHackM
                 // 144 Hz the target 288 is capped to 240.
                 if (desiredFps < 1.5f * measured)
                 {
-                    int target = Math.Min(MaxRenderTimerFps, 2 * (int)Math.Round((double)measured));
+                    int target = Math.Min(MaxRenderTimerFps, 2 * (int)Math.Round(measured));
                     // Never lowers the timer, even when the cap puts the target under the current
                     // value.
                     if (target > desiredFps)
