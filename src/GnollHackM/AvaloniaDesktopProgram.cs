@@ -215,8 +215,8 @@ namespace GnollHackM
                 // Show the concrete timer, not its IRenderTimer interface type.
                 if (value != null && propertyName != null)
                 {
-                    Type t = value.GetType();
-                    PropertyInfo backing = t.GetProperty(propertyName,
+                    Type valueType = value.GetType();
+                    PropertyInfo backing = valueType.GetProperty(propertyName,
                         BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
                     value = backing?.GetValue(value);
                 }
