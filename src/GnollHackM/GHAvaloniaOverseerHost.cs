@@ -81,15 +81,15 @@ namespace GnollHackM
                 // at once.
                 Detach();
 
-                NativeWebView nativeHost = platformView as NativeWebView;
-                if (nativeHost != null)
-                    _host = new NativeWebViewHost(nativeHost, _bridgeMessageReceived, _escapePressed, _newWindowRequested);
+                NativeWebView nativeView = platformView as NativeWebView;
+                if (nativeView != null)
+                    _host = new NativeWebViewHost(nativeView, _bridgeMessageReceived, _escapePressed, _newWindowRequested);
 
                 // If the view matches neither type, _host stays null and _platformView stays
                 // unset, so the next Attach tries again.
-                GHCefWebViewControl cefHost = platformView as GHCefWebViewControl;
-                if (cefHost != null)
-                    _host = new GHCefOverseerHost(cefHost, _bridgeMessageReceived, _newWindowRequested);
+                GHCefWebViewControl cefView = platformView as GHCefWebViewControl;
+                if (cefView != null)
+                    _host = new GHCefOverseerHost(cefView, _bridgeMessageReceived, _newWindowRequested);
 
                 if (_host != null)
                 {
