@@ -155,7 +155,7 @@ namespace GnollHackM
             // through unrouted to text input.
             if (ctrl && e.Key >= Key.A && e.Key <= Key.Z)
             {
-                bool handled = GnollHackX.GHApp.SendKeyPress(1 + (int)(e.Key - Key.A), true, false);
+                bool handled = GnollHackX.GHApp.SendKeyPress(1 + (e.Key - Key.A), true, false);
                 _keyDownRouted = true;
                 e.Handled = handled;
             }
