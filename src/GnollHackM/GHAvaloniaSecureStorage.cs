@@ -41,7 +41,7 @@ public sealed class GHAvaloniaSecureStorage : ISecureStorage
 	private string _filePath = null!;
 	private byte[]? _key;
 
-public System.Threading.Tasks.Task<string?> GetAsync(string key)
+	public Task<string?> GetAsync(string key)
 	{
 		if (string.IsNullOrWhiteSpace(key))
 			throw new ArgumentNullException(nameof(key));
