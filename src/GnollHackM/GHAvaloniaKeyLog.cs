@@ -68,7 +68,7 @@ namespace GnollHackM
 
             // Raw Stopwatch ticks; converted to milliseconds as ticks * 1000 / Frequency, e.g.
             // 2,000,000 ticks at 10 MHz gives 200.0.
-            long t = Stopwatch.GetTimestamp();
+            long now = Stopwatch.GetTimestamp();
 
             // Fall back to the logical key when there is no physical key, so
             // repeat detection always has an id.
@@ -89,11 +89,11 @@ namespace GnollHackM
             string dt = "-";
             long prev;
             if (_lastEventTicks.TryGetValue(id, out prev))
-                dt = ((t - prev) * 1000.0 / Stopwatch.Frequency).ToString("F1", CultureInfo.InvariantCulture);
-            _lastEventTicks[id] = t;
+                dt = ((now - prev) * 1000.0 / Stopwatch.Frequency).ToString("F1", CultureInfo.InvariantCulture);
+            _lastEventTicks[id] = now;
 
             var sb = new StringBuilder(160);
-            sb.Append("KEYLOG t=").Append(Milliseconds(t))
+            sb.Append("KEYLOG t=").Append(Milliseconds(now))
               .Append(down ? " KeyDown" : " KeyUp");
             sb.Append(" phys=").Append(e.PhysicalKey.ToString());
             sb.Append(" key=").Append(e.Key.ToString());
