@@ -931,13 +931,13 @@ namespace GnollHackX
             {
                 case GHRadialPhase.Opening:
                 {
-                    double j = Progress(_phaseStart, nowTicks, GHRadialTuning.OpenDuration);
-                    _opacity = (float)j;
+                    double progress = Progress(_phaseStart, nowTicks, GHRadialTuning.OpenDuration);
+                    _opacity = (float)progress;
                     // Ring scale eases out from OpenStartScale while opacity rises linearly.
                     // Opening ends with both held at exactly 1.
-                    _ringScale = (float)Lerp(GHRadialTuning.OpenStartScale, 1, EaseOutCubic(j));
+                    _ringScale = (float)Lerp(GHRadialTuning.OpenStartScale, 1, EaseOutCubic(progress));
 
-                    if (j >= 1)
+                    if (progress >= 1)
                     {
                         _phase = GHRadialPhase.Open;
                         _opacity = 1;
@@ -953,15 +953,15 @@ namespace GnollHackX
 
                 case GHRadialPhase.Closing:
                 {
-                    double j = Progress(_phaseStart, nowTicks, GHRadialTuning.CloseDuration);
-                    _opacity = (float)(_closeFromOpacity * (1 - j));
+                    double progress = Progress(_phaseStart, nowTicks, GHRadialTuning.CloseDuration);
+                    _opacity = (float)(_closeFromOpacity * (1 - progress));
                     // EaseInQuad makes the shrink start slowly and speed up, beginning from the
                     // scale that was on screen when the close started.
-                    _ringScale = (float)Lerp(_closeFromScale, GHRadialTuning.CloseEndScale, EaseInQuad(j));
+                    _ringScale = (float)Lerp(_closeFromScale, GHRadialTuning.CloseEndScale, EaseInQuad(progress));
 
                     //  The opacity fades to 0 exactly when the progress reaches 1,
                     //  which is the moment the visibility flag flips.
-                    if (j >= 1)
+                    if (progress >= 1)
                     {
                         FinishClose();
                     }
