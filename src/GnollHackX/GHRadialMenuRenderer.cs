@@ -786,9 +786,9 @@ namespace GnollHackX
 
             if (hasSecondary)
             {
-                float iconSize = g.HintFontSize * 0.4f;
-                float gap = _hubSecondaryBadgeWidth + iconSize + _hubSecondaryLabelWidth;
-                float x = cx - gap / 2f;
+                float iconGap = g.HintFontSize * 0.4f;
+                float width = _hubSecondaryBadgeWidth + iconGap + _hubSecondaryLabelWidth;
+                float x = cx - width / 2f;
                 float iy = y + secondaryLineHeight / 2f;
                 _badgeRenderer.DrawBadge(canvas, def.SecondaryButton, def.Style,
                     x + _hubSecondaryBadgeWidth / 2f, iy, BadgeHeight(g), 1f, false);
@@ -796,7 +796,7 @@ namespace GnollHackX
                 _textPaint.TextSize = g.HintFontSize;
                 _textPaint.Color = LighterGray;
                 var fm = _textPaint.FontMetrics;
-                float tx = x + _hubSecondaryBadgeWidth + iconSize;
+                float tx = x + _hubSecondaryBadgeWidth + iconGap;
                 float baseline = iy - (fm.Ascent + fm.Descent) / 2f;
                 if (snap)
                 {
@@ -1084,7 +1084,7 @@ namespace GnollHackX
             _idleTextBaseSize = g.HubDescriptionFontSize;
             // The idle text can shrink to 70 percent of its base size. For example, a base size of
             // 20 gives a minimum of 14.
-            float titleMin2 = _idleTextBaseSize * 0.7f;
+            float idleTextMin = _idleTextBaseSize * 0.7f;
             float counterBase = (float)(GHRadialTuning.HubCounterOfTitleFont * g.HubTitleFontSize);
             for (int p = 0; p < pageCount; p++)
             {
@@ -1096,12 +1096,12 @@ namespace GnollHackX
                 _hubCounterSizes[p] = FitSize(page == null ? null : page.Counter,
                     TitleTypeface, counterBase, counterBase * 0.6f, hubWidth);
                 _emptyTextSizes[p] = FitSize(page == null ? null : page.EmptyText,
-                    LabelTypeface, _idleTextBaseSize, titleMin2, hubWidth);
+                    LabelTypeface, _idleTextBaseSize, idleTextMin, hubWidth);
                 _chipTitles[p] = _chipsVisible ? Ellipsize(title, LabelTypeface, g.HintBarFontSize, chipWidth) : null;
             }
 
-            _stickTextSize = FitSize(def.NoHighlightStickText, LabelTypeface, _idleTextBaseSize, titleMin2, hubWidth);
-            _pointerTextSize = FitSize(def.NoHighlightPointerText, LabelTypeface, _idleTextBaseSize, titleMin2, hubWidth);
+            _stickTextSize = FitSize(def.NoHighlightStickText, LabelTypeface, _idleTextBaseSize, idleTextMin, hubWidth);
+            _pointerTextSize = FitSize(def.NoHighlightPointerText, LabelTypeface, _idleTextBaseSize, idleTextMin, hubWidth);
 
             // The prompt is fitted to the same hub width and title minimum.
             EnsurePromptLayout(def, g, hubWidth, titleMin);
