@@ -483,15 +483,15 @@ namespace GnollHackX
                 // show Name instead of Title.
                 string counter = pageCount == 1 ? null : (page + 1) + "/" + pageCount;
                 string title = counter == null ? prefix : prefix + " " + counter;
-                GHRadialPage result_page = new GHRadialPage(title, slotsPerPage);
+                GHRadialPage packedPage = new GHRadialPage(title, slotsPerPage);
                 // Name stays the bare prefix while Title carries the counter.
-                result_page.Name = prefix;
-                result_page.Counter = counter;
-                result_page.Group = prefix;
-                result_page.GroupIndex = groupIndex;
+                packedPage.Name = prefix;
+                packedPage.Counter = counter;
+                packedPage.Group = prefix;
+                packedPage.GroupIndex = groupIndex;
                 for (int i = 0; i < slotsPerPage && page * slotsPerPage + i < sources.Count; i++)
-                    result_page.Slots[i] = CreateCommandItem(sources[page * slotsPerPage + i]);
-                result.Add(result_page);
+                    packedPage.Slots[i] = CreateCommandItem(sources[page * slotsPerPage + i]);
+                result.Add(packedPage);
             }
             return result;
         }
