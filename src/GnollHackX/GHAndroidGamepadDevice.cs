@@ -184,7 +184,7 @@ public sealed class GHAndroidGamepadDevice
 		}
 		_axisTimestamp = timestamp;
 		for (int side = 0; side < HatSideCount; side++)
-			if (_hatDown[side]) SetHatSide((GHGamepadButton)(12 + side), false, timestamp);
+			if (_hatDown[side]) SetHatSide(GHGamepadButton.DPadUp + side, false, timestamp);
 	}
 
 	public void Clear()
@@ -229,7 +229,7 @@ public sealed class GHAndroidGamepadDevice
 
 	void UpdateHatSide(GHGamepadButton button, float component, long timestamp)
 	{
-		int side = (int)button - 12;
+		int side = button - GHGamepadButton.DPadUp;
 		// Hysteresis: a side presses at 0.5 and releases only below 0.3, so a hat resting near the
 		// threshold does not chatter.
 		bool down = _hatDown[side] ? component >= 0.3f : component >= 0.5f;
@@ -240,7 +240,7 @@ public sealed class GHAndroidGamepadDevice
 	{
 		int index = (int)button;
 		bool before = IsMergedDown(index);
-		_hatDown[index - 12] = down;
+		_hatDown[index - (int)GHGamepadButton.DPadUp] = down;
 		bool after = IsMergedDown(index);
 		if (after == before) return;
 		// A merged release of a button suppressed by Resync is swallowed once, matching the key
@@ -256,7 +256,7 @@ public sealed class GHAndroidGamepadDevice
 	bool IsMergedDown(int button)
 	{
 		if (_keyDown[button]) return true;
-		int side = button - 12;
+		int side = button - (int)GHGamepadButton.DPadUp;
 		// Only buttons 12..15 have a hat side; for other buttons side is out of range and only the
 		// key state counts.
 		return side is >= 0 and < HatSideCount && _hatDown[side];
