@@ -341,14 +341,14 @@ namespace GnollHackX
         bool IsStartupDone
         {
             // Bit 10 is the main-menu milestone, the last one in the startup timeline.
-            get { return StartupMilestoneMask >= 0 && (StartupMilestoneMask & (1 << 10)) != 0; }
+            get { return StartupMilestoneMask >= 0 && (StartupMilestoneMask & (1 << (int)GHStartupMilestone.MainMenu)) != 0; }
         }
 
         string NotReachedMilestones()
         {
             var sb = new System.Text.StringBuilder();
             // The loop starts at 2, so app-create (bit 1) is never listed as not reached.
-            for (int i = 2; i <= 10; i++)
+            for (int i = 2; i <= GHStartupTimeline.MaxMilestone; i++)
             {
                 if ((StartupMilestoneMask & (1 << i)) == 0)
                 {
