@@ -80,11 +80,11 @@ namespace GnollHackX
         {
             if (silentButtons)
                 _committedButtons = _pendingButtons;
-            uint buttons = _pendingButtons ^ _committedButtons;
-            for (int bit = 0; bit < PhysicalButtonCount && buttons != 0; bit++)
+            uint changed = _pendingButtons ^ _committedButtons;
+            for (int bit = 0; bit < PhysicalButtonCount && changed != 0; bit++)
             {
                 uint buttonBit = 1u << bit;
-                if ((buttons & buttonBit) != 0)
+                if ((changed & buttonBit) != 0)
                     sink.Button(controllerId, (GHGamepadButton)bit,
                         (_pendingButtons & buttonBit) != 0, timestamp);
             }
