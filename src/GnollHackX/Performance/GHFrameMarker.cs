@@ -57,7 +57,7 @@ namespace GnollHackX.Performance
             float distance = System.Math.Max(0f, (width - s));
             // At 60 fps the period is 120 steps, so counter 30 on a 1000 px canvas with s = 10
             // puts the square at 0.25 * 990 = 247.5 px.
-            float x = (float)phaseCounter / (float)period * distance;
+            float x = (float)phaseCounter / period * distance;
             canvas.DrawRect(0, 0, width, s, _black);
             canvas.DrawRect(x, 0, s, s, _white);
 
