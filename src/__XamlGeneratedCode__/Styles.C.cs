@@ -10,7 +10,7 @@ namespace __XamlGeneratedCode__
 
         private sealed partial class ag {
 
-            internal Style ayt() {
+            internal Style CreateRadioButtonStyle() {
                 var radioButtonStyle = new Style(typeof(RadioButton));
                 radioButtonStyle.Setters.Add(new Setter {
                     Property = VisualElement.BackgroundColorProperty,
@@ -69,7 +69,7 @@ namespace __XamlGeneratedCode__
                 return radioButtonStyle;
             }
 
-            internal Style ayu() {
+            internal Style CreateRefreshViewStyle() {
                 var refreshViewStyle = new Style(typeof(RefreshView));
                 // Spinner colour contrasts with the background: dark grey on light theme, light
                 // grey on dark.

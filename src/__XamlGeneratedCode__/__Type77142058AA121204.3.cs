@@ -7,7 +7,7 @@ namespace __XamlGeneratedCode__
     {
         private sealed partial class ag
         {
-            internal Style ayy()
+            internal Style CreateSliderStyle()
             {
                 // Resolves a key from this dictionary first, then from the application's
                 // resources; an unknown key throws, so every name used below must exist in one of
@@ -61,7 +61,7 @@ namespace __XamlGeneratedCode__
                 return style;
             }
 
-            internal Style ayz()
+            internal Style CreateSwipeItemStyle()
             {
                 object FindStaticResource(string key)
                 {

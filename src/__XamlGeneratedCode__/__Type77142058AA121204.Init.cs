@@ -22,10 +22,10 @@ namespace __XamlGeneratedCode__
             Add(styles.CreateLabelStyle());
             Add(styles.CreatePickerStyle());
             Add(styles.CreateProgressBarStyle());
-            Add(styles.ayt()); // RadioButton
-            Add(styles.ayu()); // RefreshView
-            Add(styles.ayy()); // Slider
-            Add(styles.ayz()); // SwipeItem
+            Add(styles.CreateRadioButtonStyle());
+            Add(styles.CreateRefreshViewStyle());
+            Add(styles.CreateSliderStyle());
+            Add(styles.CreateSwipeItemStyle());
             Add(styles.CreateTimePickerStyle());
             Add(styles.CreatePageStyle());
             Add(new ShellStyleBuilder(this).Build());
