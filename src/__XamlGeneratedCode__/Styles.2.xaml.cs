@@ -6,7 +6,7 @@ namespace __XamlGeneratedCode__;
 
 public partial class __Type77142058AA121204 : Microsoft.Maui.Controls.ResourceDictionary
 {
-	private sealed partial class ag
+	private sealed partial class StyleBuilder
 	{
 		/// <summary>
 		/// Resources are resolved while the style is built, so every key must exist by then.

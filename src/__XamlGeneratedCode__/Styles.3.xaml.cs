@@ -2,7 +2,7 @@ namespace __XamlGeneratedCode__;
 
 public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.ResourceDictionary
 {
-	private sealed partial class ag
+	private sealed partial class StyleBuilder
 	{
 		/// <summary>
 		/// Builds the shared TimePicker look: theme-aware text colour, transparent background,
@@ -42,8 +42,8 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			__x0.Key = "Gray900";
 			// Each StaticResource lookup gets its own service provider. It reports which object
 			// and property receive the value, and which name scopes to search.
-			var __x1b = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)ayg);
-			var __x1c = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x2, __x3, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x13, iNameScope }, (object)ayg);
+			var __x1b = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
+			var __x1c = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x2, __x3, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x13, iNameScope }, (object)rootObject);
 			__x1b.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), __x1c);
 			__x1b.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), __x1c);
 			// The position recorded here only feeds error reporting. A lookup that fails is
@@ -54,8 +54,8 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			var __g = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)__x0).ProvideValue((global::System.IServiceProvider)__x1b);
 			__x2.Light = __g;
 			__x1.Key = "White";
-			var __x1d = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)ayg);
-			var __x1e = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x2, __x3, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x13, iNameScope }, (object)ayg);
+			var __x1d = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
+			var __x1e = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x2, __x3, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x13, iNameScope }, (object)rootObject);
 			__x1d.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), __x1e);
 			__x1d.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), __x1e);
 			__x1d.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(342, 38)));
@@ -118,16 +118,16 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			// Disabled text is Gray300 in light theme and Gray600 in dark theme. Both keys are
 			// resolved the same way as the normal text colour.
 			__x7.Key = "Gray300";
-			var __x26 = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)ayg);
-			var __x27 = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x8, __x9, __xa, __xc, __xb, __xd, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x1a, iNameScope }, (object)ayg);
+			var __x26 = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
+			var __x27 = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x8, __x9, __xa, __xc, __xb, __xd, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x1a, iNameScope }, (object)rootObject);
 			__x26.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), __x27);
 			__x26.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), __x27);
 			__x26.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(354, 58)));
 			var __g1 = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)__x7).ProvideValue((global::System.IServiceProvider)__x26);
 			__x8.Light = __g1;
 			__x6.Key = "Gray600";
-			var __x28 = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)ayg);
-			var __x29 = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x8, __x9, __xa, __xc, __xb, __xd, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x1a, iNameScope }, (object)ayg);
+			var __x28 = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
+			var __x29 = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x8, __x9, __xa, __xc, __xb, __xd, __xe, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x1a, iNameScope }, (object)rootObject);
 			__x28.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), __x29);
 			__x28.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), __x29);
 			__x28.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(354, 58)));
@@ -184,8 +184,8 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			__x34.Setters.Add(__x38);
 			__x33.Property = global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty;
 			__x30.Key = "White";
-			var __x39 = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)ayg);
-			var __x3a = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x32, __x33, __x34, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x37, iNameScope }, (object)ayg);
+			var __x39 = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
+			var __x3a = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x32, __x33, __x34, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x37, iNameScope }, (object)rootObject);
 			__x39.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), __x3a);
 			__x39.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), __x3a);
 			__x39.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(364, 44)));
@@ -194,8 +194,8 @@ public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.Re
 			var __g3 = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)__x30).ProvideValue((global::System.IServiceProvider)__x39);
 			__x32.Light = __g3;
 			__x31.Key = "Black";
-			var __x3b = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)ayg);
-			var __x3c = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x32, __x33, __x34, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x37, iNameScope }, (object)ayg);
+			var __x3b = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
+			var __x3c = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { __x32, __x33, __x34, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { __x37, iNameScope }, (object)rootObject);
 			__x3b.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), __x3c);
 			__x3b.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), __x3c);
 			__x3b.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(364, 44)));

@@ -5,7 +5,7 @@ namespace __XamlGeneratedCode__
 	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
 	public partial class __Type77142058AA121204: global::Microsoft.Maui.Controls.ResourceDictionary
 	{
-			private sealed partial class ag
+			private sealed partial class StyleBuilder
 			{
 				/// <summary>
 				/// Navigation bar: Primary background with Gray200 text and icons in light theme,
@@ -64,10 +64,10 @@ namespace __XamlGeneratedCode__
 				{
 					var resource = new global::Microsoft.Maui.Controls.Xaml.StaticResourceExtension();
 					resource.Key = key;
-					var serviceProvider = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(ayg);
+					var serviceProvider = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
 					// The local scope is listed before iNameScope, so names are looked up there
 					// first.
-					var valueTargetProvider = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(parents, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty(themeProperty), new global::Microsoft.Maui.Controls.Internals.INameScope[] {scope, iNameScope}, ayg);
+					var valueTargetProvider = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(parents, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty(themeProperty), new global::Microsoft.Maui.Controls.Internals.INameScope[] {scope, iNameScope}, rootObject);
 					serviceProvider.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), valueTargetProvider);
 					serviceProvider.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), valueTargetProvider);
 					// Line and position only locate the markup in error reports. They do not

@@ -8,7 +8,7 @@ namespace __XamlGeneratedCode__
 {
     public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.ResourceDictionary {
 
-        private sealed partial class ag {
+        private sealed partial class StyleBuilder {
 
             internal Style CreateRadioButtonStyle() {
                 var radioButtonStyle = new Style(typeof(RadioButton));

@@ -8,7 +8,7 @@ namespace __XamlGeneratedCode__
 {
     public partial class __Type77142058AA121204 : ResourceDictionary
     {
-        private sealed partial class ag
+        private sealed partial class StyleBuilder
         {
             /// <summary>
             /// Builds the default DatePicker style: theme-bound text colour, transparent
@@ -129,11 +129,11 @@ namespace __XamlGeneratedCode__
             private object ProvideStaticResource(string key, object[] parents, string themeProperty, INameScope scope, int line, int column)
             {
                 StaticResourceExtension extension = new StaticResourceExtension { Key = key };
-                XamlServiceProvider serviceProvider = new XamlServiceProvider(ayg);
+                XamlServiceProvider serviceProvider = new XamlServiceProvider(rootObject);
                 // The target property is Light or Dark on AppThemeBindingExtension, chosen by name
                 // from themeProperty.
                 SimpleValueTargetProvider targetProvider = new SimpleValueTargetProvider(parents,
-                    typeof(AppThemeBindingExtension).GetProperty(themeProperty), new INameScope[] { scope, iNameScope }, ayg);
+                    typeof(AppThemeBindingExtension).GetProperty(themeProperty), new INameScope[] { scope, iNameScope }, rootObject);
                 serviceProvider.Add(typeof(IReferenceProvider), targetProvider);
                 serviceProvider.Add(typeof(IProvideValueTarget), targetProvider);
                 // The line and column are passed only for error reporting when a key cannot be

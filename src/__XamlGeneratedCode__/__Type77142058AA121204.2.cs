@@ -6,7 +6,7 @@ namespace __XamlGeneratedCode__
 {
     public partial class __Type77142058AA121204 : ResourceDictionary
     {
-        private sealed partial class ag
+        private sealed partial class StyleBuilder
         {
             internal Style CreatePickerStyle()
             {

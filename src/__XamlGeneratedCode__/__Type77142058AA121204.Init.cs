@@ -13,7 +13,7 @@ namespace __XamlGeneratedCode__
         /// </summary>
         public __Type77142058AA121204()
         {
-            ag styles = new ag(this);
+            StyleBuilder styles = new StyleBuilder(this);
             Add(styles.CreateButtonStyle());
             Add(styles.CreateCheckBoxStyle());
             Add(styles.CreateDatePickerStyle());
@@ -48,18 +48,18 @@ namespace __XamlGeneratedCode__
             return ((IMarkupExtension<BindingBase>)extension).ProvideValue(serviceProvider);
         }
 
-        private sealed partial class ag
+        private sealed partial class StyleBuilder
         {
             /// <summary>The dictionary that the styles are built for; resources are looked up in it first.</summary>
             private readonly __Type77142058AA121204 __root;
             /// <summary>The root object that the XAML service providers report: the same dictionary.</summary>
-            private readonly __Type77142058AA121204 ayg;
+            private readonly __Type77142058AA121204 rootObject;
             private readonly INameScope iNameScope = new NameScope();
 
-            internal ag(__Type77142058AA121204 root)
+            internal StyleBuilder(__Type77142058AA121204 root)
             {
                 __root = root;
-                ayg = root;
+                rootObject = root;
             }
         }
     }

@@ -1,7 +1,7 @@
 namespace __XamlGeneratedCode__ {
 	public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.ResourceDictionary
 	{
-		private sealed partial class ag
+		private sealed partial class StyleBuilder
 		{
 			/// <summary>
 			/// Text and background swap the same two resources between themes, so White on Primary
@@ -69,13 +69,13 @@ namespace __XamlGeneratedCode__ {
 			}
 
 			/// <summary>
-			/// Looks the key up first in ayg, then in the application's resources, and throws if
+			/// Looks the key up first in rootObject, then in the application's resources, and throws if
 			/// neither has it, so a missing colour name fails while the style is built rather than
 			/// when it is drawn.
 			/// </summary>
 			private object StaticResource(string key, int line, int position)
 			{
-				if (ayg != null && ayg.TryGetValue(key, out var value))
+				if (rootObject != null && rootObject.TryGetValue(key, out var value))
 					return value;
 				var application = Microsoft.Maui.Controls.Application.Current;
 				if (application != null && application.Resources.TryGetValue(key, out value))
