@@ -112,7 +112,7 @@ namespace GnollHackM
         internal static void AddStyleResources(Microsoft.Maui.Controls.Application application)
         {
             application.Resources.MergedDictionaries.Add(new GHColorsDictionary());
-            application.Resources.MergedDictionaries.Add(new __XamlGeneratedCode__.__Type77142058AA121204());
+            application.Resources.MergedDictionaries.Add(new __XamlGeneratedCode__.DefaultStyles());
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using Microsoft.Maui.Graphics;
 
 namespace __XamlGeneratedCode__;
 
-public partial class __Type77142058AA121204 : Microsoft.Maui.Controls.ResourceDictionary
+public partial class DefaultStyles : Microsoft.Maui.Controls.ResourceDictionary
 {
 	private sealed partial class StyleBuilder
 	{

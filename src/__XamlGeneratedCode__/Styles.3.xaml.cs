@@ -1,6 +1,6 @@
 namespace __XamlGeneratedCode__;
 
-public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.ResourceDictionary
+public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDictionary
 {
 	private sealed partial class StyleBuilder
 	{

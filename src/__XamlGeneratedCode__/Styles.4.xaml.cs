@@ -3,7 +3,7 @@ namespace __XamlGeneratedCode__
 	[global::Microsoft.Maui.Controls.Xaml.XamlFilePath("Resources\\Styles\\Styles.xaml")]
 	[global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
 	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
-	public partial class __Type77142058AA121204: global::Microsoft.Maui.Controls.ResourceDictionary
+	public partial class DefaultStyles: global::Microsoft.Maui.Controls.ResourceDictionary
 	{
 			private sealed partial class StyleBuilder
 			{

@@ -3,7 +3,7 @@ using Microsoft.Maui.Controls;
 
 namespace __XamlGeneratedCode__
 {
-    public partial class __Type77142058AA121204 : ResourceDictionary
+    public partial class DefaultStyles : ResourceDictionary
     {
         private sealed partial class StyleBuilder
         {

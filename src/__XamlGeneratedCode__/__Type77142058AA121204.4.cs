@@ -3,7 +3,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 
 namespace __XamlGeneratedCode__ {
-    public partial class __Type77142058AA121204 : global::Microsoft.Maui.Controls.ResourceDictionary {
+    public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDictionary {
         private sealed class ShellStyleBuilder {
             private readonly ResourceDictionary resources;
 

@@ -5,13 +5,13 @@ using Microsoft.Maui.Controls.Xaml.Internals;
 
 namespace __XamlGeneratedCode__
 {
-    public partial class __Type77142058AA121204 : ResourceDictionary
+    public partial class DefaultStyles : ResourceDictionary
     {
         /// <summary>
         /// Builds every style at once, so the colour keys must be in the application's resources
         /// before the dictionary is created. The styles kept as XAML are merged in.
         /// </summary>
-        public __Type77142058AA121204()
+        public DefaultStyles()
         {
             StyleBuilder styles = new StyleBuilder(this);
             Add(styles.CreateButtonStyle());
@@ -51,12 +51,12 @@ namespace __XamlGeneratedCode__
         private sealed partial class StyleBuilder
         {
             /// <summary>The dictionary that the styles are built for; resources are looked up in it first.</summary>
-            private readonly __Type77142058AA121204 __root;
+            private readonly DefaultStyles __root;
             /// <summary>The root object that the XAML service providers report: the same dictionary.</summary>
-            private readonly __Type77142058AA121204 rootObject;
+            private readonly DefaultStyles rootObject;
             private readonly INameScope iNameScope = new NameScope();
 
-            internal StyleBuilder(__Type77142058AA121204 root)
+            internal StyleBuilder(DefaultStyles root)
             {
                 __root = root;
                 rootObject = root;

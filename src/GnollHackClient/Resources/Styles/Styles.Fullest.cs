@@ -4,12 +4,12 @@ using Microsoft.Maui.Controls;
 namespace GnollHackClient.Resources.Styles;
 
 /// <summary>
-/// This dictionary is a shorter form of __XamlGeneratedCode__.__Type77142058AA121204, the fullest
+/// This dictionary is a shorter form of __XamlGeneratedCode__.DefaultStyles, the fullest
 /// form, which the program uses: the styles whose factories are not here are taken from it.
 /// </summary>
 public partial class Styles
 {
-	private __XamlGeneratedCode__.__Type77142058AA121204 _fullest;
+	private __XamlGeneratedCode__.DefaultStyles _fullest;
 
 	/// <summary>Adds the factory's style; a type that no form styles adds nothing.</summary>
 	private void AddFactory(Type type, Func<Style> factory, bool shared)
@@ -28,7 +28,7 @@ public partial class Styles
 
 	private Style FromFullest(string key)
 	{
-		_fullest ??= new __XamlGeneratedCode__.__Type77142058AA121204();
+		_fullest ??= new __XamlGeneratedCode__.DefaultStyles();
 		return _fullest.TryGetValue(key, out object style) ? style as Style : null;
 	}
 

@@ -64,7 +64,7 @@ public partial class Styles : ResourceDictionary
 		// resources do not reach an existing style.
 		object light = GetStaticResource(lightKey);
 		object dark = GetStaticResource(darkKey);
-		return __XamlGeneratedCode__.__Type77142058AA121204.AppTheme(light, dark);
+		return __XamlGeneratedCode__.DefaultStyles.AppTheme(light, dark);
 	}
 
 	private Style CreateActivityIndicatorStyle()
