@@ -64,13 +64,13 @@ namespace __XamlGeneratedCode__
         }
     }
 
-    /// <summary>The switch style, kept as XAML (Styles.xaml beside this file).</summary>
+    /// <summary>The switch style, kept as XAML (SwitchStyles.xaml beside this file).</summary>
     public partial class SwitchStyles : ResourceDictionary
     {
         public SwitchStyles() => InitializeComponent();
     }
 
-    /// <summary>The search handler and shadow styles, kept as XAML (GnollHack/_maui/Resources/Styles/Styles.xaml).</summary>
+    /// <summary>The search handler and shadow styles, kept as XAML (SearchHandlerStyles.xaml beside this file).</summary>
     public partial class SearchHandlerStyles : ResourceDictionary
     {
         public SearchHandlerStyles() => InitializeComponent();
