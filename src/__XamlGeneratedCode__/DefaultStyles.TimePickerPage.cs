@@ -26,24 +26,17 @@ public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDic
 			// The style's target type is TimePicker, so every setter below must name a property
 			// that a TimePicker carries.
 			var style = new global::Microsoft.Maui.Controls.Style(typeof(global::Microsoft.Maui.Controls.TimePicker));
-			var __x12 = new global::Microsoft.Maui.Controls.Internals.NameScope();
 			var textScope = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x14 = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x15 = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x16 = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x17 = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x18 = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x19 = new global::Microsoft.Maui.Controls.Internals.NameScope();
 			var statesScope = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			((global::Microsoft.Maui.Controls.Internals.INameScope)statesScope).RegisterName("CommonStates", (object)commonStates);
-			((global::Microsoft.Maui.Controls.Internals.INameScope)statesScope).RegisterName("Normal", (object)normalState);
-			((global::Microsoft.Maui.Controls.Internals.INameScope)statesScope).RegisterName("Disabled", (object)disabledState);
+			((global::Microsoft.Maui.Controls.Internals.INameScope)statesScope).RegisterName("CommonStates", commonStates);
+			((global::Microsoft.Maui.Controls.Internals.INameScope)statesScope).RegisterName("Normal", normalState);
+			((global::Microsoft.Maui.Controls.Internals.INameScope)statesScope).RegisterName("Disabled", disabledState);
 			textColorSetter.Property = global::Microsoft.Maui.Controls.TimePicker.TextColorProperty;
 			lightTextResource.Key = "Gray900";
 			// Each StaticResource lookup gets its own service provider. It reports which object
 			// and property receive the value, and which name scopes to search.
-			var lightTextServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
-			var lightTextTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { textColorExtension, textColorSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { textScope, iNameScope }, (object)rootObject);
+			var lightTextServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
+			var lightTextTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { textColorExtension, textColorSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { textScope, iNameScope }, rootObject);
 			lightTextServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), lightTextTarget);
 			lightTextServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), lightTextTarget);
 			// The position recorded here only feeds error reporting. A lookup that fails is
@@ -51,15 +44,15 @@ public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDic
 			lightTextServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(342, 38)));
 			// Resolves "Gray900" by key at the moment the style is built. The key must already
 			// exist in a dictionary reachable from here, or the lookup fails.
-			var lightText = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)lightTextResource).ProvideValue((global::System.IServiceProvider)lightTextServices);
+			var lightText = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)lightTextResource).ProvideValue(lightTextServices);
 			textColorExtension.Light = lightText;
 			darkTextResource.Key = "White";
-			var darkTextServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
-			var darkTextTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { textColorExtension, textColorSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { textScope, iNameScope }, (object)rootObject);
+			var darkTextServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
+			var darkTextTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { textColorExtension, textColorSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { textScope, iNameScope }, rootObject);
 			darkTextServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), darkTextTarget);
 			darkTextServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), darkTextTarget);
 			darkTextServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(342, 38)));
-			var darkText = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)darkTextResource).ProvideValue((global::System.IServiceProvider)darkTextServices);
+			var darkText = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)darkTextResource).ProvideValue(darkTextServices);
 			textColorExtension.Dark = darkText;
 			// AppThemeBinding picks Light or Dark from the current app theme. It switches again
 			// when the system theme changes, so both values must be set.
@@ -118,20 +111,20 @@ public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDic
 			// Disabled text is Gray300 in light theme and Gray600 in dark theme. Both keys are
 			// resolved the same way as the normal text colour.
 			disabledLightResource.Key = "Gray300";
-			var disabledLightServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
-			var disabledLightTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { disabledColorExtension, disabledTextColorSetter, disabledState, commonStates, stateGroups, stateGroupsSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { statesScope, iNameScope }, (object)rootObject);
+			var disabledLightServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
+			var disabledLightTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { disabledColorExtension, disabledTextColorSetter, disabledState, commonStates, stateGroups, stateGroupsSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { statesScope, iNameScope }, rootObject);
 			disabledLightServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), disabledLightTarget);
 			disabledLightServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), disabledLightTarget);
 			disabledLightServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(354, 58)));
-			var disabledLight = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)disabledLightResource).ProvideValue((global::System.IServiceProvider)disabledLightServices);
+			var disabledLight = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)disabledLightResource).ProvideValue(disabledLightServices);
 			disabledColorExtension.Light = disabledLight;
 			disabledDarkResource.Key = "Gray600";
-			var disabledDarkServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
-			var disabledDarkTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { disabledColorExtension, disabledTextColorSetter, disabledState, commonStates, stateGroups, stateGroupsSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { statesScope, iNameScope }, (object)rootObject);
+			var disabledDarkServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
+			var disabledDarkTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { disabledColorExtension, disabledTextColorSetter, disabledState, commonStates, stateGroups, stateGroupsSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { statesScope, iNameScope }, rootObject);
 			disabledDarkServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), disabledDarkTarget);
 			disabledDarkServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), disabledDarkTarget);
 			disabledDarkServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(354, 58)));
-			var disabledDark = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)disabledDarkResource).ProvideValue((global::System.IServiceProvider)disabledDarkServices);
+			var disabledDark = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)disabledDarkResource).ProvideValue(disabledDarkServices);
 			disabledColorExtension.Dark = disabledDark;
 			var disabledTextColor = AppTheme(disabledLight, disabledDark);
 			disabledTextColorSetter.Value = disabledTextColor;
@@ -169,8 +162,6 @@ public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDic
 			var backgroundExtension = new global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension();
 			var backgroundSetter = new global::Microsoft.Maui.Controls.Setter();
 			var style = new global::Microsoft.Maui.Controls.Style(typeof(global::Microsoft.Maui.Controls.Page));
-			var __x35 = new global::Microsoft.Maui.Controls.Internals.NameScope();
-			var __x36 = new global::Microsoft.Maui.Controls.Internals.NameScope();
 			var scope = new global::Microsoft.Maui.Controls.Internals.NameScope();
 			// Without this flag the style would match only the exact Page type. With it,
 			// ContentPage and other derived pages get it as well.
@@ -184,22 +175,22 @@ public partial class DefaultStyles : global::Microsoft.Maui.Controls.ResourceDic
 			style.Setters.Add(paddingSetter);
 			backgroundSetter.Property = global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty;
 			lightResource.Key = "White";
-			var lightServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
-			var lightTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { backgroundExtension, backgroundSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { scope, iNameScope }, (object)rootObject);
+			var lightServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
+			var lightTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { backgroundExtension, backgroundSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Light"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { scope, iNameScope }, rootObject);
 			lightServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), lightTarget);
 			lightServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), lightTarget);
 			lightServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(364, 44)));
 			// "White" and "Black" must be resource keys that already exist when this runs. They
 			// are resolved once here, and the binding then chooses between the two results.
-			var light = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)lightResource).ProvideValue((global::System.IServiceProvider)lightServices);
+			var light = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)lightResource).ProvideValue(lightServices);
 			backgroundExtension.Light = light;
 			darkResource.Key = "Black";
-			var darkServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider((object)rootObject);
-			var darkTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { backgroundExtension, backgroundSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { scope, iNameScope }, (object)rootObject);
+			var darkServices = new global::Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider(rootObject);
+			var darkTarget = new global::Microsoft.Maui.Controls.Xaml.Internals.SimpleValueTargetProvider(new object[] { backgroundExtension, backgroundSetter, style, __root }, typeof(global::Microsoft.Maui.Controls.Xaml.AppThemeBindingExtension).GetProperty("Dark"), new global::Microsoft.Maui.Controls.Internals.INameScope[] { scope, iNameScope }, rootObject);
 			darkServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IReferenceProvider), darkTarget);
 			darkServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IProvideValueTarget), darkTarget);
 			darkServices.Add(typeof(global::Microsoft.Maui.Controls.Xaml.IXmlLineInfoProvider), new global::Microsoft.Maui.Controls.Xaml.Internals.XmlLineInfoProvider(new global::Microsoft.Maui.Controls.Xaml.XmlLineInfo(364, 44)));
-			var dark = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)darkResource).ProvideValue((global::System.IServiceProvider)darkServices);
+			var dark = ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)darkResource).ProvideValue(darkServices);
 			backgroundExtension.Dark = dark;
 			// The page background follows the system theme: White when light, Black when dark.
 			var background = AppTheme(light, dark);
