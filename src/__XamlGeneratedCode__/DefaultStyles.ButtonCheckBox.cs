@@ -9,17 +9,17 @@ namespace __XamlGeneratedCode__ {
 			/// </summary>
 			internal Microsoft.Maui.Controls.Style CreateButtonStyle()
 			{
-				var bindable = new Microsoft.Maui.Controls.Style(typeof(Microsoft.Maui.Controls.Button));
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.TextColorProperty, Value = ThemeValue("White", "Primary", 27, 38) });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Value = ThemeValue("Primary", "White", 28, 44) });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.FontFamilyProperty, Value = "OpenSansRegular" });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.FontSizeProperty, Value = 14D });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.CornerRadiusProperty, Value = 8 });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.PaddingProperty, Value = new Microsoft.Maui.Thickness(14D, 10D) });
+				var style = new Microsoft.Maui.Controls.Style(typeof(Microsoft.Maui.Controls.Button));
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.TextColorProperty, Value = ThemeValue("White", "Primary", 27, 38) });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Value = ThemeValue("Primary", "White", 28, 44) });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.FontFamilyProperty, Value = "OpenSansRegular" });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.FontSizeProperty, Value = 14D });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.CornerRadiusProperty, Value = 8 });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.Button.PaddingProperty, Value = new Microsoft.Maui.Thickness(14D, 10D) });
 				// A 44 by 44 minimum keeps a small control large enough to touch, even when its
 				// text or box is smaller.
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumHeightRequestProperty, Value = 44D });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumWidthRequestProperty, Value = 44D });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumHeightRequestProperty, Value = 44D });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumWidthRequestProperty, Value = 44D });
 
 				// The group must be named "CommonStates" with a "Normal" state, or the visual
 				// state manager keeps the disabled colours after the control is enabled again.
@@ -33,8 +33,8 @@ namespace __XamlGeneratedCode__ {
 				visualStateGroups.Add(commonStates);
 				// The state groups go in as a setter so every button using this style gets its own
 				// disabled colours without declaring them.
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualStateManager.VisualStateGroupsProperty, Value = visualStateGroups });
-				return bindable;
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualStateManager.VisualStateGroupsProperty, Value = visualStateGroups });
+				return style;
 			}
 
 			/// <summary>
@@ -43,10 +43,10 @@ namespace __XamlGeneratedCode__ {
 			/// </summary>
 			internal Microsoft.Maui.Controls.Style CreateCheckBoxStyle()
 			{
-				var bindable = new Microsoft.Maui.Controls.Style(typeof(Microsoft.Maui.Controls.CheckBox));
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.CheckBox.ColorProperty, Value = ThemeValue("Primary", "White", 51, 34) });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumHeightRequestProperty, Value = 44D });
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumWidthRequestProperty, Value = 44D });
+				var style = new Microsoft.Maui.Controls.Style(typeof(Microsoft.Maui.Controls.CheckBox));
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.CheckBox.ColorProperty, Value = ThemeValue("Primary", "White", 51, 34) });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumHeightRequestProperty, Value = 44D });
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualElement.MinimumWidthRequestProperty, Value = 44D });
 
 				var commonStates = new Microsoft.Maui.Controls.VisualStateGroup { Name = "CommonStates" };
 				commonStates.States.Add(new Microsoft.Maui.Controls.VisualState { Name = "Normal" });
@@ -55,8 +55,8 @@ namespace __XamlGeneratedCode__ {
 				commonStates.States.Add(disabled);
 				var visualStateGroups = new Microsoft.Maui.Controls.VisualStateGroupList();
 				visualStateGroups.Add(commonStates);
-				bindable.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualStateManager.VisualStateGroupsProperty, Value = visualStateGroups });
-				return bindable;
+				style.Setters.Add(new Microsoft.Maui.Controls.Setter { Property = Microsoft.Maui.Controls.VisualStateManager.VisualStateGroupsProperty, Value = visualStateGroups });
+				return style;
 			}
 
 			/// <summary>
