@@ -98,7 +98,7 @@ namespace GnollHackM
         /// Each event is read as 24 bytes (input_event on 64-bit Linux: a 16-byte timeval, u16
         /// type, u16 code, s32 value). 64 events take 1536 bytes.
         /// </summary>
-        private readonly byte[] _readBuffer = new byte[ReadBufferEvents * 24];
+        private readonly byte[] _readBuffer = new byte[ReadBufferEvents * GHEvdevProtocol.EventSize];
         private readonly byte[] _inotifyBuffer = new byte[4096];
         private readonly List<GHInotifyRecord> _inotifyRecords = new List<GHInotifyRecord>();
 
@@ -653,12 +653,12 @@ namespace GnollHackM
                 LogProbeFailed(path, node, "EVIOCGBIT(0)");
                 return null;
             }
-            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(1, _keyBits.Length), _keyBits) < 0)
+            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(GHEvdevProtocol.EV_KEY, _keyBits.Length), _keyBits) < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGBIT(EV_KEY)");
                 return null;
             }
-            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(3, _absBits.Length), _absBits) < 0)
+            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(GHEvdevProtocol.EV_ABS, _absBits.Length), _absBits) < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGBIT(EV_ABS)");
                 return null;
@@ -777,7 +777,7 @@ namespace GnollHackM
                 return;
             }
             // Only a rejected, gamepad-like device with vendor 0x28DE sets the flag.
-            if (vendor == 0x28DE && !GHEvdevDeviceFilter.IsAccepted(verdict) && GHEvdevDeviceFilter.IsGamepadLike(keyBits, absBits))
+            if (vendor == GHSteamVirtualGamepadInfo.ValveVendorId && !GHEvdevDeviceFilter.IsAccepted(verdict) && GHEvdevDeviceFilter.IsGamepadLike(keyBits, absBits))
                 _sawValvePhysical = true;
         }
 
@@ -883,10 +883,10 @@ namespace GnollHackM
                 long readTicks = Stopwatch.GetTimestamp();
 
                 // Only whole 24-byte events are parsed; a trailing remainder is ignored.
-                int count = (int)got / 24;
+                int count = (int)got / GHEvdevProtocol.EventSize;
                 for (int i = 0; i < count; i++)
                 {
-                    GHEvdevInputEvent e = GHEvdevProtocol.ParseInputEvent(_readBuffer, i * 24);
+                    GHEvdevInputEvent e = GHEvdevProtocol.ParseInputEvent(_readBuffer, i * GHEvdevProtocol.EventSize);
                     if (decode)
                     {
                         if (_rawDump)
@@ -896,13 +896,13 @@ namespace GnollHackM
 
                     // RawAbs is updated even when not decoding, and only after AppendRaw, which
                     // compares against the previous value. Codes above 63 do not fit RawAbs.
-                    if (e.Type == 3 && e.Code <= 63) // EV_ABS
-                        dev.RawAbs[(int)e.Code] = e.Value;
+                    if (e.Type == GHEvdevProtocol.EV_ABS && e.Code <= 63)
+                        dev.RawAbs[e.Code] = e.Value;
                 }
 
                 // A short read means the queue is empty, so the extra read that would only return
                 // EAGAIN is skipped.
-                if (got < (nint)_readBuffer.Length)
+                if (got < _readBuffer.Length)
                     break; // a partial batch drained the pending queue
             }
 
@@ -933,19 +933,19 @@ namespace GnollHackM
 
         private void AppendRaw(OpenDevice dev, GHEvdevInputEvent e)
         {
-            if (e.Type == 3 && e.Code <= 63)
+            if (e.Type == GHEvdevProtocol.EV_ABS && e.Code <= 63)
             {
                 // Stick axis events that stay at rest are suppressed.
                 GHEvdevLayout layout = dev.Decoder.Layout;
                 // RawAbs still holds the previous value here, because ReadDevice updates it only
                 // after this call. A line is dropped only when both the old and the new value are
                 // at rest, so moves into and out of rest are kept.
-                if (layout.IsStickAxisAtRest(e.Code, dev.RawAbs[(int)e.Code], InnerDeadzone)
+                if (layout.IsStickAxisAtRest(e.Code, dev.RawAbs[e.Code], InnerDeadzone)
                     && layout.IsStickAxisAtRest(e.Code, e.Value, InnerDeadzone))
                     return;
             }
 
-            bool isFrameTerminator = e.Type == 0 && e.Code == 0; // EV_SYN / SYN_REPORT
+            bool isFrameTerminator = e.Type == GHEvdevProtocol.EV_SYN && e.Code == GHEvdevProtocol.SYN_REPORT;
             if (isFrameTerminator)
             {
                 // A frame with only suppressed events: nothing to report.
