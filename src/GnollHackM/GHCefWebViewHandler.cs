@@ -37,12 +37,12 @@ public sealed class GHCefWebViewHandler : Avalonia.Controls.Maui.Handlers.ViewHa
 
     private IWebView? CurrentWebView
     {
-        get { return VirtualView as IWebView; }
+        get { return VirtualView; }
     }
 
     private GHCefWebViewControl? CefControl
     {
-        get { return PlatformView as GHCefWebViewControl; }
+        get { return PlatformView; }
     }
 
     /// <summary>
