@@ -29,10 +29,10 @@ namespace GnollHackM
         public const ushort SteamVirtualGamepadProductId = 0x11FF;
         private const int BTN_SOUTH = 0x130;
         private const int BTN_DPAD_UP = 0x220;
-        private const int ABS_X = 0x00;
-        private const int ABS_Y = 0x01;
-        private const int ABS_HAT0X = 0x10;
-        private const int ABS_HAT0Y = 0x11;
+        internal const int ABS_X = 0x00;
+        internal const int ABS_Y = 0x01;
+        internal const int ABS_HAT0X = 0x10;
+        internal const int ABS_HAT0Y = 0x11;
         private const int INPUT_PROP_ACCELEROMETER = 0x06;
 
         public static bool IsSteamVirtualGamepad(ushort vendor, ushort product)
@@ -139,10 +139,10 @@ namespace GnollHackM
         {
             var layout = new GHEvdevLayout();
             Func<int, bool> hasAbs = code => GHEvdevProtocol.TestBit(absBits, code);
-            layout.SetAxis(0x00, AxisRole.LeftX, hasAbs, absInfo);
-            layout.SetAxis(0x01, AxisRole.LeftY, hasAbs, absInfo);
-            layout.SetAxis(0x10, AxisRole.HatX, hasAbs, absInfo);
-            layout.SetAxis(0x11, AxisRole.HatY, hasAbs, absInfo);
+            layout.SetAxis(GHEvdevDeviceFilter.ABS_X, AxisRole.LeftX, hasAbs, absInfo);
+            layout.SetAxis(GHEvdevDeviceFilter.ABS_Y, AxisRole.LeftY, hasAbs, absInfo);
+            layout.SetAxis(GHEvdevDeviceFilter.ABS_HAT0X, AxisRole.HatX, hasAbs, absInfo);
+            layout.SetAxis(GHEvdevDeviceFilter.ABS_HAT0Y, AxisRole.HatY, hasAbs, absInfo);
             bool rightOnRx = hasAbs(ABS_RX) && hasAbs(ABS_RY);
             if (rightOnRx)
             {
