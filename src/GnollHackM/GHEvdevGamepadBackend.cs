@@ -599,7 +599,7 @@ namespace GnollHackM
             Array.Clear(_keyStateBuffer, 0, _keyStateBuffer.Length);
             // 96 bytes hold 768 key bits, codes 0..767. If the request fails, every key is taken
             // as released.
-            if (GHEvdevNative.Ioctl(dev.Fd, (nuint)GHEvdevProtocol.EVIOCGKEY(_keyStateBuffer.Length), _keyStateBuffer) < 0)
+            if (GHEvdevNative.Ioctl(dev.Fd, GHEvdevProtocol.EVIOCGKEY(_keyStateBuffer.Length), _keyStateBuffer) < 0)
                 Array.Clear(_keyStateBuffer, 0, _keyStateBuffer.Length);
 
             GHEvdevLayout layout = dev.Decoder.Layout;
@@ -610,7 +610,7 @@ namespace GnollHackM
                 if (!layout.HasAxis(code))
                     continue;
                 // On failure, the last value seen in events is kept.
-                _absValues[code] = GHEvdevNative.Ioctl(dev.Fd, (nuint)GHEvdevProtocol.EVIOCGABS(code), _absInfoBuffer) >= 0
+                _absValues[code] = GHEvdevNative.Ioctl(dev.Fd, GHEvdevProtocol.EVIOCGABS(code), _absInfoBuffer) >= 0
                     ? GHEvdevProtocol.ParseAbsInfo(_absInfoBuffer, 0).Value
                     : dev.RawAbs[code];
                 dev.RawAbs[code] = _absValues[code];
@@ -623,7 +623,7 @@ namespace GnollHackM
         {
             info = null;
 
-            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGID, _idBuffer) < 0)
+            if (GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGID, _idBuffer) < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGID");
                 return null;
@@ -631,7 +631,7 @@ namespace GnollHackM
             GHEvdevInputId inputId = GHEvdevProtocol.ParseInputId(_idBuffer, 0);
 
             Array.Clear(_nameBuffer, 0, _nameBuffer.Length);
-            int nameLen = GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGNAME(_nameBuffer.Length), _nameBuffer);
+            int nameLen = GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGNAME(_nameBuffer.Length), _nameBuffer);
             if (nameLen < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGNAME");
@@ -642,23 +642,23 @@ namespace GnollHackM
             // Missing INPUT_PROP_* ioctl: continue with props unknown.
             Array.Clear(_propBits, 0, _propBits.Length);
             // On failure, props are passed as null, meaning unknown to the classifier.
-            bool hasProps = GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGPROP(_propBits.Length), _propBits) >= 0;
+            bool hasProps = GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGPROP(_propBits.Length), _propBits) >= 0;
 
             Array.Clear(_eventTypeBits, 0, _eventTypeBits.Length);
             Array.Clear(_keyBits, 0, _keyBits.Length);
             Array.Clear(_absBits, 0, _absBits.Length);
             // Failure of any of the three EVIOCGBIT requests rejects the node.
-            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(0, _eventTypeBits.Length), _eventTypeBits) < 0)
+            if (GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGBIT(0, _eventTypeBits.Length), _eventTypeBits) < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGBIT(0)");
                 return null;
             }
-            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(GHEvdevProtocol.EV_KEY, _keyBits.Length), _keyBits) < 0)
+            if (GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGBIT(GHEvdevProtocol.EV_KEY, _keyBits.Length), _keyBits) < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGBIT(EV_KEY)");
                 return null;
             }
-            if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGBIT(GHEvdevProtocol.EV_ABS, _absBits.Length), _absBits) < 0)
+            if (GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGBIT(GHEvdevProtocol.EV_ABS, _absBits.Length), _absBits) < 0)
             {
                 LogProbeFailed(path, node, "EVIOCGBIT(EV_ABS)");
                 return null;
@@ -677,7 +677,7 @@ namespace GnollHackM
             // Ask for CLOCK_MONOTONIC event timestamps; if refused, events keep CLOCK_REALTIME.
             int monotonic = 1;
             // EVIOCSCLOCKID returns 0 on success. errno is read right away for the log text.
-            bool monotonicClock = GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCSCLOCKID, ref monotonic) == 0;
+            bool monotonicClock = GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCSCLOCKID, ref monotonic) == 0;
             string timeClock = monotonicClock ? "monotonic" : "realtime(" + GHEvdevProtocol.GetErrnoName(GHEvdevNative.LastError) + ")";
 
             // Probe dump: per-abs ranges; also seeds the per-device axis values.
@@ -690,7 +690,7 @@ namespace GnollHackM
                 if (!GHEvdevProtocol.TestBit(_absBits, code))
                     continue;
                 capabilityText.Append(' ').Append(GHEvdevProtocol.GetAxisName(code)).Append('=');
-                if (GHEvdevNative.Ioctl(fd, (nuint)GHEvdevProtocol.EVIOCGABS(code), _absInfoBuffer) < 0)
+                if (GHEvdevNative.Ioctl(fd, GHEvdevProtocol.EVIOCGABS(code), _absInfoBuffer) < 0)
                 {
                     capabilityText.Append('?');
                     continue;
@@ -706,8 +706,8 @@ namespace GnollHackM
             if (verdict == GHEvdevVerdict.AcceptSteamVirtual)
             {
                 int slot = GHSteamVirtualGamepadInfo.GetSlotFromDeviceName(name);
-                GHSteamVirtualGamepadInfo info2 = LoadVirtualGamepadInfo();
-                GHSteamVirtualGamepadSlot slotInfo = info2 != null ? info2.GetSlot(slot) : null;
+                GHSteamVirtualGamepadInfo virtualGamepadInfo = LoadVirtualGamepadInfo();
+                GHSteamVirtualGamepadSlot slotInfo = virtualGamepadInfo != null ? virtualGamepadInfo.GetSlot(slot) : null;
                 style = GHSteamVirtualGamepadInfo.ResolveStyle(slotInfo, slot, _env.IsSteamDeck);
                 profileDetail = GHSteamVirtualGamepadInfo.Describe(slotInfo, slot);
             }
