@@ -407,24 +407,24 @@ namespace GnollHackM
                 return;
 
             // image buttons show the gamepad focus themselves
-            var cell = entry.View as CustomImageButton;
+            var imageButton = entry.View as CustomImageButton;
             // These button types draw their own focus state, so the Highlight view and its
             // background are not touched for them.
-            if (cell != null)
+            if (imageButton != null)
             {
-                cell.GamepadFocused = focused;
+                imageButton.GamepadFocused = focused;
                 return;
             }
-            var framed = entry.View as LabeledImageButton;
-            if (framed != null)
+            var labeledButton = entry.View as LabeledImageButton;
+            if (labeledButton != null)
             {
-                framed.GamepadFocused = focused;
+                labeledButton.GamepadFocused = focused;
                 return;
             }
-            var chosen = entry.View as RowImageButton;
-            if (chosen != null)
+            var rowButton = entry.View as RowImageButton;
+            if (rowButton != null)
             {
-                chosen.GamepadFocused = focused;
+                rowButton.GamepadFocused = focused;
                 return;
             }
             SetHighlight(entry, focused);
