@@ -1524,10 +1524,10 @@ namespace GnollHackM
                 case GHWebDirection.Up:
                 case GHWebDirection.Down:
                     double step = GHWebSpatialNavigation.ScrollStep(s.ViewportHeight);
-                    int horiz = dir == GHWebDirection.Up ? -1 : 1;
+                    int verticalDir = dir == GHWebDirection.Up ? -1 : 1;
                     // Up is -1 and Down 1; the step is the snapshot's viewport-based scroll
                     // distance.
-                    string moved = await ZoneCallAsync(generation, "zoneMove(" + Int(horiz) + "," + Num(step) + ")").ConfigureAwait(true);
+                    string moved = await ZoneCallAsync(generation, "zoneMove(" + Int(verticalDir) + "," + Num(step) + ")").ConfigureAwait(true);
                     // "x" means the zone cursor left the zone's top; nothing else hands input to
                     // the toolbar.
                     if (dir == GHWebDirection.Up && GHWebSnapshot.ResultValue(moved) == "x"
