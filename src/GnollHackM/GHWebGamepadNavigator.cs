@@ -1445,8 +1445,8 @@ namespace GnollHackM
 
             // "D~0" means the caret was already at that end of the field; only then does the edit
             // end and the page turn.
-            string shortcut = await CallAsync(generation, dir < 0 ? "caret('s')" : "caret('e')").ConfigureAwait(true);
-            if (shortcut != "D~0" || generation != _generation)
+            string caretResult = await CallAsync(generation, dir < 0 ? "caret('s')" : "caret('e')").ConfigureAwait(true);
+            if (caretResult != "D~0" || generation != _generation)
             {
                 return;
             }
@@ -1693,8 +1693,7 @@ namespace GnollHackM
                 await host.PrepareUserGestureAsync().ConfigureAwait(true);
             }
 
-            string result = await CallAsync(generation, "activate()").ConfigureAwait(true);
-            return result;
+            return await CallAsync(generation, "activate()").ConfigureAwait(true);
         }
 
         private async Task ActivateAsync(int generation, int pressId)
