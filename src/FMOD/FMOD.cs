@@ -165,4 +165,21 @@ namespace FMOD
     public delegate RESULT DSP_CALLBACK(IntPtr dsp, DSP_CALLBACK_TYPE type, IntPtr data);
 
     public delegate float CB_3D_ROLLOFF_CALLBACK(IntPtr channelcontrol, float distance);
+
+	public class VERSION
+	{
+		public const int number = 131860;
+		public const string suffix = "";
+		public const string dll = "fmod";
+	}
+    /// <summary>
+    /// Fixed limits exposed to sound engine callers.
+    /// </summary>
+    public class CONSTANTS
+    {
+        public const int MAX_CHANNEL_WIDTH = 32;
+        public const int MAX_LISTENERS     = 8;
+        public const int REVERB_MAXINSTANCES = 4;
+        public const int MAX_SYSTEMS       = 8;
+    }
 }

@@ -78,22 +78,3 @@ namespace __XamlGeneratedCode__
 			}
 	}
 }
-namespace FMOD
-{
-	public class VERSION
-	{
-		public const int number = 131860;
-		public const string suffix = "";
-		public const string dll = "fmod";
-	}
-    /// <summary>
-    /// Fixed limits exposed to sound engine callers.
-    /// </summary>
-    public class CONSTANTS
-    {
-        public const int MAX_CHANNEL_WIDTH = 32;
-        public const int MAX_LISTENERS     = 8;
-        public const int REVERB_MAXINSTANCES = 4;
-        public const int MAX_SYSTEMS       = 8;
-    }
-}
